@@ -251,6 +251,14 @@ public static class DrawOpsBuilder
         return ops.ToArray();
     }
 
+    /// <summary>只有一条钢筋线时的写法。</summary>
+    public static object[] StructureRebarSketch(
+        string title,
+        double[][] outline,
+        IReadOnlyList<double[]> bar,
+        IReadOnlyList<string> tableLines)
+        => StructureRebarSketch(title, outline, new[] { bar.ToArray() }, tableLines);
+
     public static object[] StructureRebarSketch(
         string title,
         double[][] outline,

@@ -137,5 +137,5 @@ public sealed class AqueductBentRepository
     /// <summary>
     /// Each call opens its own connection. The caller owns it and disposes it through using.
     /// </summary>
-    private SqliteConnection Open() { var c = new SqliteConnection($"Data Source={_dbPath}"); c.Open(); return c; }
+    private SqliteConnection Open() => Data.DatabaseInitializer.OpenConnection(_dbPath);
 }

@@ -142,5 +142,5 @@ public sealed class ChannelDikeRepository
     /// <summary>
     /// Each call opens its own connection, owned and disposed by the caller.
     /// </summary>
-    private SqliteConnection Open() { var c = new SqliteConnection($"Data Source={_dbPath}"); c.Open(); return c; }
+    private SqliteConnection Open() => Data.DatabaseInitializer.OpenConnection(_dbPath);
 }

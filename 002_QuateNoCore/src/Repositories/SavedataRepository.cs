@@ -121,13 +121,8 @@ public sealed class SavedataRepository
     };
 
     /// <summary>
-    /// Opens the file directly by path. The caller owns the returned connection and must dispose
-    /// it.
+    /// Opens the file by path through DatabaseInitializer, so the tables exist. The caller owns the
+    /// returned connection and must dispose it.
     /// </summary>
-    private SqliteConnection Open()
-    {
-        var conn = new SqliteConnection("Data Source=" + _dbPath);
-        conn.Open();
-        return conn;
-    }
+    private SqliteConnection Open() => Data.DatabaseInitializer.OpenConnection(_dbPath);
 }

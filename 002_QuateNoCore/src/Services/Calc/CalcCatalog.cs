@@ -113,7 +113,7 @@ public static class CalcCatalog
                     GetDouble(p, "centerX", 16),
                     GetDouble(p, "centerY", 18),
                     GetDouble(p, "radius", 16),
-                    Slices: null,
+                    SlipPolyline: null,
                     SliceCount: GetInt(p, "sliceCount", 20));
                 var method = GetString(p, "method", "fellenius");
                 // Spencer is checked before Bishop, so a method string containing both runs
@@ -285,10 +285,7 @@ public static class CalcCatalog
                     GetDouble(p, "depth", 1.8),
                     GetDouble(p, "manningN", 0.025),
                     GetDouble(p, "bedSlope", 0.001),
-                    DesignDischarge: disch > 0 ? disch : null,
-                    FreeboardFraction: 0,
-                    MinVelocity: 0,
-                    MaxVelocity: 0))));
+                    DesignDischarge: disch > 0 ? disch : null))));
             }),
 
         // —— YST ——
@@ -302,9 +299,9 @@ public static class CalcCatalog
                     new HydraulicRcService.TankInput(GetDouble(p, "tankHeight", 4), GetDouble(p, "tankThickness", 0.3), GetDouble(p, "tankLength", 10)),
                     new HydraulicRcService.BeamInput(GetDouble(p, "beamSpan", 6), GetDouble(p, "beamUdl", 25), GetDouble(p, "beamWidth", 0.3), GetDouble(p, "beamDepth", 0.6)),
                     new HydraulicRcService.ArchInput(GetDouble(p, "archSpan", 20), GetDouble(p, "archRise", 4), GetDouble(p, "archUdl", 30), GetDouble(p, "archWidth", 0.4), GetDouble(p, "archDepth", 0.8)),
-                    Bst: new HydraulicRcService.BstInput(GetDouble(p, "bstMoment", 180), GetDouble(p, "bstShear", 120), GetDouble(p, "bstTorsion", 25), GetDouble(p, "beamWidth", 0.3), GetDouble(p, "beamDepth", 0.6), GetDouble(p, "beamSpan", 6)),
-                    Chute: new HydraulicRcService.ChuteInput(GetDouble(p, "chuteSpan", 4), GetDouble(p, "chuteDepth", 1.2), GetDouble(p, "chuteThickness", 0.35), 6),
-                    Spillway: new HydraulicRcService.SpillwayInput(GetDouble(p, "spillwaySpan", 5), GetDouble(p, "spillwayHead", 3), GetDouble(p, "spillwayThickness", 0.5), 8));
+                    bst: new HydraulicRcService.BstInput(GetDouble(p, "bstMoment", 180), GetDouble(p, "bstShear", 120), GetDouble(p, "bstTorsion", 25), GetDouble(p, "beamWidth", 0.3), GetDouble(p, "beamDepth", 0.6), GetDouble(p, "beamSpan", 6)),
+                    chute: new HydraulicRcService.ChuteInput(GetDouble(p, "chuteSpan", 4), GetDouble(p, "chuteDepth", 1.2), GetDouble(p, "chuteThickness", 0.35), 6),
+                    spillway: new HydraulicRcService.SpillwayInput(GetDouble(p, "spillwaySpan", 5), GetDouble(p, "spillwayHead", 3), GetDouble(p, "spillwayThickness", 0.5), 8));
                 // Spillway ops take priority and tank ops are the fallback. If both are empty,
                 // WithStatus leaves whatever drawOps the packed result already carries.
                 var drawOps = pack.Spillway.DrawOps.Length > 0 ? pack.Spillway.DrawOps : pack.Tank.DrawOps;
@@ -458,10 +455,10 @@ public static class CalcCatalog
                 // the first one. Natural and irregular use only the discharge and ignore every
                 // other key.
                 if (ContainsAny(method, "natural", "天然"))
-                    return WithStatus(WaterSurf.ToIpc(WaterSurf.ComputeNatural(q, bedSlope: 0.0003, depth: 2.4, bottomWidth: 8),
+                    return WithStatus(WaterSurf.ToIpc(WaterSurf.ComputeNatural(q, bedSlope: 0.0003, controlDepth: 2.4),
                         "gvf-natural"));
                 if (ContainsAny(method, "irregular", "不规则"))
-                    return WithStatus(WaterSurf.ToIpc(WaterSurf.ComputeIrregular(q, manningN: 0.03, bedSlope: 0.0004, depth: 2.2, bottomWidth: 6),
+                    return WithStatus(WaterSurf.ToIpc(WaterSurf.ComputeIrregular(q, manningN: 0.03, bedSlope: 0.0004, controlDepth: 2.2),
                         "gvf-irregular"));
                 // For the same keys, this branch has different defaults from the standard-step
                 // branch: side slope 0, n 0.014, bed slope 0.08 here, against 1.5, 0.025 and
@@ -552,7 +549,7 @@ public static class CalcCatalog
             "{\"span\":10,\"height\":5,\"udl\":20}",
             p => WithStatus(FrameFem.ToIpc(FrameFem.Compute(
                 GetDouble(p, "span", 10), GetDouble(p, "height", 5), GetDouble(p, "udl", 20),
-                E: 3.0e7, I: 0.30, A: 0.5)))),
+                e: 3.0e7, b: 0.30, hSec: 0.5)))),
         new("elasticFoundationFrame", TrackYst, "弹性地基框架", "LS_YST_ELASTIC_FOUNDATION_FRAME",
             "{\"span\":10,\"height\":5,\"udl\":20,\"subgradeK\":20000,\"footingWidth\":1.5}",
             p => WithStatus(EFrame.ToIpc(EFrame.Compute(
@@ -562,7 +559,7 @@ public static class CalcCatalog
             "{\"span\":24,\"height\":3,\"panelLoad\":40}",
             p => WithStatus(TrussFem.ToIpc(TrussFem.Compute(
                 GetDouble(p, "span", 24), GetDouble(p, "height", 3), GetDouble(p, "panelLoad", 40),
-                E: 2.06e8, A: 0.004)))),
+                e: 2.06e8, area: 0.004)))),
         new("momentDist", TrackYst, "弯矩分配", "LS_YST_MOMENT_DIST",
             "{\"span\":8,\"udl\":20}",
             p => WithStatus(MomentDist.ToIpc(MomentDist.Compute(new MomentDistributionService.Input(

@@ -89,13 +89,13 @@ public sealed class BatchPrintService
         string[] headers = { "图号", "图名", "比例", "设计" };
         var rows = sheets.Select(s => (IReadOnlyList<string>)new[] { s.SheetNo, s.DrawingName, s.Scale, s.Designer }).ToList();
         var contents = DrawOpsBuilder.TableGrid(
-            caption: input.ProjectName + " 图纸目录",
+            title: input.ProjectName + " 图纸目录",
             headers: headers,
             rows: rows,
-            x: 0,
-            y: 0,
-            width: 48,
-            rowH: 8,
+            originX: 0,
+            originY: 0,
+            colWidth: 48,
+            rowHeight: 8,
             layer: "LS-材料表");
 
         string? plotPath = null;

@@ -170,8 +170,8 @@ public sealed class RetainingWallCalcService
             new[] { new[] { new[] { bottomB - cw, h / 2, 0 }, new[] { bottomB, h / 2, 0 }, new[] { bottomB, h / 2 + ch, 0 }, new[] { bottomB - cw, h / 2 + ch, 0 } } },
             new[] { $"Fs滑={slideFs:0.##}", $"Fs倾={overturnFs:0.##}", $"W={totalW:0.#}" },
             new[] { new double[] { 0, 0, 0 }, new[] { bottomB, 0, 0 }, new[] { bottomB, h, 0 }, new[] { 0, h, 0 }, new double[] { 0, 0, 0 } },
-            dims: new[] { $"B={bottomB:0.##}m", $"H={h:0.##}m", $"衡重 {cw:0.##}×{ch:0.##}m" },
-            dimPair: new[] { "衡重台" }).ToList<object>();
+            dimTexts: new[] { $"B={bottomB:0.##}m", $"H={h:0.##}m", $"衡重 {cw:0.##}×{ch:0.##}m" },
+            barLabels: new[] { "衡重台" }).ToList<object>();
         ops.AddRange(DrawOpsBuilder.EarthPressureSketch(h, bottomB, r.ActiveForce, input.FrictionAngleDeg));
         return new ExtraWallResult("counterweight-rankine", slideFs, overturnFs, totalW, r.ActiveForce, null, null, rep, ops.ToArray());
     }
@@ -223,8 +223,8 @@ public sealed class RetainingWallCalcService
             new[] { new[] { new[] { tt + ts * 0.4, tb + 0.2, 0 }, new[] { tt + ts * 0.4, tb + h - 0.2, 0 } } },
             new[] { $"Fs滑={slideFs:0.##}", stemRb.Layout.Spec, heelRb.Layout.Spec },
             new[] { new double[] { 0, 0, 0 }, new[] { totalLen, 0, 0 }, new[] { totalLen, tb + h, 0 }, new[] { 0, tb + h, 0 }, new double[] { 0, 0, 0 } },
-            dims: new[] { $"B={totalLen:0.##}m", $"H={h:0.##}m", $"墙身 t={ts:0.##}m", $"保护层 {40:0}mm" },
-            dimPair: new[] { stemRb.Layout.Spec }).ToList<object>();
+            dimTexts: new[] { $"B={totalLen:0.##}m", $"H={h:0.##}m", $"墙身 t={ts:0.##}m", $"保护层 {40:0}mm" },
+            barLabels: new[] { stemRb.Layout.Spec }).ToList<object>();
         ops.AddRange(DrawOpsBuilder.EarthPressureSketch(h + tb, totalLen, pa, frictionAngleDeg));
         return new ExtraWallResult("cantilever-rc", slideFs, overturnFs, w, pa, stemRb, heelRb, rep, ops.ToArray());
     }
@@ -254,8 +254,8 @@ public sealed class RetainingWallCalcService
             new[] { new[] { new[] { r.TopWidth * 0.4, 0.2, 0 }, new[] { r.TopWidth * 0.4, h - 0.2, 0 } } },
             new[] { $"Fs滑={r.SlideFs:0.##}", $"Fs倾={r.OverturnFs:0.##}", stemRb.Layout.Spec },
             new[] { new double[] { 0, 0, 0 }, new[] { r.BottomWidth, 0, 0 }, new[] { r.BottomWidth, h, 0 }, new[] { 0, h, 0 }, new double[] { 0, 0, 0 } },
-            dims: new[] { $"B={r.BottomWidth:0.##}m", $"H={h:0.##}m", $"顶宽 {r.TopWidth:0.##}m" },
-            dimPair: new[] { stemRb.Layout.Spec }).ToList<object>();
+            dimTexts: new[] { $"B={r.BottomWidth:0.##}m", $"H={h:0.##}m", $"顶宽 {r.TopWidth:0.##}m" },
+            barLabels: new[] { stemRb.Layout.Spec }).ToList<object>();
         ops.AddRange(DrawOpsBuilder.EarthPressureSketch(h, r.BottomWidth, r.ActiveForce, input.FrictionAngleDeg));
         return new ExtraWallResult("semi-gravity-rc", r.SlideFs, r.OverturnFs, r.WallWeight, r.ActiveForce, stemRb, null, rep, ops.ToArray());
     }
@@ -325,7 +325,7 @@ public sealed class RetainingWallCalcService
             Array.Empty<double[][]>(),
             new[] { $"Fs滑={r.SlideFs:0.##}", $"Fs倾={r.OverturnFs:0.##}", $"Pa={r.ActiveForce:0.#}" },
             new[] { new double[] { 0, 0, 0 }, new[] { r.BottomWidth, 0, 0 }, new[] { r.BottomWidth, r.Height, 0 }, new[] { 0, r.Height, 0 }, new double[] { 0, 0, 0 } },
-            dims: new[] { $"B={r.BottomWidth:0.##}m", $"H={r.Height:0.##}m", $"顶宽 {r.TopWidth:0.##}m" }).ToList<object>();
+            dimTexts: new[] { $"B={r.BottomWidth:0.##}m", $"H={r.Height:0.##}m", $"顶宽 {r.TopWidth:0.##}m" }).ToList<object>();
         // Result carries no friction angle, so the gravity sketch always uses 30°.
         ops.AddRange(DrawOpsBuilder.EarthPressureSketch(r.Height, r.BottomWidth, r.ActiveForce, 30.0));
         return ops.ToArray();

@@ -50,11 +50,11 @@ public sealed class StoneColumnService
         object[] drawOps = DrawOpsBuilder.StructureRebarSketch(title: "碎石桩",
             outline: new[] { new[] { 0.0, 0, 0 }, new[] { s * 3, 0, 0 }, new[] { s * 3, h, 0 }, new[] { 0.0, h, 0 },
                 new[] { 0.0, 0, 0 } },
-            lines: new[] {
+            bars: new[] {
                     new[] { new[] { s, 0.0, 0 }, new[] { s, h, 0 } },
                     new[] { new[] { s * 2, 0.0, 0 }, new[] { s * 2, h, 0 } },
                 },
-            texts: new[] { $"m={m:0.###}", $"fspk={fspk:0.#}kPa", $"s={st:0.###}m" });
+            tableLines: new[] { $"m={m:0.###}", $"fspk={fspk:0.#}kPa", $"s={st:0.###}m" });
 
         return new Result(m, fspk, esp, st, report, drawOps);
     }

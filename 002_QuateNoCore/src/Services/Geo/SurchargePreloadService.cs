@@ -42,10 +42,10 @@ public sealed class SurchargePreloadService
         object[] drawOps = DrawOpsBuilder.StructureRebarSketch("堆载预压",
             outline: new[] { new[] { 0.0, 0, 0 }, new[] { 10.0, 0, 0 }, new[] { 10.0, h, 0 }, new[] { 0.0, h, 0 },
                 new[] { 0.0, 0, 0 } },
-            lines: new[] {
+            bars: new[] {
                     new[] { new[] { 0.0, h * (1 - u), 0 }, new[] { 10.0, h * (1 - u), 0 } }, // 排水面至 U 等值线
                 },
-            texts: new[] { $"U={u:0.##}", $"s={settlement:0.###}m", $"p={p:0.#}kPa" });
+            tableLines: new[] { $"U={u:0.##}", $"s={settlement:0.###}m", $"p={p:0.#}kPa" });
 
         return new Result(tv, u, settlement, typicalReport, drawOps);
     }

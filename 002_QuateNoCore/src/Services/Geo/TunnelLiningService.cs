@@ -155,10 +155,8 @@ public sealed class TunnelLiningService
             new[] { Outline(kind, r + t * 0.35, 0) },
             new[] { inner.Layout.Spec, $"N={axial:0.#}kN/m", $"M={moment:0.#}kN·m" },
             new[] { new[] { 0.0, 0, 0 }, new[] { L, 0, 0 }, new[] { L, H, 0 }, new[] { 0.0, H, 0 }, new[] { 0.0, 0, 0 } },
-            diameters: null,
-            dimLabels: new[] { $"L={L:0.##}m", $"H={H:0.##}m" },
-            rebarLabels: new[] { inner.Layout.Spec },
-            withNotes: true));
+            dimTexts: new[] { $"L={L:0.##}m", $"H={H:0.##}m" },
+            barLabels: new[] { inner.Layout.Spec }));
         return ops.ToArray();
     }
 

@@ -49,7 +49,7 @@ public sealed class HydraulicRcService
         double m = WaterUnitWeight * h * h * h / 6.0;
         RcFlexure.MemberRebar rb = RcFlexure.Member("水池壁竖筋", m, 1.0, t, 2.0 * (l + h));
         string report =
-            $"水池壁计算书（矩形开敞水池，悬臂板，C30/{RcFlexure.MainBar}）\n"
+            $"水池壁计算书（矩形开敞水池，悬臂板，C30/{RcFlexure.Grade}）\n"
             + $"H={h:0.###} m，壁厚 {t:0.###} m，边长 {l:0.###} m\n"
             + $"水压力弯矩 M=γH³/6={m:0.###} kN·m/m\n"
             + $"{rb.Layout.Spec}，As={rb.AsReqMm2:0.#} mm²/m";
@@ -75,7 +75,7 @@ public sealed class HydraulicRcService
         double mmid = q * span * span / 16.0;
         RcFlexure.MemberRebar rb = RcFlexure.Member("连续梁支座筋", m, width, depth, 3.0 * span);
         string report =
-            $"三等跨连续梁计算书（均布荷载系数，C30/{RcFlexure.MainBar}）\n"
+            $"三等跨连续梁计算书（均布荷载系数，C30/{RcFlexure.Grade}）\n"
             + $"L={span:0.###} m，q={q:0.###} kN/m，b×h={width:0.###}×{depth:0.###} m\n"
             + $"内支座 M=qL²/10={m:0.###} kN·m；边跨跨中 qL²/11={mandk:0.###}；中跨跨中 qL²/16={mmid:0.###}\n"
             + $"{rb.Layout.Spec}";
@@ -99,7 +99,7 @@ public sealed class HydraulicRcService
         double mCrown = q * span * span / 32.0;
         RcFlexure.MemberRebar rb = RcFlexure.Member("拱脚纵筋", mSpring, width, depth, Math.PI * span / 2.0);
         string report =
-            $"抛物线无铰拱计算书（均布竖向荷载，C30/{RcFlexure.MainBar}）\n"
+            $"抛物线无铰拱计算书（均布竖向荷载，C30/{RcFlexure.Grade}）\n"
             + $"L={span:0.###} m，矢高 f={rise:0.###} m，q={q:0.###} kN/m\n"
             + $"水平推力 H=qL²/(8f)={h:0.###} kN；拱脚 M=qL²/16={mSpring:0.###}；拱顶 M=qL²/32={mCrown:0.###}\n"
             + $"{rb.Layout.Spec}";
@@ -129,7 +129,7 @@ public sealed class HydraulicRcService
         double my = myp * lsLenient * lsLenient / 8.0;
         RcFlexure.MemberRebar rb = RcFlexure.Member("双向板短向筋", mx, 1.0, t, ssPca * lsLenient);
         string report =
-            $"双向板计算书（Rankine-Grashoff，C30/{RcFlexure.MainBar}）\n"
+            $"双向板计算书（Rankine-Grashoff，C30/{RcFlexure.Grade}）\n"
             + $"lx={lx:0.###} m，ly={ly:0.###} m，q={q:0.###} kN/m²，h={t:0.###} m\n"
             + $"短向 M={mx:0.###} kN·m/m，长向 M={my:0.###} kN·m/m\n"
             + $"{rb.Layout.Spec}";
@@ -156,7 +156,7 @@ public sealed class HydraulicRcService
         double m = fa * cant * cant / 2.0;
         RcFlexure.MemberRebar rb = RcFlexure.Member("扩展基础底板筋", m, 1.0, t, a * a);
         string report =
-            $"扩展基础计算书（方形独立基础，C30/{RcFlexure.MainBar}）\n"
+            $"扩展基础计算书（方形独立基础，C30/{RcFlexure.Grade}）\n"
             + $"N={n:0.###} kN，fa={fa:0.###} kPa，柱宽 {b:0.###} m\n"
             + $"基底 A=N/fa={area:0.###} m²，边长 {a:0.###} m，悬挑 {cant:0.###} m\n"
             + $"悬挑 M=fa·c²/2={m:0.###} kN·m/m；{rb.Layout.Spec}";
@@ -187,7 +187,7 @@ public sealed class HydraulicRcService
         // Section depth is a/4, but never less than 0.3 m.
         RcFlexure.MemberRebar rb = RcFlexure.Member("镇墩构造筋", m, 1.0, Math.Max(0.3, a / 4.0), 4.0 * a);
         string report =
-            $"镇墩计算书（管道水锤推力，C30/{RcFlexure.MainBar}）\n"
+            $"镇墩计算书（管道水锤推力，C30/{RcFlexure.Grade}）\n"
             + $"D={d:0.###} m，p={p:0.###} kPa，T=pA={th:0.###} kN\n"
             + $"基底 A=T/σ={area:0.###} m²，边长 {a:0.###} m，自重 {wgt:0.###} kN\n"
             + $"抗滑 Fs=μW/T={fsSlip:0.###}；{rb.Layout.Spec}";
@@ -209,7 +209,7 @@ public sealed class HydraulicRcService
         double length = RequirePositive(input.Length, nameof(input.Length));
         RcFlexure.BstRebar bst = RcFlexure.Combined("弯剪扭梁", m, v, tq, width, depth, length);
         string report =
-            $"弯剪扭计算书（正截面受弯 + 箍筋抗剪 + 空间桁架抗扭，C30/{RcFlexure.MainBar}）\n"
+            $"弯剪扭计算书（正截面受弯 + 箍筋抗剪 + 空间桁架抗扭，C30/{RcFlexure.Grade}）\n"
             + $"b×h={width:0.###}×{depth:0.###} m，L={length:0.###} m，M={m:0.###} kN·m\n"
             + $"{bst.Note}，纵筋 {bst.Flexure.Layout.Spec}";
         object[] ops = DrawOpsBuilder.SectionRebarDetail(
@@ -233,7 +233,7 @@ public sealed class HydraulicRcService
         double m = q * span * span / 8.0;
         RcFlexure.MemberRebar rb = RcFlexure.Member("落地槽底板筋", m, 1.0, t, span * width);
         string report =
-            $"落地槽计算书（简支底板 qL²/8，C30/{RcFlexure.MainBar}）\n"
+            $"落地槽计算书（简支底板 qL²/8，C30/{RcFlexure.Grade}）\n"
             + $"分仓 L={span:0.###} m，水深 {d:0.###} m，板厚 {t:0.###} m，槽宽 {width:0.###} m\n"
             + $"q=γd+γc t={q:0.###} kN/m²，M={m:0.###} kN·m/m；{rb.Layout.Spec}";
         return new MemberResult("chute-slab", m, q * width, rb, report,
@@ -254,7 +254,7 @@ public sealed class HydraulicRcService
         double m = q * span * span / 10.0;
         RcFlexure.MemberRebar rb = RcFlexure.Member("溢洪道底板筋", m, 1.0, t, span * width);
         string report =
-            $"溢洪道底板计算书（连续板 qL²/10，C30/{RcFlexure.MainBar}）\n"
+            $"溢洪道底板计算书（连续板 qL²/10，C30/{RcFlexure.Grade}）\n"
             + $"分块 L={span:0.###} m，作用水头 {h:0.###} m，板厚 {t:0.###} m，宽 {width:0.###} m\n"
             + $"q={q:0.###} kN/m²，M={m:0.###} kN·m/m；{rb.Layout.Spec}";
         return new MemberResult("spillway-floor", m, q * width, rb, report,
@@ -279,7 +279,7 @@ public sealed class HydraulicRcService
         MemberResult cht = ComputeChute(chute);
         MemberResult spw = ComputeSpillway(spillway);
         string report =
-            $"水工钢筋混凝土构件包（澜石类 16 抽条，C30/{RcFlexure.MainBar}）\n"
+            $"水工钢筋混凝土构件包（澜石类 16 抽条，C30/{RcFlexure.Grade}）\n"
             + $"{tk.ReportText}\n\n{cb.ReportText}\n\n{ha.ReportText}\n\n{tw.ReportText}\n\n{sf.ReportText}\n\n{tb.ReportText}\n\n{bstM.ReportText}\n\n{cht.ReportText}\n\n{spw.ReportText}";
         return new PackResult(tk, cb, ha, tw, sf, tb, bstM, cht, spw, report);
     }
