@@ -677,6 +677,9 @@ public static class DrawOpsBuilder
         if (name.Contains("ASSIST", StringComparison.Ordinal) && !name.Contains("DREDGING", StringComparison.Ordinal))
             return AssistLines(GetInt(p, "lineCount", 3), GetDouble(p, "spacing", 5), "HDG-辅助");
 
+        if (name.Contains("GBNT", StringComparison.Ordinal) && name.Contains("SLOPE", StringComparison.Ordinal))
+            return SlopeSegments(GetInt(p, "slopeLineCount", 4), GetDouble(p, "spacing", 15), "HDG-护坡");
+
         if (name.Contains("SLOPE", StringComparison.Ordinal))
             return SlopeSegments(GetInt(p, "segmentCount", 6), GetDouble(p, "spacing", 10), "HDG-护坡");
 
@@ -689,15 +692,6 @@ public static class DrawOpsBuilder
                 _ => "chamber"
             };
             return GateDimension(GetDouble(p, "width", 4), GetDouble(p, "height", 3), part);
-        }
-
-        if (name.Contains("GBNT", StringComparison.Ordinal) && name.Contains("SLOPE", StringComparison.Ordinal))
-            return SlopeSegments(GetInt(p, "slopeLineCount", 4), GetDouble(p, "spacing", 15), "HDG-护坡");
-
-        if (name.Contains("GBNT", StringComparison.Ordinal))
-        {
-            if (name.Contains("BOUNDARY") || name.Contains("PLOT"))
-                return GbntPlotBoundary(GetDouble(p, "area", 10000), GetInt(p, "plotCount", 2), "HDG-田块");
         }
 
         return name switch
@@ -738,6 +732,12 @@ public static class DrawOpsBuilder
 
     private static object[]? DefaultDraw(string name, JsonElement p)
     {
+        if (name.Contains("GBNT", StringComparison.Ordinal))
+        {
+            if (name.Contains("BOUNDARY") || name.Contains("PLOT"))
+                return GbntPlotBoundary(GetDouble(p, "area", 10000), GetInt(p, "plotCount", 2), "HDG-田块");
+        }
+
         if (name.Contains("SECTION_QUICK", StringComparison.Ordinal))
             return DimensionLabel(GetDouble(p, "chainage", 0), GetString(p, "label", "QuickEdit"), "HDG-标注");
         if (name.Contains("UPDATE_RL", StringComparison.Ordinal))

@@ -473,7 +473,10 @@ public static class IpcBusinessDispatcher
     static object BuildLayerManage(JsonElement p)
     {
         var module = GetString(p, "module", "COM");
-        var lr = Layer.ManageLayersAsync(new LayerManageRequest { Action = module, LayerNames = null }).GetAwaiter().GetResult();
+        var names = p.TryGetProperty("layerNames", out var ln) && ln.ValueKind == JsonValueKind.Array
+            ? ln.EnumerateArray().Where(v => v.ValueKind == JsonValueKind.String).Select(v => v.GetString()!).ToList()
+            : null;
+        var lr = Layer.ManageLayersAsync(new LayerManageRequest { Action = module, LayerNames = names }).GetAwaiter().GetResult();
         var baseResult = new
         {
             status = lr.Status,
@@ -1693,16 +1696,17 @@ public static class IpcBusinessDispatcher
 
         if (mode == "fromPlane")
         {
-            var planSamples = new List<(double Chainage, double X, double Y, double Z)>();
+            var planSamples = new List<(double Chainage, double Offset, double Elev, double Design)>();
             if (p.TryGetProperty("samples", out var sEl) && sEl.ValueKind == JsonValueKind.Array)
             {
                 foreach (var sample in sEl.EnumerateArray())
                 {
+                    var elev = GetDouble(sample, "elev", GetDouble(sample, "z", 100));
                     planSamples.Add(new(
                         GetDouble(sample, "chainage", planSamples.Count * 20),
-                        GetDouble(sample, "x", 0),
-                        GetDouble(sample, "y", 0),
-                        GetDouble(sample, "z", 100)));
+                        GetDouble(sample, "offset", 0),
+                        elev,
+                        GetDouble(sample, "design", elev)));
                 }
             }
 
