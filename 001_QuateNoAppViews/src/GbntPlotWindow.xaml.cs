@@ -71,7 +71,7 @@ public partial class GbntPlotWindow : Window
         {
             p.Index,
             p.Area,
-            ring = p.Ring,
+            ring = p.Ring?.Select(pt => new[] { pt.x, pt.y }),
         }).ToList();
         p.SaveData = JsonSerializer.Serialize(saveObj);
         p.DirtyFlag = 1;

@@ -145,11 +145,12 @@ public partial class SectionRowWindow : Window
                 {
                     using var doc = JsonDocument.Parse(json);
                     var root = doc.RootElement;
-                    // Fallbacks: chainage RowIndex*100, invert 100-RowIndex*0.5, ground = invert.
-                    // RowIndex 4 with "{}" gives (400, 98, 98).
-                    double ch = GetDouble(root, "chainage", r.RowIndex * 100.0);
-                    double inv = GetDouble(root, "invert", GetDouble(root, "invertElev", 100.0 - r.RowIndex * 0.5));
-                    double gnd = GetDouble(root, "ground", GetDouble(root, "groundElev", inv));
+                    // Imported rows hold a serialized CanalSectionRow (SurveyChainage, DesignInvert,
+                    // OriginalInvert as ground). Fallbacks: chainage RowIndex*100, invert
+                    // 100-RowIndex*0.5, ground = invert. RowIndex 4 with "{}" gives (400, 98, 98).
+                    double ch = GetDouble(root, "chainage", GetDouble(root, "SurveyChainage", r.RowIndex * 100.0));
+                    double inv = GetDouble(root, "invert", GetDouble(root, "invertElev", GetDouble(root, "DesignInvert", 100.0 - r.RowIndex * 0.5)));
+                    double gnd = GetDouble(root, "ground", GetDouble(root, "groundElev", GetDouble(root, "OriginalInvert", inv)));
                     points.Add((ch, inv, gnd));
                 }
                 catch { /* 只读展示路径，格式异常跳过 */ }

@@ -27,11 +27,11 @@ public partial class VerticalSlopeWindow : Window
         if (projects.Count == 0) { MessageBox.Show("请先创建项目"); return; }
         var sections = await _facade.ExcelImport.ImportFileAsync(dlg.FileName, projects[0].Id);
         _nodes = sections.Select(r => {
-            // Each row's two data parts are joined with a tab and parsed again, and only the first
-            // parsed node is kept. If nothing parses, the row becomes a node at RowIndex × 20 with
-            // inverts 102 and 100; for example, row 3 gives chainage 60.
-            var d = _facade.ExcelImport.ParseContent(r.FreezeData + "\t" + r.NoFreezeData, projects[0].Id);
-            return d.Count > 0 ? new CanalVerticalSlopeService.SlopeNode(d[0].SurveyChainage, d[0].DesignChainage, d[0].OriginalInvert, d[0].DesignInvert, false, "")
+            // Each stored row is read back into its CanalSectionRow (a named row's JSON or a
+            // two-column chainage/invert row). If nothing is read, the row becomes a node at
+            // RowIndex × 20 with inverts 102 and 100; for example, row 3 gives chainage 60.
+            var d = CanalExcelImportService.TryFromDbRow(r);
+            return d != null ? new CanalVerticalSlopeService.SlopeNode(d.SurveyChainage, d.DesignChainage, d.OriginalInvert, d.DesignInvert, false, "")
                 : new CanalVerticalSlopeService.SlopeNode(r.RowIndex * 20, r.RowIndex * 20, 102, 100, false, "");
         }).ToList();
         // If no section rows were imported, the whole file is parsed directly instead. Only this

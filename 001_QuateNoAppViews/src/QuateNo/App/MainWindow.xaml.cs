@@ -11,7 +11,6 @@ using QuateNo.Core.Models;
 using QuateNo.Core.Services;
 using QuateNo.Core.Services.Canal;
 using QuateNo.Core.Services.Excel;
-using QuateNo.Core.Templates;
 
 namespace QuateNo.App;
 
@@ -334,7 +333,8 @@ public partial class MainWindow : Window
                 if (jobs.Length > 0)
                     await _facade.SendCanalJobsAsync(jobs);
 
-                var vertParams = _facade.VerticalSection.BuildIpcParams(project.Id);
+                var vertParams = _facade.VerticalSection.BuildIpcParams(project.Id, _facade.VerticalSection.Compute(
+                    canalRows.Select(r => (r.DesignChainage, r.DesignInvert, r.OriginalInvert)).ToList()));
                 // Serializing and parsing turns the parameter object into a JsonElement. The using
                 // scope keeps the document alive until the send has been awaited.
                 using var vertDoc = JsonDocument.Parse(JsonSerializer.Serialize(vertParams));

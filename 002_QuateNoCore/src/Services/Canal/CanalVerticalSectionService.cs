@@ -64,7 +64,7 @@ public sealed class CanalVerticalSectionService
             status    = "ok",
             projectId,
             pointCount = points.Count,
-            points    = points.Select(p => new { p.Chainage, p.InvertElev, p.GroundElev }),
+            chainagePoints = points.Select(p => new { chainage = p.Chainage, invertElev = p.InvertElev, groundElev = p.GroundElev }),
         };
     }
 

@@ -1,0 +1,118 @@
+using System.Text.Json;
+using QuateNo.Core.Models;
+using QuateNo.Core.Services;
+using QuateNo.Core.Services.Canal;
+using QuateNo.Core.Services.Excel;
+
+namespace QuateNo.Core.Tests;
+
+/// <summary>Excel import and the section/vertical windows, through the core calls those windows make.</summary>
+public class ImportJobsTests
+{
+    private static string WriteNamedCsv(string template)
+    {
+        var path = Path.Combine(TestProfile.Root, Guid.NewGuid().ToString("N") + ".csv");
+        File.WriteAllText(path,
+            "测量桩号,设计桩号,原始渠底高程,设计渠底高程,地面类型,数据模板名称,左边距,右边距,备注\n" +
+            $"0+000,0+000,101.2,100.0,土,{template},1,1,\n" +
+            $"0+050,0+050,101.0,99.8,土,{template},1,1,\n" +
+            $"0+100,0+100,100.9,99.6,土,{template},1,1,\n");
+        return path;
+    }
+
+    private static (AppFacade Facade, LsProject Project, string File) Setup()
+    {
+        var facade = new AppFacade();
+        var template = "梯形-" + Guid.NewGuid().ToString("N")[..8];
+        facade.Templates.Insert(new LsTemplate { Module = "GQ", TemplateName = template, ParameterJson = "{\"bottomWidth\":2,\"depth\":1.5,\"sideSlope\":1.5}" });
+        var project = new LsProject { ProjectName = "导入" };
+        project.Id = facade.Projects.Insert(project);
+        return (facade, project, WriteNamedCsv(template));
+    }
+
+    [Fact]
+    public async Task ExcelImport_SendsSectionJobsAndTheImportedVerticalSection()
+    {
+        IpcHostProcess.EnsureStarted();
+        var (facade, project, file) = Setup();
+        await using var _ = facade;
+        // MainWindow.ExcelImport_Click
+        var canalRows = facade.ExcelImport.ParseFileToRows(file);
+        foreach (var row in await facade.ExcelImport.ImportFileAsync(file, project.Id))
+            facade.Sections.Insert(row);
+        facade.ExcelImport.EnsureTemplatesExist(canalRows, facade.Templates.GetAll("GQ").Select(t => t.TemplateName));
+        var jobs = facade.CanalBatch.Build(canalRows, facade.Templates.GetAll("GQ"), null, null, facade.GbntTypes.GetCrossScale());
+        Assert.True(await facade.ConnectCadAsync(5000));
+
+        Assert.Equal(3, await facade.SendCanalJobsAsync(jobs));
+
+        var vertParams = facade.VerticalSection.BuildIpcParams(project.Id, facade.VerticalSection.Compute(
+            canalRows.Select(r => (r.DesignChainage, r.DesignInvert, r.OriginalInvert)).ToList()));
+        using var vertDoc = JsonDocument.Parse(JsonSerializer.Serialize(vertParams));
+        using var reply = await facade.SendComputedToCadAsync("LS_CANAL_VERTICAL_SECTION", vertDoc.RootElement);
+
+        Assert.True(reply.RootElement.GetProperty("ok").GetBoolean(), reply.RootElement.GetRawText());
+        var points = reply.RootElement.GetProperty("data").GetProperty("chainagePoints").EnumerateArray().ToList();
+        Assert.Equal(100.0, points[^1].GetProperty("chainage").GetDouble());
+        Assert.Equal(99.6, points[^1].GetProperty("invertElev").GetDouble(), 6);
+        Assert.Equal(101.0, points.Single(p => p.GetProperty("chainage").GetDouble() == 50).GetProperty("groundElev").GetDouble(), 6);
+    }
+
+    [Fact]
+    public async Task VerticalSlopeImport_KeepsEachNamedRowsChainageAndInverts()
+    {
+        var (facade, project, file) = Setup();
+        await using var _ = facade;
+        // VerticalSlopeWindow.Import_Click reads each stored row back.
+        var stored = await facade.ExcelImport.ImportFileAsync(file, project.Id);
+        var nodes = stored.Select(r => CanalExcelImportService.TryFromDbRow(r)!).ToList();
+
+        Assert.Equal(new[] { 0.0, 50, 100 }, nodes.Select(n => n.DesignChainage));
+        Assert.Equal(new[] { 100.0, 99.8, 99.6 }, nodes.Select(n => n.DesignInvert));
+        Assert.Equal(101.0, nodes[1].OriginalInvert);
+    }
+
+    [Fact]
+    public async Task SectionRowPreview_DrawsImportedRowsFromTheirStoredFields()
+    {
+        var (facade, project, file) = Setup();
+        await using var _ = facade;
+        foreach (var row in await facade.ExcelImport.ImportFileAsync(file, project.Id))
+            facade.Sections.Insert(row);
+
+        // SectionRowWindow.ParseSectionRows reads these keys of each stored FreezeData.
+        var points = facade.Sections.GetByProjectId(project.Id).Select(r =>
+        {
+            var root = JsonDocument.Parse(r.FreezeData!).RootElement;
+            return (root.GetProperty("SurveyChainage").GetDouble(), root.GetProperty("DesignInvert").GetDouble(),
+                root.GetProperty("OriginalInvert").GetDouble());
+        }).ToList();
+        var vertical = facade.VerticalSection.Compute(points);
+
+        Assert.Equal(new CanalVerticalSectionService.VerticalPoint(50, 99.8, 101.0), vertical[4]);
+        Assert.Equal(100, vertical[^1].Chainage);
+    }
+
+    [Fact]
+    public async Task GbntPlotSplit_SavedPartsKeepTheirRings()
+    {
+        await using var facade = new AppFacade();
+        var plot = new LsGbntPlot { Name = "田块", SaveData = "{\"boundary\":[[0,0],[100,0],[100,50],[0,50]],\"canals\":[[[50,-5],[50,55]]]}" };
+        plot.Id = facade.GbntPlots.Insert(plot);
+        var parts = facade.GbntSplit.SplitPlot(plot.SaveData);
+        Assert.Equal(2, parts.Count);
+
+        // GbntPlotWindow.Split_Click writes the parts back.
+        plot.SaveData = JsonSerializer.Serialize(new Dictionary<string, object?>
+        {
+            ["parts"] = parts.Select(p => new { p.Index, p.Area, ring = p.Ring?.Select(pt => new[] { pt.x, pt.y }) }).ToList()
+        });
+        facade.GbntPlots.Update(plot);
+
+        var stored = JsonDocument.Parse(facade.GbntPlots.GetAll().Single(x => x.Id == plot.Id).SaveData!).RootElement;
+        var reread = facade.GbntSplit.SplitPlot(JsonSerializer.Serialize(new { plots = stored.GetProperty("parts") }));
+        Assert.Equal(2, reread.Count);
+        // Each re-read ring encloses real area; rings lost in the save read back as points at 0,0.
+        Assert.All(reread, p => Assert.True(p.Area > 1000));
+    }
+}
