@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace QuateNo.App;
+
+public partial class App : Application
+{
+}
