@@ -33,7 +33,7 @@ public class ImportJobsTests
     [Fact]
     public async Task ExcelImport_SendsSectionJobsAndTheImportedVerticalSection()
     {
-        IpcHostProcess.EnsureStarted();
+        ChildProcesses.EnsureIpcHost();
         var (facade, project, file) = Setup();
         await using var _ = facade;
         // MainWindow.ExcelImport_Click

@@ -7,7 +7,7 @@ namespace QuateNo.Core.Tests;
 
 public class IpcHostTests
 {
-    public IpcHostTests() => IpcHostProcess.EnsureStarted();
+    public IpcHostTests() => ChildProcesses.EnsureIpcHost();
 
     private static async Task<AppFacade> ConnectedFacadeAsync()
     {
