@@ -428,7 +428,8 @@ public sealed class CadMapService : IDisposable
     {
         EnsureConnected();
         var r = await _client.SetCadViewportAsync(minX, minY, maxX, maxY, ct);
-        return new { status = "ok", mapViewport = r };
+        // The synced CAD viewport is echoed so callers of LS_CADMAP_SYNC_VIEWPORT can read it.
+        return new { status = "ok", minX, minY, maxX, maxY, mapViewport = r };
     }
 
     public async Task<object> LoadBasemapAsync(string mode = "online", int? zoom = null, CancellationToken ct = default)
