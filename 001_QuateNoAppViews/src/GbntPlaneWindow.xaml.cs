@@ -73,14 +73,15 @@ public partial class GbntPlaneWindow : Window
     /// <summary>
     /// The payload is serialized and parsed again because the facade takes a JsonElement. The
     /// document is disposed only after the send completes, because the element cannot be used once
-    /// its document is disposed.
+    /// its document is disposed. Returns whether CAD answered ok.
     /// </summary>
-    private async Task SendComputed(string command, object payload)
+    private async Task<bool> SendComputed(string command, object payload)
     {
         var completionDoc = JsonDocument.Parse(JsonSerializer.Serialize(payload));
         try
         {
-            await _facade.SendComputedToCadAsync(command, completionDoc.RootElement);
+            using var reply = await _facade.SendComputedToCadAsync(command, completionDoc.RootElement);
+            return reply.RootElement.TryGetProperty("ok", out var ok) && ok.ValueKind == JsonValueKind.True;
         }
         finally
         {
@@ -92,7 +93,7 @@ public partial class GbntPlaneWindow : Window
     {
         // Nothing is sent when the connection attempt fails.
         if (!await _facade.ConnectCadAsync(3000)) { StatusText.Text = "CAD 未连接"; return; }
-        await SendComputed("LS_GBNT_CENTERLINE", new
+        var sent = await SendComputed("LS_GBNT_CENTERLINE", new
         {
             lines = new[]
             {
@@ -105,7 +106,7 @@ public partial class GbntPlaneWindow : Window
                 },
             },
         });
-        StatusText.Text = "已发送中心线";
+        StatusText.Text = sent ? "已发送中心线" : "CAD 未确认中心线";
     }
 
     private async void CanalMonomer_Click(object sender, RoutedEventArgs e)
@@ -121,12 +122,12 @@ public partial class GbntPlaneWindow : Window
                 new GbntTypeLibraryService.InvertRow("J", 99.5, "", ""),
             });
         var local = _facade.GbntMonomer.BuildCanalMonomer(type, 100, 1.2, 0.8);
-        // The status line below is set whether or not CAD connected.
+        var sent = false;
         if (await _facade.ConnectCadAsync(3000))
         {
             // The monomer goes out as a cross-section command marked with monomer = true, carrying
             // only fields of the type.
-            await SendComputed("LS_GBNT_CROSS_SECTION", new
+            sent = await SendComputed("LS_GBNT_CROSS_SECTION", new
             {
                 monomer = true,
                 kind = "canal",
@@ -135,7 +136,7 @@ public partial class GbntPlaneWindow : Window
                 jointMaterial = type.JointMaterial,
             });
         }
-        StatusText.Text = "渠单体已发送（复用 CROSS_SECTION）";
+        StatusText.Text = sent ? "渠单体已发送（复用 CROSS_SECTION）" : "渠单体未发送";
     }
 
     private async void RoadMonomer_Click(object sender, RoutedEventArgs e)
@@ -143,9 +144,10 @@ public partial class GbntPlaneWindow : Window
         var type = _facade.GbntTypes.GetRoad(RoadNameBox.Text.Trim()) ?? new GbntTypeLibraryService.RoadType(
             RoadNameBox.Text.Trim(), 3000, 0.1, "挡墙", 250, 20, "碎石", "挡墙", 250, 20, "碎石");
         _facade.GbntMonomer.BuildRoadMonomer(type);
+        var sent = false;
         if (await _facade.ConnectCadAsync(3000))
         {
-            await SendComputed("LS_GBNT_CROSS_SECTION", new
+            sent = await SendComputed("LS_GBNT_CROSS_SECTION", new
             {
                 monomer = true,
                 kind = "road",
@@ -153,6 +155,6 @@ public partial class GbntPlaneWindow : Window
                 pavementWidth = type.PavementWidth,
             });
         }
-        StatusText.Text = "路单体已发送（复用 CROSS_SECTION）";
+        StatusText.Text = sent ? "路单体已发送（复用 CROSS_SECTION）" : "路单体未发送";
     }
 }

@@ -67,7 +67,7 @@ public partial class ProjectWindow : Window
         p.Id = id;
         Reload();
         // Replaces the first-row selection made by Reload with the newly inserted project.
-        ProjectList.SelectedItem = _facade.Projects.GetById(id);
+        ProjectList.SelectedItem = ProjectList.Items.OfType<LsProject>().FirstOrDefault(x => x.Id == id);
     }
 
     private void Save_Click(object sender, RoutedEventArgs e)

@@ -1,5 +1,4 @@
 using System.Windows;
-using System.Text.Json;
 using Microsoft.Win32;
 using QuateNo.Core.Services.Excel;
 using QuateNo.Core.Services.Canal;
@@ -74,9 +73,10 @@ public partial class SectionRowWindow : Window
     {
         if (ProjectCombo.SelectedItem is not QuateNo.Core.Models.LsProject proj) return;
 
-        // 从断面数据行构建 CanalSectionRow
+        // 从断面数据行构建 CanalSectionRow；只有指明模板的行生成横断
         var dbRows = _facade.Sections.GetByProjectId(proj.Id);
-        var sectionRows = dbRows.Select(CanalExcelImportService.TryFromDbRow).ToList();
+        var sectionRows = dbRows.Select(CanalExcelImportService.TryFromDbRow)
+            .Where(r => !string.IsNullOrWhiteSpace(r?.TemplateName)).Select(r => r!).ToList();
 
         // 仅变更集 = DirtyFlag!=0
         IReadOnlySet<int>? dirty = null;
@@ -133,37 +133,10 @@ public partial class SectionRowWindow : Window
     private static List<(double Chainage, double Invert, double Ground)> ParseSectionRows(
         IEnumerable<QuateNo.Core.Models.LsSectionRow> rows)
     {
-        var points = new List<(double, double, double)>();
-        // Rows are ordered by RowIndex. Each row can add up to two points, one per JSON column.
-        foreach (var r in rows.OrderBy(x => x.RowIndex))
-        {
-            foreach (var json in new[] { r.FreezeData, r.NoFreezeData })
-            {
-                if (string.IsNullOrWhiteSpace(json)) continue;
-                // Malformed JSON is skipped silently.
-                try
-                {
-                    using var doc = JsonDocument.Parse(json);
-                    var root = doc.RootElement;
-                    // Imported rows hold a serialized CanalSectionRow (SurveyChainage, DesignInvert,
-                    // OriginalInvert as ground). Fallbacks: chainage RowIndex*100, invert
-                    // 100-RowIndex*0.5, ground = invert. RowIndex 4 with "{}" gives (400, 98, 98).
-                    double ch = GetDouble(root, "chainage", GetDouble(root, "SurveyChainage", r.RowIndex * 100.0));
-                    double inv = GetDouble(root, "invert", GetDouble(root, "invertElev", GetDouble(root, "DesignInvert", 100.0 - r.RowIndex * 0.5)));
-                    double gnd = GetDouble(root, "ground", GetDouble(root, "groundElev", GetDouble(root, "OriginalInvert", inv)));
-                    points.Add((ch, inv, gnd));
-                }
-                catch { /* 只读展示路径，格式异常跳过 */ }
-            }
-        }
-        return points;
-    }
-
-    private static double GetDouble(JsonElement root, string key, double def)
-    {
-        if (!root.TryGetProperty(key, out var el)) return def;
-        // A present but non-numeric value, such as a string, falls back to def.
-        return el.TryGetDouble(out var v) ? v : def;
+        // Rows are ordered by RowIndex. Each stored row is read back as the import does (a named
+        // row's JSON or a two-column chainage/invert row), OriginalInvert serving as ground.
+        return rows.OrderBy(x => x.RowIndex).Select(CanalExcelImportService.TryFromDbRow)
+            .Where(r => r != null).Select(r => (r!.SurveyChainage, r.DesignInvert, r.OriginalInvert)).ToList();
     }
 
     private void DrawVertical(IReadOnlyList<CanalVerticalSectionService.VerticalPoint> points)

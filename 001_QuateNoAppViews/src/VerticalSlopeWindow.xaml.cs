@@ -65,12 +65,10 @@ public partial class VerticalSlopeWindow : Window
     {
         var r = _facade.VerticalSection.Compute(_nodes.Select(n => (n.DesignChainage, n.DesignInvert, n.GroundElev)).ToList());
         var p = _facade.VerticalSection.BuildIpcParams(1, r);
-        if (await _facade.ConnectCadAsync(3000))
-        {
-            using var doc = System.Text.Json.JsonDocument.Parse(System.Text.Json.JsonSerializer.Serialize<object>(p));
-            await _facade.SendComputedToCadAsync("LS_CANAL_VERTICAL_SECTION", doc.RootElement);
-        }
-        StatusText.Text = "已发送纵坡到 CAD";
+        if (!await _facade.ConnectCadAsync(3000)) { StatusText.Text = "CAD 未连接"; return; }
+        using var doc = System.Text.Json.JsonDocument.Parse(System.Text.Json.JsonSerializer.Serialize<object>(p));
+        using var reply = await _facade.SendComputedToCadAsync("LS_CANAL_VERTICAL_SECTION", doc.RootElement);
+        StatusText.Text = reply.RootElement.TryGetProperty("ok", out var ok) && ok.GetBoolean() ? "已发送纵坡到 CAD" : "CAD 未确认纵坡";
     }
 
     private void Export_Click(object sender, RoutedEventArgs e)
@@ -82,9 +80,9 @@ public partial class VerticalSlopeWindow : Window
             _facade.VerticalSlope.ExportToXlsx(_nodes, dlg.FileName);
         else File.WriteAllText(dlg.FileName, _facade.VerticalSlope.ExportToCsv(_nodes));
         // CAD is told about the export only if a connection already exists. No connection is
-        // attempted here.
+        // attempted here. CAD writes its own copy, not over the user's file.
         if (_facade.Ipc.IsConnected)
-            _facade.Ipc.SendCommandAsync("LS_CANAL_VERTICAL_SECTION", new { action = "export", outputPath = dlg.FileName, chainagePoints = _nodes.Select(n => new { chainage = n.DesignChainage, invert = n.DesignInvert, ground = n.GroundElev }).ToList() });
+            _facade.Ipc.SendCommandAsync("LS_CANAL_VERTICAL_SECTION", new { action = "export", chainagePoints = _nodes.Select(n => new { chainage = n.DesignChainage, invert = n.DesignInvert, ground = n.GroundElev }).ToList() });
         StatusText.Text = $"已导出 {dlg.FileName}";
     }
 

@@ -59,8 +59,9 @@ public class ImportJobsTests
     }
 
     [Fact]
-    public async Task VerticalSlopeImport_KeepsEachNamedRowsChainageAndInverts()
+    public async Task VerticalSlopeImportAndExport_KeepsEachNamedRowsChainageAndInverts_AndCadLeavesTheUsersFile()
     {
+        ChildProcesses.EnsureIpcHost();
         var (facade, project, file) = Setup();
         await using var _ = facade;
         // VerticalSlopeWindow.Import_Click reads each stored row back.
@@ -70,27 +71,39 @@ public class ImportJobsTests
         Assert.Equal(new[] { 0.0, 50, 100 }, nodes.Select(n => n.DesignChainage));
         Assert.Equal(new[] { 100.0, 99.8, 99.6 }, nodes.Select(n => n.DesignInvert));
         Assert.Equal(101.0, nodes[1].OriginalInvert);
+
+        // VerticalSlopeWindow.Export_Click writes the user's file, then tells a connected CAD.
+        var slopeNodes = nodes.Select(d => new CanalVerticalSlopeService.SlopeNode(d.SurveyChainage, d.DesignChainage, d.OriginalInvert, d.DesignInvert, false, "")).ToList();
+        var userFile = Path.ChangeExtension(file, ".export.csv");
+        File.WriteAllText(userFile, facade.VerticalSlope.ExportToCsv(slopeNodes));
+        var written = File.ReadAllText(userFile);
+        Assert.True(await facade.ConnectCadAsync(5000));
+        using var reply = await facade.Ipc.SendCommandAsync("LS_CANAL_VERTICAL_SECTION", new { action = "export", chainagePoints = slopeNodes.Select(n => new { chainage = n.DesignChainage, invert = n.DesignInvert, ground = n.GroundElev }).ToList() });
+        Assert.True(File.Exists(reply.RootElement.GetProperty("data").GetProperty("filePath").GetString()));
+        Assert.Equal(written, File.ReadAllText(userFile));
     }
 
     [Fact]
-    public async Task SectionRowPreview_DrawsImportedRowsFromTheirStoredFields()
+    public async Task SectionRowWindow_PreviewsNamedAndTwoColumnRows_AndBatchBuildsTheNamedOnes()
     {
         var (facade, project, file) = Setup();
         await using var _ = facade;
-        foreach (var row in await facade.ExcelImport.ImportFileAsync(file, project.Id))
-            facade.Sections.Insert(row);
+        var twoColumn = Path.ChangeExtension(file, ".two.csv");
+        File.WriteAllText(twoColumn, "桩号,高程\n0+150,99.4\n0+200,99.2\n");
+        foreach (var path in new[] { file, twoColumn })
+            foreach (var row in await facade.ExcelImport.ImportFileAsync(path, project.Id))
+                facade.Sections.Insert(row);
 
-        // SectionRowWindow.ParseSectionRows reads these keys of each stored FreezeData.
-        var points = facade.Sections.GetByProjectId(project.Id).Select(r =>
-        {
-            var root = JsonDocument.Parse(r.FreezeData!).RootElement;
-            return (root.GetProperty("SurveyChainage").GetDouble(), root.GetProperty("DesignInvert").GetDouble(),
-                root.GetProperty("OriginalInvert").GetDouble());
-        }).ToList();
-        var vertical = facade.VerticalSection.Compute(points);
+        // SectionRowWindow reads each stored row back as the import does.
+        var rows = facade.Sections.GetByProjectId(project.Id).OrderBy(r => r.RowIndex)
+            .Select(CanalExcelImportService.TryFromDbRow).ToList();
+        var vertical = facade.VerticalSection.Compute(rows.Select(r => (r!.SurveyChainage, r.DesignInvert, r.OriginalInvert)).ToList());
 
-        Assert.Equal(new CanalVerticalSectionService.VerticalPoint(50, 99.8, 101.0), vertical[4]);
-        Assert.Equal(100, vertical[^1].Chainage);
+        Assert.Equal(new CanalVerticalSectionService.VerticalPoint(50, 99.8, 101.0), vertical.Single(v => v.Chainage == 50));
+        Assert.Equal(new CanalVerticalSectionService.VerticalPoint(200, 99.2, 99.2), vertical.Single(v => v.Chainage == 200));
+        // BatchSection_Click builds the rows that name a template.
+        var named = rows.Where(r => !string.IsNullOrWhiteSpace(r!.TemplateName)).Select(r => r!).ToList();
+        Assert.Equal(3, facade.CanalBatch.Build(named, facade.Templates.GetAll("GQ")).Count);
     }
 
     [Fact]

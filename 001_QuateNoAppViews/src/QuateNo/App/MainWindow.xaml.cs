@@ -124,9 +124,8 @@ public partial class MainWindow : Window
         };
         t.Id = _facade.Templates.Insert(t);
         ReloadTemplates();
-        // The lookup covers templates of every module, not only the filtered list, and matches on
-        // the Id that Insert returned.
-        TemplateList.SelectedItem = _facade.GetTemplates().FirstOrDefault(x => x.Id == t.Id);
+        // Selects the list's own item with the Id that Insert returned.
+        TemplateList.SelectedItem = TemplateList.Items.OfType<LsTemplate>().FirstOrDefault(x => x.Id == t.Id);
     }
 
     private void Save_Click(object sender, RoutedEventArgs e)

@@ -73,7 +73,7 @@ public sealed class CanalExcelImportService
             DesignChainage = double.IsNaN(chainage) ? row.RowIndex * 20d : chainage,
             DesignInvert = ParseNum(row.NoFreezeData ?? "", 100d),
             OriginalInvert = ParseNum(row.NoFreezeData ?? "", 100d),
-            TemplateName = row.NoFreezeData ?? "",
+            TemplateName = "",
             LegacyTwoColumn = true
         };
     }
