@@ -55,6 +55,13 @@ public class CoreJobsTests
         Assert.True(efr.GetProperty("beamMomentKnm").GetDouble() > 0);
         Assert.True(efr.GetProperty("settlementLeftM").GetDouble() > 0);
 
+        // Reservoir capacity up to the peak level, the area there interpolated: 104 -> 38000, 105 -> 65750.
+        foreach (var (peak, capacity) in new[] { (104, 38000.0), (105, 65750.0) })
+        {
+            using var level = JsonDocument.Parse($"{{\"peakElevation\":{peak}}}");
+            Assert.Equal(capacity, JsonSerializer.SerializeToElement(facade.ComputeGeoYst("LS_YST_RESERVOIR", level.RootElement)).GetProperty("capacity").GetDouble(), 6);
+        }
+
         using var bad = JsonDocument.Parse("{\"span\":-10}");
         Assert.Throws<ArgumentOutOfRangeException>(() => facade.ComputeGeoYst("LS_YST_FRAME_FEM", bad.RootElement));
     }

@@ -9,14 +9,14 @@ namespace QuateNo.Core.Tests;
 /// <summary>Excel import and the section/vertical windows, through the core calls those windows make.</summary>
 public class ImportJobsTests
 {
-    private static string WriteNamedCsv(string template)
+    private static string WriteNamedCsv(string template, string other)
     {
         var path = Path.Combine(TestProfile.Root, Guid.NewGuid().ToString("N") + ".csv");
         File.WriteAllText(path,
             "测量桩号,设计桩号,原始渠底高程,设计渠底高程,地面类型,数据模板名称,左边距,右边距,备注\n" +
             $"0+000,0+000,101.2,100.0,土,{template},1,1,\n" +
             $"0+050,0+050,101.0,99.8,土,{template},1,1,\n" +
-            $"0+100,0+100,100.9,99.6,土,{template},1,1,\n");
+            $"0+100,0+100,100.9,99.6,土,{other},1,1,\n");
         return path;
     }
 
@@ -24,10 +24,11 @@ public class ImportJobsTests
     {
         var facade = new AppFacade();
         var template = "梯形-" + Guid.NewGuid().ToString("N")[..8];
-        facade.Templates.Insert(new LsTemplate { Module = "GQ", TemplateName = template, ParameterJson = "{\"bottomWidth\":2,\"depth\":1.5,\"sideSlope\":1.5}" });
+        facade.Templates.Insert(new LsTemplate { Module = "GQ", TemplateName = template, ParameterJson = "{\"bottomWidth\":3,\"depth\":2,\"sideSlope\":1.5}" });
+        facade.Templates.Insert(new LsTemplate { Module = "GQ", TemplateName = template + "-矩", ParameterType = "CanalRectangular", ParameterJson = "{\"bottomWidth\":1.2,\"depth\":1}" });
         var project = new LsProject { ProjectName = "导入" };
         project.Id = facade.Projects.Insert(project);
-        return (facade, project, WriteNamedCsv(template));
+        return (facade, project, WriteNamedCsv(template, template + "-矩"));
     }
 
     [Fact]
@@ -42,9 +43,16 @@ public class ImportJobsTests
             facade.Sections.Insert(row);
         facade.ExcelImport.EnsureTemplatesExist(canalRows, facade.Templates.GetAll("GQ").Select(t => t.TemplateName));
         var jobs = facade.CanalBatch.Build(canalRows, facade.Templates.GetAll("GQ"), null, null, facade.GbntTypes.GetCrossScale());
-        Assert.True(await facade.ConnectCadAsync(5000));
-
-        Assert.Equal(3, await facade.SendCanalJobsAsync(jobs));
+        // Each job reaches CAD with its own template's dimensions.
+        var replies = await ChildProcesses.RecordCadRepliesAsync(async () =>
+        {
+            Assert.True(await facade.ConnectCadAsync(5000));
+            Assert.Equal(3, await facade.SendCanalJobsAsync(jobs));
+        });
+        Assert.Equal(new[] { 3.0, 3, 1.2 }, replies.Select(r => r.GetProperty("data").GetProperty("bottomWidth").GetDouble()));
+        Assert.Equal(new[] { 2.0, 2, 1 }, replies.Select(r => r.GetProperty("data").GetProperty("depth").GetDouble()));
+        ChildProcesses.EnsureIpcHost();
+        Assert.True(await facade.Ipc.ConnectAsync(5000));
 
         var vertParams = facade.VerticalSection.BuildIpcParams(project.Id, facade.VerticalSection.Compute(
             canalRows.Select(r => (r.DesignChainage, r.DesignInvert, r.OriginalInvert)).ToList()));

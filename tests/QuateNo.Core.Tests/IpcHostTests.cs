@@ -32,15 +32,25 @@ public class IpcHostTests
     }
 
     [Fact]
-    public async Task SendTemplateToCad_ReturnsHandle_AndMissingOrWrongTemplateIdIsAnError()
+    public async Task SendTemplateAndDynamicDrawToCad_AnswerTheirOwnDimensions_AndMissingOrWrongTemplateIdIsAnError()
     {
         await using var facade = await ConnectedFacadeAsync();
-        var t = new LsTemplate { Module = "GQ", TemplateName = "梯形渠", ParameterJson = "{\"bottomWidth\":2,\"depth\":1.5}" };
-        t.Id = facade.Templates.Insert(t);
+        foreach (var (json, width, depth) in new[] { ("{\"sectionType\":\"trapezoid\",\"bottomWidth\":3,\"depth\":1.8,\"sideSlope\":2}", 3.0, 1.8),
+                     ("{\"sectionType\":\"uChannel\",\"bottomWidth\":0.8,\"innerWidth\":0.8,\"depth\":0.6,\"sideSlope\":1}", 0.8, 0.6) })
+        {
+            // MainWindow.SendToCad_Click sends the template; DynamicDrawWindow sends its JSON as text.
+            var t = new LsTemplate { Module = "GQ", TemplateName = "渠-" + width, ParameterJson = json };
+            t.Id = facade.Templates.Insert(t);
+            using var reply = await facade.SendToCadAsync(t);
+            using var dynamic = JsonDocument.Parse(JsonSerializer.Serialize(new { templateId = 0, parameterJson = json, insertPoint = new double[3] }));
+            using var dynamicReply = await facade.SendComputedToCadAsync("LS_CANAL_SECTION", dynamic.RootElement);
 
-        using var reply = await facade.SendToCadAsync(t);
-        Assert.True(reply!.RootElement.GetProperty("ok").GetBoolean());
-        Assert.False(string.IsNullOrEmpty(reply.RootElement.GetProperty("data").GetProperty("entityHandle").GetString()));
+            foreach (var data in new[] { reply!.RootElement.GetProperty("data"), dynamicReply.RootElement.GetProperty("data") })
+            {
+                Assert.Equal(width, data.GetProperty("bottomWidth").GetDouble());
+                Assert.Equal(depth, data.GetProperty("depth").GetDouble());
+            }
+        }
 
         foreach (var json in new[] { "{\"parameterJson\":{}}", "{\"templateId\":true}" })
         {
@@ -55,7 +65,7 @@ public class IpcHostTests
     public async Task WorkbenchSend_GeoAndYst_ReturnOkWithDrawOps()
     {
         await using var facade = await ConnectedFacadeAsync();
-        foreach (var command in new[] { "LS_GEO_SEEPAGE", "LS_YST_WEIR_FLOW" })
+        foreach (var command in new[] { "LS_GEO_SEEPAGE", "LS_YST_WEIR_FLOW", "LS_GEO_SLOPE_STABILITY" })
         {
             var entry = facade.CalcModules.First(m => m.CommandName == command);
             using var doc = JsonDocument.Parse(entry.DefaultParams);
@@ -67,6 +77,10 @@ public class IpcHostTests
             Assert.True(reply.RootElement.GetProperty("ok").GetBoolean(), reply.RootElement.GetRawText());
             Assert.True(reply.RootElement.GetProperty("data").GetProperty("drawOps").GetArrayLength() > 0);
             Assert.StartsWith("已发送到 CAD", CadSend.DescribeSend(computed, reply));
+            // CAD recomputes from the user's parameters, so its answer agrees with the app's.
+            var shown = JsonSerializer.SerializeToElement(computed);
+            if (shown.TryGetProperty("fs", out var fs))
+                Assert.Equal(fs.GetDouble(), reply.RootElement.GetProperty("data").GetProperty("fs").GetDouble());
         }
     }
 

@@ -537,15 +537,17 @@ public static class IpcBusinessDispatcher
             return BuildMountainPondEntity(def, dam, damH, radius, depth);
         }
 
-        var bottomWidth = GetDouble(p, "bottomWidth", 2.0);
-        var depth2 = GetDouble(p, "depth", 1.5);
-        var sideSlope = GetDouble(p, "sideSlope", 1.5);
-        var bermWidth = GetDouble(p, "bermWidth", 0.0);
+        // 模板尺寸：请求带 parameterJson（对象或 JSON 文本）时从中读取
+        var tp = TemplateParams(p);
+        var bottomWidth = GetDouble(tp, "bottomWidth", GetDouble(p, "bottomWidth", 2.0));
+        var depth2 = GetDouble(tp, "depth", GetDouble(p, "depth", 1.5));
+        var sideSlope = GetDouble(tp, "sideSlope", GetDouble(p, "sideSlope", 1.5));
+        var bermWidth = GetDouble(tp, "bermWidth", GetDouble(p, "bermWidth", 0.0));
         var half = bottomWidth * 0.5;
         var halfTop = half + depth2 * sideSlope;
         var status = def.Maturity == Commands.CommandCatalog.CommandMaturity.RealCad ? "realcad" : "simulated";
 
-        var sectionType = GetString(p, "sectionType", "trapezoid");
+        var sectionType = GetString(p, "sectionType", GetString(tp, "sectionType", "trapezoid"));
         var profile = CanalSectionGeometry.BuildProfile(sectionType, bottomWidth, depth2, sideSlope, bermWidth, 0.2, 0.2, 0, 0.1, 1);
         if (def.Name is "LS_GATE_CHAMBER_DIM" or "LS_GATE_INLET_DIM" or "LS_GATE_OUTLET_DIM")
         {
@@ -764,7 +766,7 @@ public static class IpcBusinessDispatcher
                 GetDouble(p, "manningN", 0.025),
                 GetDouble(p, "bedSlope", 0.001),
                 GetOptionalPositive(p, "designDischarge"),
-                GetDouble(p, "bermWidth", 0),
+                bermWidth,
                 GetDouble(p, "bermHeight", 0),
                 GetDouble(p, "floodSideSlope", 0)));
             var diss = Dissipation.Compute(
@@ -1791,6 +1793,20 @@ public static class IpcBusinessDispatcher
         return el.ValueKind is JsonValueKind.True or JsonValueKind.False
             ? el.GetBoolean()
             : def;
+    }
+
+    static JsonElement TemplateParams(JsonElement p)
+    {
+        if (!p.TryGetProperty("parameterJson", out var el)) return p;
+        if (el.ValueKind == JsonValueKind.Object) return el;
+        try
+        {
+            return el.ValueKind == JsonValueKind.String ? JsonSerializer.Deserialize<JsonElement>(el.GetString()!) : p;
+        }
+        catch (JsonException)
+        {
+            return p;
+        }
     }
 
     static bool HasTemplateId(JsonElement p)

@@ -370,10 +370,8 @@ public sealed class AppFacade : IAsyncDisposable
         foreach (var job in jobs)
         {
             var chainage = job.Chainage;
-            double bottomWidth = 2, depth = 1.5;
-            // Every job is sent with templateId 1, bottom width 2 and depth 1.5. Only the section
-            // type, parameters and chainage vary.
-            var payloadObj = new { templateId = 1, sectionType = job.SectionType, parameterJson = job.ParameterJson, chainage, bottomWidth, depth };
+            // The dimensions go in the job's own template parameters (parameterJson).
+            var payloadObj = new { templateId = 1, sectionType = job.SectionType, parameterJson = job.ParameterJson, chainage };
             var json = JsonSerializer.Serialize(payloadObj);
             using var doc = JsonDocument.Parse(json);
             await SendComputedToCadAsync("LS_CANAL_SECTION", doc.RootElement, ct);

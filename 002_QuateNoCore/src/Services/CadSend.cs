@@ -21,7 +21,7 @@ public static class CadSend
         return IpcBusinessDispatcher.AttachDrawOpsIfNeeded(command, computed, paramsEl);
     }
 
-    /// <summary>原参数在前，核算成果同名键覆盖。</summary>
+    /// <summary>原参数保持原值，核算成果只补原参数没有的键。</summary>
     public static Dictionary<string, object?> MergeParamsWithComputed(JsonElement paramsEl, object computed)
     {
         var merged = new Dictionary<string, object?>(StringComparer.Ordinal);
@@ -29,7 +29,7 @@ public static class CadSend
             foreach (var prop in paramsEl.EnumerateObject())
                 merged[prop.Name] = prop.Value;
         foreach (var (key, value) in Members(computed))
-            merged[key] = value;
+            merged.TryAdd(key, value);
         return merged;
     }
 

@@ -100,7 +100,7 @@ public static class CalcCatalog
     [
         // —— GEO ——
         new("slope", TrackGeo, "边坡稳定", "LS_GEO_SLOPE_STABILITY",
-            "{\"method\":\"fellenius\",\"cohesion\":15,\"frictionAngle\":20,\"unitWeight\":19}",
+            "{\"method\":\"fellenius\",\"cohesion\":15,\"frictionAngle\":20,\"unitWeight\":19,\"sliceCount\":20}",
             p =>
             {
                 // The slope profile is fixed here. Only strength, circle centre, radius and slice
@@ -614,7 +614,7 @@ public static class CalcCatalog
                 GetDouble(p, "groundSlopeX", 0.008), GetDouble(p, "groundSlopeY", 0.004), 0, 0))))),
         new("reservoir", TrackYst, "库容", "LS_YST_RESERVOIR",
             "{\"peakElevation\":108}",
-            p => WithStatus(Reservoir.ToIpc(Reservoir.ComputeTypical()))),
+            p => WithStatus(Reservoir.ToIpc(Reservoir.ComputeTypical(GetDouble(p, "peakElevation", 108))))),
         new("floodRouting", TrackYst, "调洪", "LS_YST_FLOOD_ROUTING",
             "{\"kHours\":2,\"x\":0.2,\"peak\":100}",
             p => WithStatus(Flood.ToIpc(Flood.Muskingum(

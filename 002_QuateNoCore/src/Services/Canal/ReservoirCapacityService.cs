@@ -37,10 +37,18 @@ public sealed class ReservoirCapacityService
     }
 
     /// <summary>
-    /// Trapezoids sum to 8000+30000+67000+125000 = 230000 m³.
+    /// The typical table up to peakElevation, the area there interpolated between its neighbours (past
+    /// the table, the nearest pair). Up to 108 the trapezoids sum to 8000+30000+67000+125000 = 230000 m³.
     /// </summary>
-    public Result ComputeTypical() => Compute([
-        new(100, 0), new(102, 8000), new(104, 22000), new(106, 45000), new(108, 80000)]);
+    public Result ComputeTypical(double peakElevation = 108)
+    {
+        LevelArea[] table = [new(100, 0), new(102, 8000), new(104, 22000), new(106, 45000), new(108, 80000)];
+        var i = Array.FindIndex(table, p => p.Elevation >= peakElevation);
+        i = Math.Max(1, i < 0 ? table.Length - 1 : i);
+        var (a, b) = (table[i - 1], table[i]);
+        var area = a.Area + (b.Area - a.Area) * (peakElevation - a.Elevation) / (b.Elevation - a.Elevation);
+        return Compute([.. table.Where(p => p.Elevation < peakElevation), new(peakElevation, area)]);
+    }
 
     public object ToIpc(Result r) => new { method = "reservoir-capacity", levelCount = r.Curve.Count, capacity = r.Capacity, reportText = r.ReportText, drawOps = r.DrawOps };
 }
