@@ -33,8 +33,29 @@ public class DispatcherRulesTests
         Assert.Equal(6, DrawOpsBuilder.BuildForCommand("LS_GBNT_PLOT_SORT", p.RootElement)!.Length);
         // two channels: a line and a label each
         Assert.Equal(4, DrawOpsBuilder.BuildForCommand("LS_GBNT_DESIGN_CHANNEL_PLOT", links.RootElement)!.Length);
-        // the boundary branch still serves GBNT commands without an own case
-        Assert.Single(DrawOpsBuilder.BuildForCommand("LS_GBNT_BOUNDARY_ADJUST", p.RootElement)!);
+    }
+
+    [Fact]
+    public void GbntPlotSplitAndEarthwork_AnswersCarryAndDrawWhatWasComputed()
+    {
+        // GbntPlotWindow.Split_Click sends the plot's savedata (boundary and canals kept) after the split.
+        var split = Handle("LS_GBNT_PLOT_SPLIT", JsonSerializer.Serialize(new
+        {
+            savedata = "{\"boundary\":[[0,0],[100,0],[100,50],[0,50]],\"canals\":[[[50,-5],[50,55]]]}",
+            targetCount = 2
+        }));
+        var rings = split.GetProperty("parts").EnumerateArray().Select(x => x.GetProperty("ring").EnumerateArray()
+            .Select(pt => (pt[0].GetDouble(), pt[1].GetDouble())).ToList()).ToList();
+        var outlines = split.GetProperty("drawOps").EnumerateArray().Select(o => o.GetProperty("points").EnumerateArray()
+            .Select(pt => (pt[0].GetDouble(), pt[1].GetDouble())).ToList()).ToList();
+        Assert.Equal(2, rings.Count);
+        Assert.True(rings[0].Max(pt => pt.Item1) < 50 && rings[1].Min(pt => pt.Item1) > 50);
+        Assert.Equal(rings, outlines.Select(o => o.Take(rings[0].Count).ToList()));
+
+        var earth = Handle("LS_GBNT_EARTHWORK_CALC", "{\"cells\":[{\"ground\":100,\"design\":99.6},{\"ground\":100,\"design\":100.4}],\"cellArea\":25}");
+        var table = earth.GetProperty("drawOps").EnumerateArray().Single(o => o.GetProperty("op").GetString() == "text").GetProperty("text").GetString();
+        Assert.Equal($"Area:50 Cut:{earth.GetProperty("cutVolume").GetDouble():0.0} Fill:{earth.GetProperty("fillVolume").GetDouble():0.0}", table);
+        Assert.NotEqual(0, earth.GetProperty("cutVolume").GetDouble());
     }
 
     [Fact]

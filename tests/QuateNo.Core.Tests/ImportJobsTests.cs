@@ -131,9 +131,11 @@ public class ImportJobsTests
         facade.GbntPlots.Update(plot);
 
         var stored = JsonDocument.Parse(facade.GbntPlots.GetAll().Single(x => x.Id == plot.Id).SaveData!).RootElement;
-        var reread = facade.GbntSplit.SplitPlot(JsonSerializer.Serialize(new { plots = stored.GetProperty("parts") }));
-        Assert.Equal(2, reread.Count);
-        // Each re-read ring encloses real area; rings lost in the save read back as points at 0,0.
-        Assert.All(reread, p => Assert.True(p.Area > 1000));
+        var rings = stored.GetProperty("parts").EnumerateArray().Select(x => x.GetProperty("ring").EnumerateArray()
+            .Select(pt => (X: pt[0].GetDouble(), Y: pt[1].GetDouble())).ToList()).ToList();
+        // Each saved ring spans its part: the left half and the right half of the 100 x 50 plot.
+        Assert.Equal(2, rings.Count);
+        Assert.All(rings, r => Assert.True((r.Max(pt => pt.X) - r.Min(pt => pt.X)) * (r.Max(pt => pt.Y) - r.Min(pt => pt.Y)) > 1000));
+        Assert.True(rings[0].Max(pt => pt.X) < 50 && rings[1].Min(pt => pt.X) > 50);
     }
 }

@@ -683,6 +683,15 @@ public static class DrawOpsBuilder
         if (name.Contains("SLOPE", StringComparison.Ordinal))
             return SlopeSegments(GetInt(p, "segmentCount", 6), GetDouble(p, "spacing", 10), "HDG-护坡");
 
+        // 拆分成果：每个子块按其 ring 画闭合轮廓
+        var r = result == null ? p : JsonSerializer.SerializeToElement(result);
+        if (name == "LS_GBNT_PLOT_SPLIT" && r.TryGetProperty("parts", out var parts) && parts.ValueKind == JsonValueKind.Array)
+            return parts.EnumerateArray()
+                .Where(x => x.TryGetProperty("ring", out var ring) && ring.ValueKind == JsonValueKind.Array && ring.GetArrayLength() > 0)
+                .Select(x => x.GetProperty("ring").EnumerateArray().Select(pt => new[] { pt[0].GetDouble(), pt[1].GetDouble(), 0.0 }).ToArray())
+                .Select(pts => (object)new { op = "polyline", layer = "HDG-田块", points = pts.Append(pts[0]).ToArray() })
+                .ToArray();
+
         if (name is "LS_GATE_CHAMBER_DIM" or "LS_GATE_INLET_DIM" or "LS_GATE_OUTLET_DIM")
         {
             var part = name switch
@@ -705,7 +714,9 @@ public static class DrawOpsBuilder
             "LS_SECTION_QUICK_FZ" => DimensionLabel(GetDouble(p, "chainage", 0), GetString(p, "label", "FZ-Quick"), "HDG-标注"),
             "LS_LAYER_OP" => LayerOpMarker(GetString(p, "operation", "merge"), GetInt(p, "affectedCount", 1)),
             "LS_LAYER_MANAGE" => LayerEnsure(ParseLayerNames(p)),
-            "LS_GBNT_EARTHWORK_CALC" => GbntEarthworkTable(GetDouble(p, "area", 10000), GetDouble(p, "cutDepth", 0.3) * GetDouble(p, "area", 10000), GetDouble(p, "fillDepth", 0.2) * GetDouble(p, "area", 10000)),
+            "LS_GBNT_EARTHWORK_CALC" => GbntEarthworkTable(
+                p.TryGetProperty("cells", out var cells) && cells.ValueKind == JsonValueKind.Array ? cells.GetArrayLength() * GetDouble(p, "cellArea", 25) : GetDouble(p, "area", 10000),
+                GetDouble(r, "cutVolume", GetDouble(p, "cutDepth", 0.3) * GetDouble(p, "area", 10000)), GetDouble(r, "fillVolume", GetDouble(p, "fillDepth", 0.2) * GetDouble(p, "area", 10000))),
             "LS_GBNT_RECALC_QTY" or "LS_GBNT_EARTHWORK_BALANCE" or "LS_GBNT_EARTHWORK_RESULT" =>
                 GbntEarthworkTable(GetDouble(p, "area", 10000), GetDouble(p, "length", 1000) * GetDouble(p, "cutDepth", 0.3), GetDouble(p, "length", 1000) * GetDouble(p, "fillDepth", 0.2)),
             "LS_GBNT_EARTHWORK_COST" => GbntEarthworkTable(GetDouble(p, "area", 10000), GetDouble(p, "unitCost", 10) * GetDouble(p, "area", 10000) * 0.3, GetDouble(p, "unitCost", 10) * GetDouble(p, "area", 10000) * 0.2),

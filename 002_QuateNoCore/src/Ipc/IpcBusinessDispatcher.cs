@@ -573,7 +573,7 @@ public static class IpcBusinessDispatcher
                 entityHandle = (status == "realcad" ? "CAD" : "SIM") + def.EntityType,
                 status,
                 partCount = parts.Count,
-                parts = parts.Select(x => new { x.Index, x.Area, ring = x.Ring })
+                parts = parts.Select(x => new { x.Index, x.Area, ring = x.Ring?.Select(pt => new[] { pt.x, pt.y }) })
             };
             return result2;
         }
