@@ -51,6 +51,11 @@ public class CadMapJobsTests
     {
         await using var facade = await ConnectedAsync(validated: false);
         Assert.False(string.IsNullOrEmpty(facade.CadMap.Client.SessionId));
+        // The app's map session is opened for the drawing CAD connected for.
+        using var cadSide = await facade.Ipc.SendCommandAsync("LS_CADMAP_CONNECT", new { });
+        var documentId = cadSide.RootElement.GetProperty("data").GetProperty("documentId").GetString();
+        var status = JsonSerializer.SerializeToElement(await facade.ConnectCadMapAsync());
+        Assert.Equal(documentId, status.GetProperty("documentId").GetString());
         Assert.Equal(5, facade.CadMap.Settings.AssocMaxRmseM);
 
         var discovery = CadBridgeClient.CandidateDiscoveryPaths()[0];
@@ -108,10 +113,12 @@ public class CadMapJobsTests
         facade.CadMap.CanReceiveMapToCad = () => false;
         await MapSide("map.addObjects", new { objects = new[] { well } });
         var received = await facade.CadMap.ReceiveFromMapAsync();
-        var text = JsonSerializer.SerializeToElement(received).GetProperty("drawOps")[0];
-        Assert.Equal("井", text.GetProperty("text").GetString());
-        Assert.Equal(X0, text.GetProperty("pos")[0].GetDouble(), 0);
-        await facade.ForwardCadMapDrawOpsAsync(received);
+        var ops = JsonSerializer.SerializeToElement(received).GetProperty("drawOps");
+        Assert.Equal("井", ops[0].GetProperty("text").GetString());
+        Assert.Equal(X0, ops[0].GetProperty("pos")[0].GetDouble(), 0);
+        // CadMapWindow hands the ops to CAD, which draws and confirms those very ops.
+        using (var confirmed = await facade.Ipc.SendCommandAsync("LS_CADMAP_RECEIVE", new { drawOps = ops }))
+            Assert.Equal(ops.GetRawText(), confirmed.RootElement.GetProperty("data").GetProperty("drawOps").GetRawText());
 
         // The heartbeat path delivers the next object once, through ForwardCadMapDrawOpsAsync.
         var delivered = new TaskCompletionSource<object>();
@@ -135,12 +142,15 @@ public class CadMapJobsTests
         Assert.Equal(X0, zoom[0], 1);
         Assert.Equal(ex, zoom[2], 6);
         Assert.Equal(ey, zoom[3], 6);
-        using var match = await facade.Ipc.SendCommandAsync("LS_CADMAP_MATCH_VIEW", new { minX = zoom[0], minY = zoom[1], maxX = zoom[2], maxY = zoom[3] });
+        using var match = await facade.Ipc.SendCommandAsync("LS_CADMAP_MATCH_VIEW", new { minX = X0, minY = Y0, maxX = X0 + 200, maxY = Y0 + 100 });
         Assert.True(match.RootElement.GetProperty("ok").GetBoolean());
 
-        // Sync viewport (SyncViewport_Click): CAD's answer carries the viewport, the map moves to it.
-        using var cad = await facade.Ipc.SendCommandAsync("LS_CADMAP_SYNC_VIEWPORT", new { minX = X0, minY = Y0, maxX = X0 + 200, maxY = Y0 + 100 });
+        // Sync viewport (SyncViewport_Click): CAD answers the view it was zoomed to, and the read
+        // leaves the map where it was; the app then moves the map to it.
+        using var cad = await facade.Ipc.SendCommandAsync("LS_CADMAP_SYNC_VIEWPORT", new { });
         var d = cad.RootElement.GetProperty("data");
+        Assert.Equal(new[] { X0, Y0, X0 + 200, Y0 + 100 }, new[] { "minX", "minY", "maxX", "maxY" }.Select(k => d.GetProperty(k).GetDouble()));
+        Assert.Equal(Lng0 + 0.01, (await MapSide("viewport.getMap", new { })).GetProperty("bounds")[2].GetDouble(), 9);
         await facade.CadMap.SyncViewportFromCadAsync(d.GetProperty("minX").GetDouble(), d.GetProperty("minY").GetDouble(),
             d.GetProperty("maxX").GetDouble(), d.GetProperty("maxY").GetDouble());
         var bounds = (await MapSide("viewport.getMap", new { })).GetProperty("bounds");
@@ -157,6 +167,19 @@ public class CadMapJobsTests
             await facade.CadMap.GetOrSetSettingsAsync(follow.RootElement);
         for (var i = 0; i < 60 && await MapWest() == 120.0; i++) await Task.Delay(100);
         Assert.NotEqual(120.0, await MapWest());
+        // With cadFollowsMap CAD is zoomed to the map's view and the map stays where its user put it.
+        using (var cadFollows = JsonDocument.Parse("{\"followMode\":\"cadFollowsMap\"}"))
+            await facade.CadMap.GetOrSetSettingsAsync(cadFollows.RootElement);
+        await MapSide("map.setViewport", new { bounds = new[] { Lng0 + 0.02, Lat0, Lng0 + 0.03, Lat0 + 0.005 } });
+        var west = CadAffineSolver.LngLatToCad(t, Lng0 + 0.02, Lat0).X;
+        async Task<double> CadWest()
+        {
+            using var view = await facade.Ipc.SendCommandAsync("LS_CADMAP_SYNC_VIEWPORT", new { });
+            return view.RootElement.GetProperty("data").GetProperty("minX").GetDouble();
+        }
+        for (var i = 0; i < 60 && Math.Abs(await CadWest() - west) > 1e-3; i++) await Task.Delay(100);
+        Assert.Equal(west, await CadWest(), 3);
+        Assert.Equal(Lng0 + 0.02, await MapWest(), 9);
         using (var off = JsonDocument.Parse("{\"followMode\":\"none\"}"))
             await facade.CadMap.GetOrSetSettingsAsync(off.RootElement);
     }
@@ -176,7 +199,11 @@ public class CadMapJobsTests
         var ops = dem.GetProperty("drawOps").EnumerateArray().ToList();
         Assert.Equal(2, ops.Count);
         Assert.All(ops, op => Assert.Equal("HDG-等高", op.GetProperty("layer").GetString()));
+        Assert.All(ops, op => Assert.Equal("polyline", op.GetProperty("op").GetString()));
         Assert.Equal(Y0, ops[0].GetProperty("points")[0][1].GetDouble(), 0);
+        // Dem_Click hands the contours to CAD, which draws and confirms those very ops.
+        using var confirmed = await facade.Ipc.SendCommandAsync("LS_CADMAP_DOWNLOAD_DEM", new { drawOps = dem.GetProperty("drawOps") });
+        Assert.Equal(dem.GetProperty("drawOps").GetRawText(), confirmed.RootElement.GetProperty("data").GetProperty("drawOps").GetRawText());
     }
 
     [Fact]

@@ -60,10 +60,8 @@ public sealed class CadMapService : IDisposable
         try
         {
             await _client.ConnectFromDiscoveryAsync(ct);
-            var session = await _client.StartSessionAsync(
-                dwg ?? new CadDwgIdentityDto { DwgName = "quateno", DocumentId = _documentId, DwgPath = null },
-                "quateno",
-                ct);
+            var identity = dwg ?? new CadDwgIdentityDto { DwgName = "quateno", DocumentId = _documentId, DwgPath = null };
+            var session = await _client.StartSessionAsync(identity, "quateno", ct);
             var settings = await _client.GetSettingsAsync(ct);
             // Null replies reset the settings and coordinates to defaults rather than keeping
             // earlier values.
@@ -82,6 +80,10 @@ public sealed class CadMapService : IDisposable
                 connected = true,
                 bridgeAvailable = true,
                 session,
+                // The identity of the drawing this session was opened for.
+                documentId = identity.DocumentId,
+                dwgName = identity.DwgName,
+                dwgPath = identity.DwgPath,
                 discovery = new { httpBaseUrl = _client.Discovery?.HttpBaseUrl },
                 coordValidated = _localCoord.Validated,
                 rmseM = _localCoord.RmseM
@@ -656,7 +658,7 @@ public sealed class CadMapService : IDisposable
             if (pts.Count >= 2)
                 ops.Add(new
                 {
-                    type = "polyline",
+                    op = "polyline",
                     layer = PenLayerPalette.Contours,
                     penId = PenLayerPalette.Contours,
                     points = pts.Select(p => new[] { p[0], p[1], 0.0 }).ToArray(),

@@ -1306,8 +1306,26 @@ public static class IpcBusinessDispatcher
         return MergeDrawOps(baseResult, ops);
     }
 
+    /// <summary>CAD 当前视口：最近一次按窗口缩放（LS_CADMAP_MATCH_VIEW）的范围。</summary>
+    static double[]? _cadView;
+
     static object DispatchCadMap(string name, JsonElement p)
     {
+        // 上位下发的 drawOps（接收、底图、DEM）：CAD 落图并确认所画的操作
+        if (name is "LS_CADMAP_RECEIVE" or "LS_CADMAP_LOAD_BASEMAP" or "LS_CADMAP_DOWNLOAD_DEM"
+            && p.TryGetProperty("drawOps", out var given) && given.ValueKind == JsonValueKind.Array)
+            return new { status = "ok", drawnCount = given.GetArrayLength(), drawOps = given.Clone() };
+
+        // 带窗口的 MATCH_VIEW 把 CAD 缩放到该窗口；不带窗口的 SYNC_VIEWPORT 只读 CAD 当前视口，不推动地图
+        var zoomTo = name == "LS_CADMAP_MATCH_VIEW" && p.TryGetProperty("minX", out _);
+        if (zoomTo || (name == "LS_CADMAP_SYNC_VIEWPORT" && !p.TryGetProperty("minX", out _)))
+        {
+            if (zoomTo)
+                _cadView = [GetDouble(p, "minX", 0), GetDouble(p, "minY", 0), GetDouble(p, "maxX", 0), GetDouble(p, "maxY", 0)];
+            var view = _cadView ?? throw new InvalidOperationException("CAD 尚无视口，请先匹配视图");
+            return new { status = "ok", minX = view[0], minY = view[1], maxX = view[2], maxY = view[3] };
+        }
+
         try
         {
             return name switch
