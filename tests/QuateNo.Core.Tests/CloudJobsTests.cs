@@ -54,89 +54,110 @@ public class CloudJobsTests : IDisposable
     }
 
     [Fact]
-    public async Task Push_SendsEveryDirtyTable_ClearsFlags_AndCountsRowsOfUnsyncedProjectsAsSkipped()
+    public async Task PushAll_ReachesASecondDatabaseWhole_AndThePushersOwnPullAddsNoCopies()
     {
-        await using var facade = await LoggedInAsync();
+        // CloudPush_Click on A, with rows created locally under a project created locally.
+        await using var facade = await LoggedInAsync(live: false);
+        var name = "推送-" + Guid.NewGuid().ToString("N")[..6];
         var dikes = new ChannelDikeRepository();
         var bents = new AqueductBentRepository();
-        facade.Templates.Insert(new LsTemplate { Module = "HD", TemplateName = "推送模板", DirtyFlag = 1 });
-        facade.Projects.Insert(new LsProject { ProjectName = "推送项目", DirtyFlag = 1 });
-        facade.DynamicDraws.Insert(new LsDynamicDraw { DdpType = "line", DdpName = "推送绘制", DirtyFlag = 1 });
-        facade.GbntPlots.Insert(new LsGbntPlot { Name = "推送田块", SaveData = "{\"area\":500}", DirtyFlag = 1 });
-        facade.Savedata.Upsert(new LsSavedata { DataType = "layerColor", DataKey = "HDG-渠系", DataInfo = "{\"color\":3}" });
+        facade.Templates.Insert(new LsTemplate { Module = "HD", TemplateName = name, DirtyFlag = 1 });
+        var projectId = facade.Projects.Insert(new LsProject { ProjectName = name, DirtyFlag = 1 });
+        facade.Sections.Insert(new LsSectionRow { ProjectId = projectId, RowIndex = 0, FreezeData = "0+000", DirtyFlag = 1 });
+        facade.DynamicDraws.Insert(new LsDynamicDraw { DdpType = "line", DdpName = name, DirtyFlag = 1 });
+        facade.GbntPlots.Insert(new LsGbntPlot { Name = name, SaveData = "{\"area\":500}", DirtyFlag = 1 });
+        facade.Savedata.Upsert(new LsSavedata { DataType = "layerColor", DataKey = name, DataInfo = "{\"color\":3}" });
+        dikes.Upsert(new LsChannelDike { ProjectId = projectId, ChannelName = name });
+        bents.Upsert(new LsAqueductBent { ProjectId = projectId, Name = name });
+
         await facade.Sync.PushAllAsync();
-        // The pushed project comes back with its server id; rows under it can now be pushed.
-        await facade.Sync.PullProjectsAsync();
-        var synced = facade.Projects.GetAll().First(p => p.ProjectName == "推送项目" && p.SyncId != null);
-        var unsynced = facade.Projects.GetAll().First(p => p.ProjectName == "推送项目" && p.SyncId == null);
-        facade.Sections.Insert(new LsSectionRow { ProjectId = synced.Id, RowIndex = 0, FreezeData = "0+000", DirtyFlag = 1 });
-        foreach (var project in new[] { synced, unsynced })
-        {
-            dikes.Upsert(new LsChannelDike { ProjectId = project.Id, ChannelName = "左堤" });
-            bents.Upsert(new LsAqueductBent { ProjectId = project.Id, Name = "排架1" });
-        }
 
-        var (_, projects, _, _, channelDike, aqueductBent, _) = await facade.Sync.PushAllAsync();
-
-        Assert.Equal((1, 1, 1), (projects, channelDike, aqueductBent));
-        Assert.Equal(2, facade.Sync.LastPushSkippedUnsyncedProject);
-        Assert.DoesNotContain(facade.Templates.GetDirty(), t => t.TemplateName == "推送模板");
-        Assert.DoesNotContain(facade.Sections.GetDirty(), r => r.ProjectId == synced.Id);
-        Assert.DoesNotContain(facade.DynamicDraws.GetDirty(), d => d.DdpName == "推送绘制");
-        Assert.DoesNotContain(facade.GbntPlots.GetDirty(), g => g.Name == "推送田块");
-        Assert.DoesNotContain(facade.Savedata.GetDirty(), d => d.DataKey == "HDG-渠系");
-        // Only the unsynced project's rows stay dirty, to be sent once it has a server id.
-        Assert.Equal(new long[] { unsynced.Id }, dikes.GetDirty().Select(d => d.ProjectId));
-        Assert.Equal(new long[] { unsynced.Id }, bents.GetDirty().Select(b => b.ProjectId));
-    }
-
-    [Fact]
-    public async Task Pull_SecondDatabaseReceivesWhatWasPushed_AndConflictsReachTheResolver()
-    {
-        await using var facade = await LoggedInAsync(live: false);
-        var name = "冲突-" + Guid.NewGuid().ToString("N")[..6];
-        facade.Templates.Insert(new LsTemplate { Module = "HD", TemplateName = name, ParameterJson = "{\"depth\":1}", DirtyFlag = 1 });
-        facade.Projects.Insert(new LsProject { ProjectName = name, DirtyFlag = 1 });
-        await facade.Sync.PushAllAsync();
+        Assert.Equal(0, facade.Sync.LastPushSkippedUnsyncedProject);
+        Assert.NotNull(facade.Projects.GetById(projectId)!.SyncId);
+        Assert.DoesNotContain(facade.Sections.GetDirty(), r => r.ProjectId == projectId);
+        Assert.Empty(dikes.GetDirty().Concat<object>(bents.GetDirty()));
         await facade.Sync.PullAllAsync();
+        Assert.Single(facade.Templates.GetAll(), t => t.TemplateName == name);
+        Assert.Single(facade.Projects.GetAll(), p => p.ProjectName == name);
+        Assert.Single(facade.DynamicDraws.GetAll(), d => d.DdpName == name);
+        Assert.Single(facade.GbntPlots.GetAll(), g => g.Name == name);
 
-        // A second designer on an empty database (CloudPull_Click's last step) receives both.
+        // B, a second designer on an empty database (CloudPull_Click's last step), receives all eight tables.
         using var api2 = new QualabexApiClient();
         Assert.True(await api2.LoginAsync("second", "secret"));
         var db2 = NewDb();
         await new SyncService(api2, db2).PullAllAsync();
+        var project2 = new ProjectRepository(db2).GetAll().Single(p => p.ProjectName == name);
+        Assert.Single(new TemplateRepository(db2).GetAll(), t => t.TemplateName == name);
+        Assert.Equal("0+000", new SectionRowRepository(db2).GetByProjectId(project2.Id).Single().FreezeData);
+        Assert.Single(new DynamicDrawRepository(db2).GetAll(), d => d.DdpName == name);
+        Assert.Single(new GbntPlotRepository(db2).GetAll(), g => g.Name == name);
+        Assert.Equal("{\"color\":3}", new SavedataRepository(db2).Get("layerColor", name)!.DataInfo);
+        Assert.Equal(name, new ChannelDikeRepository(db2).ListByProject(project2.Id).Single().ChannelName);
+        Assert.Equal(name, new AqueductBentRepository(db2).ListByProject(project2.Id).Single().Name);
+    }
+
+    [Fact]
+    public async Task Pull_KeepRemoteTakesTheCloudCopy_SkipAndMergeKeepTheLocalEditUntilItIsPushed()
+    {
+        await using var facade = await LoggedInAsync(live: false);
+        var name = "冲突-" + Guid.NewGuid().ToString("N")[..6];
+        var localT = new LsTemplate { Module = "HD", TemplateName = name, ParameterJson = "{\"depth\":1}", DirtyFlag = 1 };
+        localT.Id = facade.Templates.Insert(localT);
+        var localP = new LsProject { ProjectName = name, DirtyFlag = 1 };
+        localP.Id = facade.Projects.Insert(localP);
+        await facade.Sync.PushAllAsync();
+        using var api2 = new QualabexApiClient();
+        Assert.True(await api2.LoginAsync("second", "secret"));
+        var db2 = NewDb();
         var templates2 = new TemplateRepository(db2);
         var projects2 = new ProjectRepository(db2);
-        var remoteT = templates2.GetAll().Single(t => t.TemplateName == name);
-        var remoteP = projects2.GetAll().Single(p => p.ProjectName == name);
-        Assert.Equal("{\"depth\":1}", remoteT.ParameterJson);
 
-        // Both sides change the same template and project; the second designer pushes first.
-        remoteT.ParameterJson = "{\"depth\":2}";
-        templates2.Update(remoteT);
-        remoteP.ProjectName = name + "-云端";
-        remoteP.DirtyFlag = 1;
-        projects2.Update(remoteP);
-        await new SyncService(api2, db2).PushAllAsync();
-        var localT = facade.Templates.GetAll().Single(t => t.TemplateName == name && t.SyncId == remoteT.SyncId);
-        localT.ParameterJson = "{\"depth\":3}";
-        facade.Templates.Update(localT);
-        var localP = facade.Projects.GetAll().Single(p => p.SyncId == remoteP.SyncId);
-        localP.ProjectName = name + "-本地";
-        localP.DirtyFlag = 1;
-        facade.Projects.Update(localP);
+        // The second designer and this one change the same template and project; the second pushes first.
+        async Task BothEdit(string round)
+        {
+            await new SyncService(api2, db2).PullAllAsync();
+            var remoteT = templates2.GetAll().Single(t => t.TemplateName == name);
+            remoteT.ParameterJson = "{\"depth\":\"云端" + round + "\"}";
+            templates2.Update(remoteT);
+            var remoteP = projects2.GetAll().Single(p => p.SyncId == facade.Projects.GetById(localP.Id)!.SyncId);
+            remoteP.ProjectName = name + "-云端" + round;
+            remoteP.DirtyFlag = 1;
+            projects2.Update(remoteP);
+            await new SyncService(api2, db2).PushAllAsync();
+            localT = facade.Templates.GetById(localT.Id)!;
+            localT.ParameterJson = "{\"depth\":\"本地" + round + "\"}";
+            facade.Templates.Update(localT);
+            localP = facade.Projects.GetById(localP.Id)!;
+            localP.ProjectName = name + "-本地" + round;
+            localP.DirtyFlag = 1;
+            facade.Projects.Update(localP);
+        }
 
-        var seen = new List<string>();
-        await facade.PullWithConflictUiAsync((l, r) => { seen.Add(l.ParameterJson + r.ParameterJson); return Task.FromResult(SyncConflictResolution.KeepRemote); });
-        Assert.Contains("{\"depth\":3}{\"depth\":2}", seen);
-        var kept = facade.Templates.GetById(localT.Id)!;
-        Assert.Equal(("{\"depth\":2}", 0), (kept.ParameterJson, kept.DirtyFlag));
+        // CloudPull_Click: the template and project conflict passes, then the full pull.
+        async Task PullAs(SyncConflictResolution template, SyncConflictResolution project)
+        {
+            var seen = new List<string>();
+            await facade.PullWithConflictUiAsync((l, r) => { seen.Add(l.ParameterJson + r.ParameterJson); return Task.FromResult(template); });
+            Assert.Equal(1, await facade.PullProjectsWithConflictUiAsync((_, _) => Task.FromResult(project)));
+            await facade.Sync.PullAllAsync();
+            Assert.Single(seen);
+        }
 
-        // Skip leaves the local project and its pending edit; KeepRemote takes the server copy.
-        Assert.Equal(1, await facade.PullProjectsWithConflictUiAsync((_, _) => Task.FromResult(SyncConflictResolution.Skip)));
-        Assert.Equal((name + "-本地", 1), (facade.Projects.GetById(localP.Id)!.ProjectName, facade.Projects.GetById(localP.Id)!.DirtyFlag));
-        Assert.Equal(1, await facade.PullProjectsWithConflictUiAsync((_, _) => Task.FromResult(SyncConflictResolution.KeepRemote)));
-        Assert.Equal((name + "-云端", 0), (facade.Projects.GetById(localP.Id)!.ProjectName, facade.Projects.GetById(localP.Id)!.DirtyFlag));
+        await BothEdit("1");
+        await PullAs(SyncConflictResolution.Merge, SyncConflictResolution.Skip);
+        Assert.Equal(("{\"depth\":\"本地1\"}", 1), (facade.Templates.GetById(localT.Id)!.ParameterJson, facade.Templates.GetById(localT.Id)!.DirtyFlag));
+        Assert.Equal((name + "-本地1", 1), (facade.Projects.GetById(localP.Id)!.ProjectName, facade.Projects.GetById(localP.Id)!.DirtyFlag));
+        // The kept edits go out with the next push and reach the second designer.
+        await facade.Sync.PushAllAsync();
+        await new SyncService(api2, db2).PullAllAsync();
+        Assert.Equal("{\"depth\":\"本地1\"}", templates2.GetAll().Single(t => t.TemplateName == name).ParameterJson);
+        Assert.Single(projects2.GetAll(), p => p.ProjectName == name + "-本地1");
+
+        await BothEdit("2");
+        await PullAs(SyncConflictResolution.KeepRemote, SyncConflictResolution.KeepRemote);
+        Assert.Equal(("{\"depth\":\"云端2\"}", 0), (facade.Templates.GetById(localT.Id)!.ParameterJson, facade.Templates.GetById(localT.Id)!.DirtyFlag));
+        Assert.Equal((name + "-云端2", 0), (facade.Projects.GetById(localP.Id)!.ProjectName, facade.Projects.GetById(localP.Id)!.DirtyFlag));
     }
 
     [Fact]
@@ -161,19 +182,27 @@ public class CloudJobsTests : IDisposable
     }
 
     [Fact]
-    public async Task LiveNotify_AnotherClientsPushMakesThisFacadePull()
+    public async Task LiveNotify_AnotherDesignersPushAllArrivesOnce()
     {
+        // This facade listens; another designer, on a database of its own, pushes a project with rows in several tables.
         await using var listener = await LoggedInAsync("listener");
-        await using var pusher = await LoggedInAsync("pusher");
-        await Task.Delay(200);
+        using var api2 = new QualabexApiClient();
+        Assert.True(await api2.LoginAsync("pusher", "secret"));
+        var db2 = NewDb();
         var name = "通知-" + Guid.NewGuid().ToString("N")[..6];
-        pusher.Templates.Insert(new LsTemplate { Module = "HD", TemplateName = name, DirtyFlag = 1 });
+        new TemplateRepository(db2).Insert(new LsTemplate { Module = "HD", TemplateName = name, DirtyFlag = 1 });
+        var projectId = new ProjectRepository(db2).Insert(new LsProject { ProjectName = name, DirtyFlag = 1 });
+        new SectionRowRepository(db2).Insert(new LsSectionRow { ProjectId = projectId, RowIndex = 0, FreezeData = "0+000", DirtyFlag = 1 });
+        new DynamicDrawRepository(db2).Insert(new LsDynamicDraw { DdpType = "line", DdpName = name, DirtyFlag = 1 });
+        new GbntPlotRepository(db2).Insert(new LsGbntPlot { Name = name, DirtyFlag = 1 });
 
-        await pusher.Sync.PushTemplatesAsync();
+        await new SyncService(api2, db2).PushAllAsync();
 
-        // Only the listener pulls: the server copy (with its sync id) arrives in the local database.
-        for (var i = 0; i < 50 && !listener.Templates.GetAll().Any(t => t.TemplateName == name && t.SyncId != null); i++)
+        // One notification a table; the pulls they start run one at a time and add the project once.
+        for (var i = 0; i < 50 && !listener.Projects.GetAll().Any(p => p.ProjectName == name); i++)
             await Task.Delay(100);
-        Assert.Contains(listener.Templates.GetAll(), t => t.TemplateName == name && t.SyncId != null);
+        await Task.Delay(1500);
+        Assert.Single(listener.Projects.GetAll(), p => p.ProjectName == name);
+        Assert.Single(listener.Templates.GetAll(), t => t.TemplateName == name);
     }
 }

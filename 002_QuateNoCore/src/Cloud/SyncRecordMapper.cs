@@ -87,6 +87,16 @@ public static class SyncRecordMapper
         DirtyFlag = 0
     };
 
+    /// <summary>
+    /// The server syncId and version of the index-th pushed record, from the push reply's records
+    /// (in request order); null where the reply does not give them.
+    /// </summary>
+    public static (int? SyncId, int? Version) GetPushStamp(JsonElement reply, int index) =>
+        reply.ValueKind == JsonValueKind.Object && reply.TryGetProperty("records", out var r) && r.ValueKind == JsonValueKind.Array
+        && index < r.GetArrayLength() && r[index].ValueKind == JsonValueKind.Object
+            ? (GetInt(r[index], "syncId", "id"), GetInt(r[index], "version"))
+            : (null, null);
+
     public static int? GetServerProjectId(JsonElement rec) =>
         GetInt(rec, "project_id", "projectId", "project_sync_id", "projectSyncId");
 

@@ -90,16 +90,12 @@ public sealed class SyncService
 
         // A null reply leaves every record dirty, so the whole batch is sent again next time. The
         // count returned is the number of rows sent in the request.
-        if (await _api.PushSyncAsync(req, ct) == null)
+        if (await _api.PushSyncAsync(req, ct) is not JsonElement reply)
         {
             return 0;
         }
 
-        foreach (LsSavedata s in dirty)
-        {
-            s.DirtyFlag = 0;
-            _savedata.Upsert(s);
-        }
+        MarkPushed(reply, dirty, (s, syncId, version) => _savedata.MarkSynced(s.Id, syncId, version));
         return dirty.Count;
     }
 
@@ -113,6 +109,7 @@ public sealed class SyncService
         }
 
         List<object> records = new List<object>();
+        List<LsChannelDike> sent = new List<LsChannelDike>();
         int skipped = 0;
         foreach (LsChannelDike d in dirty)
         {
@@ -122,6 +119,8 @@ public sealed class SyncService
                 skipped++;
                 continue;
             }
+
+            sent.Add(d);
 
             // Both project fields carry the server sync id, never the local project id.
             records.Add(new
@@ -151,26 +150,14 @@ public sealed class SyncService
             records
         };
 
-        if (await _api.PushSyncAsync(req, ct) == null)
+        if (await _api.PushSyncAsync(req, ct) is not JsonElement reply)
         {
             return 0;
         }
 
-        // Only rows that were actually sent have their dirty flag cleared. The project lookup is
-        // repeated so that rows skipped for lack of a project sync id stay dirty and are tried
-        // again on a later push.
-        foreach (LsChannelDike d in dirty)
-        {
-            LsProject? proj = _projects.GetById((int)d.ProjectId);
-            if (proj?.SyncId is null)
-            {
-                continue;
-            }
-
-            d.DirtyFlag = 0;
-            _channelDikes.Upsert(d);
-        }
-
+        // Only rows that were actually sent are marked; rows skipped for lack of a project sync id
+        // stay dirty and are tried again on a later push.
+        MarkPushed(reply, sent, (d, syncId, version) => _channelDikes.MarkSynced(d.Id, syncId, version));
         return records.Count;
     }
 
@@ -235,6 +222,7 @@ public sealed class SyncService
         }
 
         List<object> records = new List<object>();
+        List<LsAqueductBent> sent = new List<LsAqueductBent>();
         int skipped = 0;
         foreach (LsAqueductBent a in dirty)
         {
@@ -244,6 +232,8 @@ public sealed class SyncService
                 skipped++;
                 continue;
             }
+
+            sent.Add(a);
 
             records.Add(new
             {
@@ -270,24 +260,13 @@ public sealed class SyncService
             records
         };
 
-        if (await _api.PushSyncAsync(req, ct) == null)
+        if (await _api.PushSyncAsync(req, ct) is not JsonElement reply)
         {
             return 0;
         }
 
         // Same rule as channel dikes: rows left out of the request keep their dirty flag.
-        foreach (LsAqueductBent a in dirty)
-        {
-            LsProject? proj = _projects.GetById((int)a.ProjectId);
-            if (proj?.SyncId is null)
-            {
-                continue;
-            }
-
-            a.DirtyFlag = 0;
-            _aqueductBents.Upsert(a);
-        }
-
+        MarkPushed(reply, sent, (a, syncId, version) => _aqueductBents.MarkSynced(a.Id, syncId, version));
         return records.Count;
     }
 
@@ -346,7 +325,13 @@ public sealed class SyncService
             int count = 0;
             foreach (JsonElement el in pull.Records)
             {
-                _templates.UpsertFromCloud(SyncRecordMapper.ToTemplate(el));
+                LsTemplate? cloud = SyncRecordMapper.ToTemplate(el);
+                if (IsPendingLocally(_templates.GetDirty().Select(t => t.SyncId), cloud?.SyncId))
+                {
+                    continue;
+                }
+
+                _templates.UpsertFromCloud(cloud);
                 count++;
             }
 
@@ -357,6 +342,11 @@ public sealed class SyncService
         int mapped = 0;
         foreach (QualabexTemplateDto dto in remote)
         {
+            if (IsPendingLocally(_templates.GetDirty().Select(t => t.SyncId), dto.Id))
+            {
+                continue;
+            }
+
             _templates.UpsertFromCloud(new LsTemplate
             {
                 SyncId = dto.Id,
@@ -395,17 +385,12 @@ public sealed class SyncService
             }).ToList()
         };
 
-        if (await _api.PushSyncAsync(req, ct) == null)
+        if (await _api.PushSyncAsync(req, ct) is not JsonElement reply)
         {
             return 0;
         }
 
-        foreach (LsTemplate t in dirty)
-        {
-            t.DirtyFlag = 0;
-            _templates.Update(t, false);
-        }
-
+        MarkPushed(reply, dirty, (t, syncId, version) => _templates.MarkSynced(t.Id, syncId, version));
         return dirty.Count;
     }
 
@@ -465,13 +450,9 @@ public sealed class SyncService
             }).ToList()
         };
 
-        if (await _api.PushSyncAsync(req, ct) == null) return 0;
+        if (await _api.PushSyncAsync(req, ct) is not JsonElement reply) return 0;
 
-        foreach (LsDynamicDraw d in dirty)
-        {
-            d.DirtyFlag = 0;
-            _dynamicDraws.Update(d, false);
-        }
+        MarkPushed(reply, dirty, (d, syncId, version) => _dynamicDraws.MarkSynced(d.Id, syncId, version));
         return dirty.Count;
     }
 
@@ -486,7 +467,13 @@ public sealed class SyncService
         {
             foreach (JsonElement el in p.Records)
             {
-                _projects.UpsertFromCloud(SyncRecordMapper.ToProject(el));
+                LsProject? cloud = SyncRecordMapper.ToProject(el);
+                if (IsPendingLocally(_projects.GetDirty().Select(x => x.SyncId), cloud?.SyncId))
+                {
+                    continue;
+                }
+
+                _projects.UpsertFromCloud(cloud);
                 total++;
             }
         }
@@ -495,6 +482,11 @@ public sealed class SyncService
             IReadOnlyList<QualabexProjectDto> remote = await _api.GetProjectsAsync(since, ct);
             foreach (QualabexProjectDto dto in remote)
             {
+                if (IsPendingLocally(_projects.GetDirty().Select(x => x.SyncId), dto.Id))
+                {
+                    continue;
+                }
+
                 _projects.UpsertFromCloud(MapProject(dto));
                 total++;
             }
@@ -557,20 +549,18 @@ public sealed class SyncService
                 }).ToList()
             };
 
-            if (await _api.PushSyncAsync(req, ct) != null)
+            // Each pushed project takes its server id here, before its section rows go out below.
+            if (await _api.PushSyncAsync(req, ct) is JsonElement reply)
             {
-                foreach (LsProject p in dirtyProjects)
-                {
-                    p.DirtyFlag = 0;
-                    _projects.Update(p);
-                    count++;
-                }
+                MarkPushed(reply, dirtyProjects, (p, syncId, version) => _projects.MarkSynced(p.Id, syncId, version));
+                count += dirtyProjects.Count;
             }
         }
 
         if (dirtySections.Count > 0)
         {
             List<object> sectionRecords = new List<object>();
+            List<LsSectionRow> sentSections = new List<LsSectionRow>();
             foreach (LsSectionRow s in dirtySections)
             {
                 // Rows whose project has no sync id are left out and stay dirty. Unlike channel
@@ -580,6 +570,8 @@ public sealed class SyncService
                 {
                     continue;
                 }
+
+                sentSections.Add(s);
 
                 sectionRecords.Add(new
                 {
@@ -601,22 +593,11 @@ public sealed class SyncService
                     records = sectionRecords
                 };
 
-                if (await _api.PushSyncAsync(secReq, ct) != null)
+                // Rows left out of the request stay dirty for a later push.
+                if (await _api.PushSyncAsync(secReq, ct) is JsonElement secReply)
                 {
-                    // The lookup is repeated so that rows left out of the request stay dirty for a
-                    // later push.
-                    foreach (LsSectionRow s in dirtySections)
-                    {
-                        LsProject? proj = _projects.GetById(s.ProjectId);
-                        if (proj?.SyncId is null)
-                        {
-                            continue;
-                        }
-
-                        s.DirtyFlag = 0;
-                        _sections.Update(s);
-                        count++;
-                    }
+                    MarkPushed(secReply, sentSections, (s, syncId, version) => _sections.MarkSynced(s.Id, syncId, version));
+                    count += sentSections.Count;
                 }
             }
         }
@@ -664,16 +645,12 @@ public sealed class SyncService
             }).ToList()
         };
 
-        if (await _api.PushSyncAsync(req, ct) == null)
+        if (await _api.PushSyncAsync(req, ct) is not JsonElement reply)
         {
             return 0;
         }
 
-        foreach (LsGbntPlot p in dirty)
-        {
-            p.DirtyFlag = 0;
-            _gbntPlots.Update(p);
-        }
+        MarkPushed(reply, dirty, (p, syncId, version) => _gbntPlots.MarkSynced(p.Id, syncId, version));
         return dirty.Count;
     }
 
@@ -706,6 +683,26 @@ public sealed class SyncService
         int savedata = await PushSavedataAsync(ct);
         return (templates, projects, dynamicDraws, gbntPlots, channelDike, aqueductBent, savedata);
     }
+
+    /// <summary>
+    /// After a successful push each sent row takes its server syncId and version from the reply's
+    /// records (in request order) and its dirty flag is cleared.
+    /// </summary>
+    private static void MarkPushed<T>(JsonElement reply, IReadOnlyList<T> sent, Action<T, int?, int?> mark)
+    {
+        for (int i = 0; i < sent.Count; i++)
+        {
+            var (syncId, version) = SyncRecordMapper.GetPushStamp(reply, i);
+            mark(sent[i], syncId, version);
+        }
+    }
+
+    /// <summary>
+    /// A pull leaves a row with a pending local edit (dirty, for example kept or merged in the
+    /// conflict dialog) as it is; the edit goes out with the next push.
+    /// </summary>
+    private static bool IsPendingLocally(IEnumerable<int?> dirtySyncIds, int? syncId)
+        => syncId != null && dirtySyncIds.Contains(syncId);
 
     private static LsProject MapProject(QualabexProjectDto dto) => new LsProject
     {

@@ -97,6 +97,20 @@ CREATE TABLE IF NOT EXISTS ls_aqueduct_bent (
         return Path.Combine(dir, "ls.db");
     }
 
+    /// <summary>
+    /// 推送成功后写回服务端 sync_id 与 version（回复未给出时保留原值），并清除 dirty_flag。
+    /// </summary>
+    public static void MarkSynced(string? dbPath, string table, long id, int? syncId, int? version)
+    {
+        using var conn = OpenConnection(dbPath);
+        using var cmd = conn.CreateCommand();
+        cmd.CommandText = $"UPDATE {table} SET sync_id=COALESCE($syncId, sync_id), version=COALESCE($version, version), dirty_flag=0 WHERE id=$id";
+        cmd.Parameters.AddWithValue("$syncId", (object?)syncId ?? DBNull.Value);
+        cmd.Parameters.AddWithValue("$version", (object?)version ?? DBNull.Value);
+        cmd.Parameters.AddWithValue("$id", id);
+        cmd.ExecuteNonQuery();
+    }
+
     /// <summary>打开连接（调用方负责释放），并在表缺失时建表。</summary>
     public static SqliteConnection OpenConnection(string? dbPath = null)
     {

@@ -138,4 +138,7 @@ public sealed class AqueductBentRepository
     /// Each call opens its own connection. The caller owns it and disposes it through using.
     /// </summary>
     private SqliteConnection Open() => Data.DatabaseInitializer.OpenConnection(_dbPath);
+
+    /// <summary>After a successful push: stores the server sync_id and version and clears dirty_flag.</summary>
+    public void MarkSynced(long id, int? syncId, int? version) => Data.DatabaseInitializer.MarkSynced(_dbPath, "ls_aqueduct_bent", id, syncId, version);
 }

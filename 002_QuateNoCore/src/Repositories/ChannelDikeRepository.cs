@@ -143,4 +143,7 @@ public sealed class ChannelDikeRepository
     /// Each call opens its own connection, owned and disposed by the caller.
     /// </summary>
     private SqliteConnection Open() => Data.DatabaseInitializer.OpenConnection(_dbPath);
+
+    /// <summary>After a successful push: stores the server sync_id and version and clears dirty_flag.</summary>
+    public void MarkSynced(long id, int? syncId, int? version) => Data.DatabaseInitializer.MarkSynced(_dbPath, "ls_channel_dike", id, syncId, version);
 }

@@ -138,4 +138,7 @@ public sealed class DynamicDrawRepository
         Version = reader.GetInt32(8),
         DirtyFlag = reader.GetInt32(9)
     };
+
+    /// <summary>After a successful push: stores the server sync_id and version and clears dirty_flag.</summary>
+    public void MarkSynced(long id, int? syncId, int? version) => DatabaseInitializer.MarkSynced(_dbPath, "ls_dynamic_draw", id, syncId, version);
 }

@@ -127,4 +127,7 @@ public sealed class GbntPlotRepository
         Version = reader.GetInt32(6),
         DirtyFlag = reader.GetInt32(7)
     };
+
+    /// <summary>After a successful push: stores the server sync_id and version and clears dirty_flag.</summary>
+    public void MarkSynced(long id, int? syncId, int? version) => DatabaseInitializer.MarkSynced(_dbPath, "ls_gbnt_plot", id, syncId, version);
 }

@@ -173,4 +173,7 @@ public sealed class ProjectRepository
         CreateDate = reader.GetString(7),
         UpdateDate = reader.GetString(8)
     };
+
+    /// <summary>After a successful push: stores the server sync_id and version and clears dirty_flag.</summary>
+    public void MarkSynced(long id, int? syncId, int? version) => DatabaseInitializer.MarkSynced(_dbPath, "ls_project", id, syncId, version);
 }

@@ -125,4 +125,7 @@ public sealed class SavedataRepository
     /// returned connection and must dispose it.
     /// </summary>
     private SqliteConnection Open() => Data.DatabaseInitializer.OpenConnection(_dbPath);
+
+    /// <summary>After a successful push: stores the server sync_id and version and clears dirty_flag.</summary>
+    public void MarkSynced(long id, int? syncId, int? version) => Data.DatabaseInitializer.MarkSynced(_dbPath, "ls_savedata", id, syncId, version);
 }

@@ -144,4 +144,7 @@ public sealed class SectionRowRepository
         DirtyFlag = reader.GetInt32(7),
         CreateDate = reader.GetString(8)
     };
+
+    /// <summary>After a successful push: stores the server sync_id and version and clears dirty_flag.</summary>
+    public void MarkSynced(long id, int? syncId, int? version) => DatabaseInitializer.MarkSynced(_dbPath, "ls_section_row", id, syncId, version);
 }

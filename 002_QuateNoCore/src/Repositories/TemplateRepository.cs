@@ -192,4 +192,7 @@ public sealed class TemplateRepository
         CreateDate = reader.GetString(8),
         UpdateDate = reader.GetString(9)
     };
+
+    /// <summary>After a successful push: stores the server sync_id and version and clears dirty_flag.</summary>
+    public void MarkSynced(long id, int? syncId, int? version) => DatabaseInitializer.MarkSynced(_dbPath, "ls_template", id, syncId, version);
 }

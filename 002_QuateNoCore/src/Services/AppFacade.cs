@@ -323,10 +323,21 @@ public sealed class AppFacade : IAsyncDisposable
         }
     }
 
+    private readonly SemaphoreSlim _pullGate = new(1, 1);
+
     public async Task PullAllFromCloudAsync(CancellationToken ct = default)
     {
         if (!Api.IsAuthenticated) return;
-        await Sync.PullAllAsync(ct: ct);
+        // Pulls run one at a time, so notifications arriving together cannot insert one remote row twice.
+        await _pullGate.WaitAsync(ct);
+        try
+        {
+            await Sync.PullAllAsync(ct: ct);
+        }
+        finally
+        {
+            _pullGate.Release();
+        }
     }
 
     public async Task<int> PullWithConflictUiAsync(
