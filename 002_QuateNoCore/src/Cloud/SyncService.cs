@@ -309,6 +309,7 @@ public sealed class SyncService
 
     public async Task<int> PullTemplatesAsync(DateTimeOffset? since = null, CancellationToken ct = default)
     {
+        List<int?> pending = _templates.GetDirty().Select(t => t.SyncId).ToList();
         QualabexSyncPullResponse? pull = null;
         // Any exception from the sync endpoint is swallowed, including cancellation, and the
         // method then falls through to the REST call.
@@ -326,7 +327,7 @@ public sealed class SyncService
             foreach (JsonElement el in pull.Records)
             {
                 LsTemplate? cloud = SyncRecordMapper.ToTemplate(el);
-                if (IsPendingLocally(_templates.GetDirty().Select(t => t.SyncId), cloud?.SyncId))
+                if (IsPendingLocally(pending, cloud?.SyncId))
                 {
                     continue;
                 }
@@ -342,7 +343,7 @@ public sealed class SyncService
         int mapped = 0;
         foreach (QualabexTemplateDto dto in remote)
         {
-            if (IsPendingLocally(_templates.GetDirty().Select(t => t.SyncId), dto.Id))
+            if (IsPendingLocally(pending, dto.Id))
             {
                 continue;
             }
@@ -459,6 +460,7 @@ public sealed class SyncService
     public async Task<int> PullProjectsAsync(DateTimeOffset? since = null, CancellationToken ct = default)
     {
         int total = 0;
+        List<int?> pending = _projects.GetDirty().Select(x => x.SyncId).ToList();
         QualabexSyncPullResponse? p = await _api.PullSyncAsync(
             new { tableName = "qualabex_project", since = since?.UtcDateTime }, ct);
         // Unlike templates and dynamic draws, the REST fallback runs only when the record list is
@@ -468,7 +470,7 @@ public sealed class SyncService
             foreach (JsonElement el in p.Records)
             {
                 LsProject? cloud = SyncRecordMapper.ToProject(el);
-                if (IsPendingLocally(_projects.GetDirty().Select(x => x.SyncId), cloud?.SyncId))
+                if (IsPendingLocally(pending, cloud?.SyncId))
                 {
                     continue;
                 }
@@ -482,7 +484,7 @@ public sealed class SyncService
             IReadOnlyList<QualabexProjectDto> remote = await _api.GetProjectsAsync(since, ct);
             foreach (QualabexProjectDto dto in remote)
             {
-                if (IsPendingLocally(_projects.GetDirty().Select(x => x.SyncId), dto.Id))
+                if (IsPendingLocally(pending, dto.Id))
                 {
                     continue;
                 }
@@ -701,7 +703,7 @@ public sealed class SyncService
     /// A pull leaves a row with a pending local edit (dirty, for example kept or merged in the
     /// conflict dialog) as it is; the edit goes out with the next push.
     /// </summary>
-    private static bool IsPendingLocally(IEnumerable<int?> dirtySyncIds, int? syncId)
+    private static bool IsPendingLocally(List<int?> dirtySyncIds, int? syncId)
         => syncId != null && dirtySyncIds.Contains(syncId);
 
     private static LsProject MapProject(QualabexProjectDto dto) => new LsProject
