@@ -183,8 +183,12 @@ public partial class CalcWorkbenchWindow : Window
         var title = _current == null ? "计算书" : $"{_current.Title}计算书";
         // The export format comes from the chosen file path, not from the filter index.
         var content = export.Export(title, ReportBox.Text, ReportExportService.FormatFromPath(dlg.FileName));
-        File.WriteAllText(dlg.FileName, content);
-        StatusText.Text = $"已保存 {dlg.FileName}";
+        try
+        {
+            File.WriteAllText(dlg.FileName, content);
+            StatusText.Text = $"已保存 {dlg.FileName}";
+        }
+        catch (Exception ex) { MessageBox.Show(ex.Message); }
     }
 
     private async void SendToCad_Click(object sender, RoutedEventArgs e)

@@ -18,8 +18,8 @@ public partial class GbntPlaneWindow : Window
         JointCombo.SelectedIndex = 0;
         StyleCombo.ItemsSource = GbntTypeLibraryService.ExistingCanalStyles;
         StyleCombo.SelectedIndex = 0;
-        // Both scale boxes are filled with invariant formatting, so a fractional scale always
-        // shows a dot as its decimal separator.
+        // Both scale boxes are filled and read with invariant formatting, so a fractional scale
+        // always uses a dot as its decimal separator.
         ScaleBox.Text = _facade.GbntTypes.GetPlaneScale().ToString(CultureInfo.InvariantCulture);
         CrossScaleBox.Text = _facade.GbntTypes.GetCrossScale().ToString(CultureInfo.InvariantCulture);
     }
@@ -28,7 +28,7 @@ public partial class GbntPlaneWindow : Window
     {
         // Text that is not a number, or is zero or negative, falls back to 1:1000 instead of being
         // rejected.
-        if (!double.TryParse(ScaleBox.Text, out var s) || s <= 0) s = 1000;
+        if (!double.TryParse(ScaleBox.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out var s) || s <= 0) s = 1000;
         _facade.GbntTypes.SetPlaneScale(s);
         StatusText.Text = $"平面比例已设为 1:{s}（图纸单位毫米）";
     }
@@ -65,7 +65,7 @@ public partial class GbntPlaneWindow : Window
     private void SaveCrossScale_Click(object sender, RoutedEventArgs e)
     {
         // Same fallback rule as the plane scale, with 1:100 as the default.
-        if (!double.TryParse(CrossScaleBox.Text, out var s) || s <= 0) s = 100;
+        if (!double.TryParse(CrossScaleBox.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out var s) || s <= 0) s = 100;
         _facade.GbntTypes.SetCrossScale(s);
         StatusText.Text = $"横断出图比例已设为 1:{s}";
     }
@@ -73,7 +73,7 @@ public partial class GbntPlaneWindow : Window
     /// <summary>
     /// The payload is serialized and parsed again because the facade takes a JsonElement. The
     /// document is disposed only after the send completes, because the element cannot be used once
-    /// its document is disposed. Returns whether CAD answered ok.
+    /// its document is disposed. Returns whether CAD answered ok; a failed send is shown and gives false.
     /// </summary>
     private async Task<bool> SendComputed(string command, object payload)
     {
@@ -82,6 +82,11 @@ public partial class GbntPlaneWindow : Window
         {
             using var reply = await _facade.SendComputedToCadAsync(command, completionDoc.RootElement);
             return reply.RootElement.TryGetProperty("ok", out var ok) && ok.ValueKind == JsonValueKind.True;
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show(ex.Message);
+            return false;
         }
         finally
         {

@@ -54,7 +54,7 @@ public partial class ResourceImportWindow : Window
         var resourceSrc = IsHjCadPluginRoot(src)
             ? Path.Combine(src, "hdgResource")
             : src;
-        if (!Directory.Exists(resourceSrc) && Directory.Exists(Path.Combine(src, "hdgResource")))
+        if (resourceSrc == src && Directory.Exists(Path.Combine(src, "hdgResource")))
             resourceSrc = Path.Combine(src, "hdgResource");
 
         var pluginHome = Environment.GetEnvironmentVariable("QUATENO_PLUGIN_HOME")

@@ -104,10 +104,14 @@ public partial class SectionRowWindow : Window
     {
         var dlg = new OpenFileDialog { Filter = "HDM|*.hdm;*.txt" };
         if (dlg.ShowDialog() != true) return;
-        var text = File.ReadAllText(dlg.FileName);
-        // This replaces any stations loaded before. File and parse errors are not caught here.
-        _hdm = HdmExportService.ParseHdm(text);
-        StatusText.Text = $"已读 HDM {_hdm.Count} 站";
+        try
+        {
+            var text = File.ReadAllText(dlg.FileName);
+            // This replaces any stations loaded before. File and parse errors are shown here.
+            _hdm = HdmExportService.ParseHdm(text);
+            StatusText.Text = $"已读 HDM {_hdm.Count} 站";
+        }
+        catch (Exception ex) { MessageBox.Show(ex.Message); }
     }
 
     private void PreviewVertical_Click(object sender, RoutedEventArgs e)

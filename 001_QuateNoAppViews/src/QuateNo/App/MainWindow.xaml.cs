@@ -124,8 +124,15 @@ public partial class MainWindow : Window
         };
         t.Id = _facade.Templates.Insert(t);
         ReloadTemplates();
-        // Selects the list's own item with the Id that Insert returned.
+        // Selects the list's own item with the Id that Insert returned. When the module filter hides
+        // it, the new template still becomes the one that Save and Send act on.
         TemplateList.SelectedItem = TemplateList.Items.OfType<LsTemplate>().FirstOrDefault(x => x.Id == t.Id);
+        if (TemplateList.SelectedItem == null)
+        {
+            _current = t;
+            TemplateNameBox.Text = t.TemplateName;
+            ParameterJsonBox.Text = t.ParameterJson;
+        }
     }
 
     private void Save_Click(object sender, RoutedEventArgs e)
