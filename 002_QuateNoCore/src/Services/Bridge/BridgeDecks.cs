@@ -171,7 +171,7 @@ public sealed class SlabBridgeService
         // Under a symmetric uniform load each support reaction equals the end shear, 528 kN with
         // the defaults.
         var reaction = shear;
-        var slab = RcFlexure.Member("板跨中", mid, b, h, l * b);
+        var slab = RcFlexure.Member("板跨中", mid, b, h, l);
 
         var report =
             "简支板桥计算书（qL²/8，非远盛梁桥内核）\n" +

@@ -50,7 +50,10 @@ public sealed class EnergyDissipationService
         var qUnit = v * Y1;
         // Critical depth. With q 3.6 m²/s, yc ≈ 1.10 m.
         var yc = Math.Pow((qUnit * qUnit) / g, 1.0 / 3.0);
-        var yPost = 0.5 * yc * (Math.Sqrt(1 + 8 * (qUnit / (yc * Math.Sqrt(g * yc))) * (qUnit / Math.Max(1e-9, yc * Math.Sqrt(g * yc)))) - 1);
+        // The nappe lands at the toe depth of Rand's drop formula, 0.54·hd·D^0.425 with the drop
+        // number D = (yc/hd)³; the downstream depth is its conjugate.
+        var yToe = 0.54 * hd * Math.Pow(yc / hd, 3 * 0.425);
+        var yPost = 0.5 * yToe * (Math.Sqrt(1 + 8 * (qUnit / (yToe * Math.Sqrt(g * yToe))) * (qUnit / Math.Max(1e-9, yToe * Math.Sqrt(g * yToe)))) - 1);
         var drop = new DropResult(hd, yc, yPost);
 
         // 陡坡：取 Y1 作水深

@@ -31,12 +31,12 @@ public sealed class OgeeWeirService
         // 上游 1/4 圆，下游 y = 0.5·Hd·(x/Hd)^1.85
         var pts = new List<(double X, double Y)>(18);
         var radius = 0.5 * hd;
-        // Counting i down runs the arc from (-r, r) to the crest at the origin, so points stay
-        // ordered upstream to downstream.
+        // Counting i down runs the arc from (-r, -r) up to the crest at the origin, so points stay
+        // ordered upstream to downstream and the crest is the highest point.
         for (var i = 4; i >= 0; i--)
         {
             var ang = i / 4.0 * (Math.PI / 2.0);
-            pts.Add((-radius * Math.Sin(ang), radius * (1.0 - Math.Cos(ang))));
+            pts.Add((-radius * Math.Sin(ang), -radius * (1.0 - Math.Cos(ang))));
         }
         // Starting at 1 avoids repeating the crest point. Twelve steps of Hd/8 reach 1.5·Hd,
         // giving 17 points in all. Hd=2.4 ends near (3.6, -2.54).
@@ -52,11 +52,11 @@ public sealed class OgeeWeirService
             $"堰宽 b={b:0.###} m，设计水头 Hd={hd:0.###} m，运行水头 H={h:0.###} m，堰高 P={pier:0.###} m\n" +
             $"Q=Cd b sqrt(2g) H^1.5={q:0.###} m3/s，下游 y=0.5 Hd (x/Hd)^1.85，轮廓 {pts.Count} 点";
         // Lifts the profile by P so the crest sits at height P, then adds points along the base
-        // and up the face at x=-r.
+        // and up the face at x=-r to where the arc starts.
         var sketch = pts.Select(p => new[] { p.X, p.Y + pier, 0.0 }).ToList();
         sketch.Add(new[] { pts[^1].X, 0.0, 0.0 });
         sketch.Add(new[] { -radius, 0.0, 0.0 });
-        sketch.Add(new[] { -radius, pier, 0.0 });
+        sketch.Add(new[] { -radius, pier - radius, 0.0 });
 
         var ops = DrawOpsBuilder.StructureRebarSketch(
             "WES溢流堰",

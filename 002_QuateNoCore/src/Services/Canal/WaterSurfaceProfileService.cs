@@ -323,9 +323,9 @@ public sealed class WaterSurfaceProfileService
             double x0 = ord[i].Offset, y0 = ord[i].Elev;
             double x1 = ord[i + 1].Offset, y1 = ord[i + 1].Elev;
             double dx = x1 - x0;
-            // Vertical segments are skipped, so a vertical wall adds nothing to area or wetted
-            // perimeter.
-            if (Math.Abs(dx) < 1e-9) continue;
+            // Only repeated points are skipped. A vertical wall adds no area or top width, and its
+            // wet height to the wetted perimeter.
+            if (Math.Abs(dx) < 1e-9 && Math.Abs(y1 - y0) < 1e-9) continue;
             double d0 = depth - y0, d1 = depth - y1;
             if (d0 <= 0 && d1 <= 0) continue;
             double u0 = x0, w0 = d0, u1 = x1, w1 = d1;
@@ -398,7 +398,7 @@ public sealed class WaterSurfaceProfileService
             double x0 = ord[i].Offset, y0 = ord[i].Elev;
             double x1 = ord[i + 1].Offset, y1 = ord[i + 1].Elev;
             double dx = x1 - x0;
-            if (Math.Abs(dx) < 1e-9) continue;
+            if (Math.Abs(dx) < 1e-9 && Math.Abs(y1 - y0) < 1e-9) continue;
             double d0 = depth - y0, d1 = depth - y1;
             if (d0 <= 0 && d1 <= 0) continue;
             double u0 = x0, w0 = d0, u1 = x1, w1 = d1;

@@ -61,17 +61,17 @@ public sealed class GateStructureService
         var xU = pU + pD > 1e-9 ? bf * (2 * pD + pU) / (3 * (pU + pD)) : bf * 0.5;
         var xC = bf / 2;
         var mStab = gTotal * xC;
-        // The absolute offset makes uplift always count as overturning, whichever side its
-        // resultant falls on.
-        var mOver = ph * zU + uplift * Math.Abs(xC - xU);
+        // Moments are taken about the downstream toe, so uplift acts at bf − xU from it.
+        var mOver = ph * zU + uplift * (bf - xU);
         var overturnFs = mOver > 1e-9 ? mStab / mOver : double.PositiveInfinity;
 
         var area = bf * l;
         // Section modulus of the rectangular base. bf 5.6 and l 10 give ≈ 52.3 m³.
         var wBase = l * bf * bf / 6;
-        // The difference between the two moments is used as the eccentric moment. q0 divides it by
-        // net load to get the eccentricity checked against bf/6.
-        var eps = Math.Abs(mStab - mOver);
+        // The net load's resultant lies (mStab − mOver)/N from the toe; its moment about the base
+        // centre is the eccentric moment. q0 divides it by net load to get the eccentricity
+        // checked against bf/6.
+        var eps = Math.Abs(netGravity * bf / 2 - (mStab - mOver));
         var sigmaBase = netGravity / area;
         var sigmaMax = sigmaBase + eps / wBase;
         var sigmaMin = sigmaBase - eps / wBase;

@@ -48,18 +48,18 @@ public sealed class BoredPileService
         string cons = Normalize(input.Construction);
         double gamma = cons == "dry" ? 1.0 : 0.8; // 干作业取 1.0，泥浆护壁/水下取 0.8
         double ap = Math.PI * d * d / 4.0, up = Math.PI * d;
-        // γ scales both shaft and tip terms. The defaults give 0.8×(40×2.513×18 + 1800×0.503) ≈
-        // 2171 kN, so Qd ≈ 1086 kN.
-        double quk = gamma * (qsa * up * l + qpa * ap);
+        // γ scales both shaft and tip terms. The inputs are characteristic values, so their sum is
+        // Qd and Quk is twice it: the defaults give Qd = 0.8×(40×2.513×18 + 1800×0.503) ≈ 2171 kN.
+        double quk = SafetyFactor * gamma * (qsa * up * l + qpa * ap);
         double qd = quk / SafetyFactor;
         // m 法水平：E = Ec
         double ie = ConcreteE * Math.PI * Math.Pow(d, 4) / 64.0;
-        // The default D=0.8 gives 0.9×(1.5×0.8+0.5) = 1.53 m.
-        double b0 = Math.Max(d, 0.9 * (1.5 * d + 0.5));
+        // The default D=0.8 gives 0.9×(1.5×0.8+0.5) = 1.53 m; above 1 m it is 0.9×(D+1).
+        double b0 = d <= 1 ? Math.Max(d, 0.9 * (1.5 * d + 0.5)) : 0.9 * (d + 1);
         // α = (m·b0/EI)^(1/5). The defaults give EI ≈ 603186 kN·m² and m·b0 = 12240, so α ≈ 0.459
         // 1/m.
         double alpha = Math.Pow(m * b0 / (ie), 0.2);
-        double y0 = h <= 1e-9 ? 0 : h / (ie * Math.Pow(alpha, 3));      // 桩顶自由：H / (EI α³)
+        double y0 = h <= 1e-9 ? 0 : 2.441 * h / (ie * Math.Pow(alpha, 3)); // 桩顶自由长桩：Ax·H / (EI α³)，Ax = 2.441
         double maxM = h <= 1e-9 ? 0 : 0.32 * h / alpha;                  // Mmax=0.32 H / α
         // The 0.001 floor means member sizing never receives a zero moment, even when H is zero.
         var stemRc = RcFlexure.Member("桩身", Math.Max(maxM, 0.001), d, d, l);

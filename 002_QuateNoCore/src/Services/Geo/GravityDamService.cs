@@ -94,9 +94,9 @@ public sealed class GravityDamService
         double ms = p * H / 3.0 + u * (2.0 * B / 3.0);
         double overturnFs = ms > 1e-9 ? mr / ms : double.PositiveInfinity;
 
-        // 基底应力：e = |MR - MS|/V，σ = V/B ± 6Ve/B²
+        // 基底应力：e = |B/2 - (MR - MS)/V|，σ = V/B ± 6Ve/B²
         double netV = slideCap;
-        double eNet = Math.Abs(mr - ms) / netV;
+        double eNet = Math.Abs(B / 2.0 - (mr - ms) / netV);
         // 用标准式：σmax = (V/B)(1+6e/B)，σmin = (V/B)(1-6e/B)
         double mean = netV / B;
         double sigMaxStd = mean * (1.0 + (B > 1e-9 ? 6.0 * eNet / B : 0));
@@ -106,7 +106,7 @@ public sealed class GravityDamService
         bool overturnOk = overturnFs >= MinOverturnFs;
         // Middle-third rule: e must not exceed B/6, and σmin may dip to −1e-3 kPa to absorb
         // rounding.
-        bool bearingOk = ((netV > 1e-9 ? Math.Abs(mr - ms) / netV : 0) <= B / 6.0 + 1e-9)
+        bool bearingOk = ((netV > 1e-9 ? eNet : 0) <= B / 6.0 + 1e-9)
             && sigMinStd >= -1e-3;
 
         string report =

@@ -67,7 +67,7 @@ public sealed class RetainingWallCalcService
         // (a,H). The triangle's centroid is at a+(b−a)/3. For a=0.45, b=1.8: (54·0.225+81·0.9)/135
         // = 0.63 m.
         double xWall = wallWeight > 1e-9 ? (stemW * (a / 2) + heelW * (a + (b - a) / 3)) / wallWeight : b / 2; // 墙身重心距墙趾
-        double overturning = activeServiceForce * h / 3.0;           // 主动土压力对墙趾的倾覆力矩
+        double overturning = Math.Max(0, pa * h / 3.0 + (pq - cohEquivHeight * h) * h / 2.0); // 主动土压力对墙趾的倾覆力矩（三角形分量作用于 H/3，均布分量作用于 H/2）
         // With no driving force, both factors become +∞ instead of dividing by zero. Round keeps
         // them infinite.
         double overturnFs = overturning > 1e-9 ? wallWeight * xWall / overturning : double.PositiveInfinity;
@@ -196,7 +196,10 @@ public sealed class RetainingWallCalcService
         double phi = frictionAngleDeg * Math.PI / 180.0;
         double ka = Math.Pow(Math.Tan(Math.PI / 4.0 - phi / 2.0), 2);
         double pq = Math.Max(0, surcharge);
-        double pa = 0.5 * soilUnitWeight * h * h * ka + pq * h * ka;
+        // Moments are taken about the toe at the slab bottom, so the earth pressure acts over the
+        // stem and the base slab, hb = H + tb.
+        double hb = h + tb;
+        double pa = 0.5 * soilUnitWeight * hb * hb * ka + pq * hb * ka;
         double stemWeight = wallUnitWeight * ts * h;
         double baseWeight = wallUnitWeight * tb * (tt + ts + th);
         double heelSoilWeight = soilUnitWeight * th * h;
@@ -205,7 +208,7 @@ public sealed class RetainingWallCalcService
         // All arms are measured from the toe end at x=0: toe, then stem, then heel.
         double xStem = tt + ts / 2, xBase = totalLen / 2, xHeelSoil = tt + ts + th / 2;
         double xBarW = (stemWeight * xStem + baseWeight * xBase + heelSoilWeight * xHeelSoil) / w;
-        double overturning = pa * h / 3.0;
+        double overturning = 0.5 * soilUnitWeight * hb * hb * ka * hb / 3.0 + pq * hb * ka * hb / 2.0;
         double overturnFs = overturning > 1e-9 ? w * xBarW / overturning : double.PositiveInfinity;
         double slideFs = pa > 1e-9 ? 0.40 * w / pa : double.PositiveInfinity;
         // 墙身根部弯矩 M=γKaH³/6+qKaH²/2；踵板弯矩取踵上土重对根部力矩的一半
@@ -277,7 +280,9 @@ public sealed class RetainingWallCalcService
         double phi = frictionAngleDeg * Math.PI / 180.0;
         double ka = Math.Pow(Math.Tan(Math.PI / 4.0 - phi / 2.0), 2);
         double pq = Math.Max(0, surcharge);
-        double pa = 0.5 * soilUnitWeight * h * h * ka + pq * h * ka;
+        // As for the cantilever wall, the pressure acts over the panel and the base slab.
+        double hb = h + tb;
+        double pa = 0.5 * soilUnitWeight * hb * hb * ka + pq * hb * ka;
         // 分块自重：墙面板、底板、踵上填土、扶壁肋（按间距折算到每延米）
         double panelW = wallUnitWeight * tw * h;
         double baseW = wallUnitWeight * tb * (tt + tw + th);
@@ -288,16 +293,16 @@ public sealed class RetainingWallCalcService
         double w = panelW + baseW + heelSoilW + finsW;
         double totalLen = tt + tw + th;
         double panelArea = panelW, baseArea = baseW, heelArea = heelSoilW, finArea = finsW;
-        // The rib weight acts at 2/3 of the heel length behind the stem face. The other blocks act
-        // at their mid-widths from the toe.
-        double us = (panelArea * (tt + tw / 2) + baseArea * (totalLen / 2) + heelArea * (tt + tw + th / 2) + finArea * (tt + tw + th * 2 / 3)) / w;
-        double overturning = pa * h / 3.0;
+        // The rib, weighed as a full rectangle, acts at its mid-length behind the stem face, as the
+        // other blocks act at their mid-widths from the toe.
+        double us = (panelArea * (tt + tw / 2) + baseArea * (totalLen / 2) + heelArea * (tt + tw + th / 2) + finArea * (tt + tw + th / 2)) / w;
+        double overturning = 0.5 * soilUnitWeight * hb * hb * ka * hb / 3.0 + pq * hb * ka * hb / 2.0;
         double overturnFs = overturning > 1e-9 ? us * w / overturning : double.PositiveInfinity;
         double slideFs = pa > 1e-9 ? 0.40 * w / pa : double.PositiveInfinity;
         // 墙面板按跨扶壁连续板：M=Ka(γH/2+q)s²/10
         var panelRb = Member("扶壁墙面板", ka * (soilUnitWeight * h * 0.5 + pq) * s * s / 10.0, 1.0, tw, s);
-        // 扶壁肋按悬臂：M=Pa·s·H/3
-        var finRb = Member("扶壁肋", pa * s * h / 3.0, fc, th, h);
+        // 扶壁肋按悬臂（墙面板高 H 上的土压力）：M=Pa(H)·s·H/3
+        var finRb = Member("扶壁肋", (0.5 * soilUnitWeight * h * h * ka + pq * h * ka) * s * h / 3.0, fc, th, h);
         string rep = $"扶壁式挡墙计算书（墙面板跨扶壁 + 肋悬臂，C30/HRB400）\n" +
             $"H={h:0.###} m，墙面板 {tw:0.###} m，趾 {tt:0.###} m，踵 {th:0.###} m，扶壁间距 {s:0.###} m、厚 {fc:0.###} m\n" +
             $"Ka={ka:0.000}，超载 q={pq:0.###} kPa，Pa={pa:0.###} kN/m，W={w:0.###} kN/m\n" +
@@ -312,7 +317,7 @@ public sealed class RetainingWallCalcService
             new[] { $"B={totalLen:0.##}m", $"H={h:0.##}m", $"S={s:0.##}m", $"保护层 {40:0}mm" },
             new[] { panelRb.Layout.Spec, finRb.Layout.Spec },
             true).ToList<object>();
-        // The sketch height includes the base slab, while Pa uses h only.
+        // The sketch height includes the base slab, as Pa does.
         ops.AddRange(DrawOpsBuilder.EarthPressureSketch(h + tb, totalLen, pa, frictionAngleDeg));
         return new ExtraWallResult("counterfort-rc", slideFs, overturnFs, w, pa, panelRb, finRb, rep, ops.ToArray());
     }

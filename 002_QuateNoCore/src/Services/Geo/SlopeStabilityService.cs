@@ -107,8 +107,8 @@ public sealed class SlopeStabilityService
                 // Keeps |mγ| at least 0.2 with its sign kept, and treats an exact zero as
                 // positive, so a slice cannot make num blow up or flip sign.
                 if (Math.Abs(mGamma) < 0.2) mGamma = 0.2 * Math.CopySign(1, mGamma == 0 ? 1 : mGamma);
-                double length = s.Width / Math.Max(0.15, Math.Cos(alpha));
-                num += (input.Cohesion * length + s.Weight * tanPhi) / mGamma;
+                // c·l·cosα is c times the slice width b.
+                num += (input.Cohesion * s.Width + s.Weight * tanPhi) / mGamma;
                 den += s.Weight * Math.Sin(alpha);
             }
             // den does not depend on fs. When it is near zero the first pass keeps fs unchanged,
@@ -163,8 +163,8 @@ public sealed class SlopeStabilityService
                 double alpha = s.AlphaDeg * Math.PI / 180.0;
                 double mGamma = Math.Cos(alpha - deltaRad) + Math.Sin(alpha - deltaRad) * tanPhi / fs;
                 if (Math.Abs(mGamma) < 0.2) mGamma = 0.2 * Math.CopySign(1, mGamma == 0 ? 1 : mGamma);
-                double length = s.Width / Math.Max(0.15, Math.Cos(alpha));
-                num += (input.Cohesion * length + s.Weight * tanPhi) / mGamma;
+                // c·l·cosα is c times the slice width b.
+                num += (input.Cohesion * s.Width + s.Weight * tanPhi) / mGamma;
                 den += s.Weight * Math.Sin(alpha);
             }
             var newFs = Math.Abs(den) < 1e-9 ? fs : num / Math.Abs(den);

@@ -231,9 +231,9 @@ public sealed class TunnelLiningService
             var a = Math.PI * i / 16;
             arc.Add([r * Math.Cos(a), r * Math.Sin(a), z]);
         }
-        arc.Add([r, -0.45 * r, z]);
         arc.Add([-r, -0.45 * r, z]);
-        arc.Add([-r, 0, z]);
+        arc.Add([r, -0.45 * r, z]);
+        arc.Add([r, 0, z]);
         return arc.ToArray();
     }
 
@@ -245,9 +245,9 @@ public sealed class TunnelLiningService
             var a = Math.PI * i / 16;
             arc.Add([r * Math.Cos(a), r * Math.Sin(a), z]);
         }
-        arc.Add([1.15 * r, -0.5 * r, z]);
         arc.Add([-1.15 * r, -0.5 * r, z]);
-        arc.Add([-r, 0, z]);
+        arc.Add([1.15 * r, -0.5 * r, z]);
+        arc.Add([r, 0, z]);
         return arc.ToArray();
     }
 
@@ -259,9 +259,9 @@ public sealed class TunnelLiningService
             var a = Math.PI * i / 16;
             arc.Add([r * Math.Cos(a), r * Math.Sin(a), z]);
         }
-        arc.Add([r, -0.2 * r, z]);
         arc.Add([-r, -0.2 * r, z]);
-        arc.Add([-r, 0, z]);
+        arc.Add([r, -0.2 * r, z]);
+        arc.Add([r, 0, z]);
         return arc.ToArray();
     }
 
@@ -274,9 +274,9 @@ public sealed class TunnelLiningService
             var a = Math.PI * i / 16;
             arc.Add([r * Math.Cos(a), wall + r * Math.Sin(a), z]);
         }
-        arc.Add([r, 0, z]);
         arc.Add([-r, 0, z]);
-        arc.Add([-r, wall, z]);
+        arc.Add([r, 0, z]);
+        arc.Add([r, wall, z]);
         return arc.ToArray();
     }
 
@@ -292,17 +292,17 @@ public sealed class TunnelLiningService
         for (var i = 0; i <= 8; i++)
         {
             var t = (double)i / 8;
-            var bulge = r + 0.12 * r * Math.Sin(Math.PI * t);
+            var bulge = -r - 0.12 * r * Math.Sin(Math.PI * t);
             outline.Add([bulge, wall * (1 - t), z]);
         }
         outline.Add([-r, 0, z]);
         for (var i = 8; i >= 0; i--)
         {
             var t = (double)i / 8;
-            var bulge = -r - 0.12 * r * Math.Sin(Math.PI * t);
+            var bulge = r + 0.12 * r * Math.Sin(Math.PI * t);
             outline.Add([bulge, wall * (1 - t), z]);
         }
-        outline.Add([-r, wall, z]);
+        outline.Add([r, wall, z]);
         return outline.ToArray();
     }
 
@@ -367,9 +367,9 @@ public sealed class TunnelLiningService
             var a = Math.PI * i / 16;
             arc.Add([r * Math.Cos(a), wall + r * Math.Sin(a), z]);
         }
-        arc.Add([r, 0, z]);
         arc.Add([-r, 0, z]);
-        arc.Add([-r, wall, z]);
+        arc.Add([r, 0, z]);
+        arc.Add([r, wall, z]);
         return arc.ToArray();
     }
 

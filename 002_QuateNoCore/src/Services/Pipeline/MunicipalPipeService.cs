@@ -64,7 +64,8 @@ public sealed class MunicipalPipeService
             cd = (1.0 - Math.Exp(-ratio)) / 0.38;
             pfLabel = "沟埋";
         }
-        double we = cd * gamma * B * B;
+        // Positive projection loads the pipe over its own width D; the trench cases over B.
+        double we = cd * gamma * (proj == "positive" ? D * D : B * B);
         // Surface pressure in kPa times D gives a line load in kN/m; negative values count as
         // zero.
         double live = Math.Max(0.0, input.LiveLoadKPa) * D;
@@ -110,11 +111,8 @@ public sealed class MunicipalPipeService
         D = RequirePositive(D, nameof(input.Diameter));
         double tMax = D / 3.0;
         double t = Math.Clamp(wall, 0.004, tMax);
-        // Holds the inner diameter, floored at D/2, which takes over once t exceeds D/4. Example:
-        // D=0.8, t=0.02 gives 0.76.
-        double rIn = Math.Max(D - 2.0 * t, D * 0.5);
-        // 管截面惯性 I = π(D⁴-(D-2t)⁴)/64；EI = pipeE·I
-        double I = Math.PI / 64.0 * (Math.Pow(D, 4) - Math.Pow(rIn, 4));
+        // 管壁每延米惯性 I = t³/12；EI = pipeE·I
+        double I = t * t * t / 12.0;
         double ei = RequirePositive(pipeE, nameof(pipeE)) * I;
         double r = D / 2.0;
         double we = res.EarthLoad;

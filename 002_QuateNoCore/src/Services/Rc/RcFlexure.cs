@@ -56,9 +56,9 @@ public static class RcFlexure
         foreach (var dia in diaSeq)
         {
             var asPerBar = Math.PI * dia * dia / 4.0;
-            // At least two bars. Example: 964.5 mm² over 1 m with Φ12 (113.1 mm²) gives 9 bars at
-            // 111 mm.
-            var n = Math.Max(2, (int)Math.Ceiling(asReqM2 * 1e6 / asPerBar));
+            // At least two bars, and enough to keep the spacing within 250 mm. Example: 964.5 mm²
+            // over 1 m with Φ12 (113.1 mm²) gives 9 bars at 111 mm.
+            var n = Math.Max(Math.Max(2, (int)Math.Ceiling(width / 250.0)), (int)Math.Ceiling(asReqM2 * 1e6 / asPerBar));
             var sp = width / n;
             // The last diameter (25) is taken even when its spacing falls outside 80..250 mm.
             if ((sp >= 80 && sp <= 250) || dia == diaSeq[^1])
@@ -137,8 +137,13 @@ public static class RcFlexure
             var sp = n * asPerLeg / asvMm * 1000.0;
             if ((sp >= 80 && sp <= 250) || d == 12)
             {
-                // After rounding and clamping, the provided area is recomputed, so it can fall
-                // below demand when Φ12 needs less than 80 mm.
+                // When two legs of Φ12 would need less than 80 mm, legs are added in pairs until the
+                // spacing reaches 80 mm. The provided area is then recomputed after rounding.
+                if (sp < 80)
+                {
+                    n = 2 * (int)Math.Ceiling(80.0 * asvMm / (2 * asPerLeg * 1000.0));
+                    sp = n * asPerLeg / asvMm * 1000.0;
+                }
                 sp = Math.Clamp(Math.Round(sp / 10.0) * 10.0, 80.0, 250.0);
                 var asPerM = n * asPerLeg / (sp / 1000.0);
                 return new StirrupLayout(

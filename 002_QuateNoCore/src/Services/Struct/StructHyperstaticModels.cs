@@ -65,7 +65,9 @@ public sealed class FrameFemService
         // right column has the same end-moment magnitudes.
         double colM = Math.Max(Math.Abs(fCol[2]), Math.Abs(fCol[5]));
 
-        double vMid = Math.Abs(u[4]);
+        // Midspan of the beam element: the Hermite shape at ξ = 0.5 of its end displacements plus
+        // the fixed-end span deflection qL⁴/384EI.
+        double vMid = Math.Abs(0.5 * (u[4] + u[7]) + (u[5] - u[8]) * l / 8.0 + qLocD * l * l * l * l / (384.0 * ee * ss));
         var report = $"门式刚架 FEM 计算书（固端，平面梁元，非完整框架软件）\n" +
                      $"L={l:0.###} m，H={hgt:0.###} m，q={q:0.###} kN/m，E={ee:0.###e+0} kPa\n" +
                      $"梁端 |M|={beamM:0.###} kN·m，梁 |V|={beamV:0.###} kN，柱端 |M|={colM:0.###} kN·m，梁中挠度 {vMid:0.###e+0} m";
@@ -139,7 +141,9 @@ public sealed class FrameFemService
         var fCol = LocalForces(n[0], n[1], ee, area, ss, uc);
         double colM = Math.Max(Math.Abs(fCol[2]), Math.Abs(fCol[5]));
 
-        double vMid = Math.Abs(u[4]);
+        // Midspan of the beam element: the Hermite shape at ξ = 0.5 of its end displacements plus
+        // the fixed-end span deflection qL⁴/384EI.
+        double vMid = Math.Abs(0.5 * (u[4] + u[7]) + (u[5] - u[8]) * l / 8.0 + qLocD * l * l * l * l / (384.0 * ee * ss));
         // Settlements are the base-node vertical displacements on the spring DOFs.
         double sLeft = Math.Abs(u[1]);
         double sRight = Math.Abs(u[10]);
