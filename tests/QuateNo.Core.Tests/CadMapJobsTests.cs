@@ -204,6 +204,11 @@ public class CadMapJobsTests
         // Dem_Click hands the contours to CAD, which draws and confirms those very ops.
         using var confirmed = await facade.Ipc.SendCommandAsync("LS_CADMAP_DOWNLOAD_DEM", new { drawOps = dem.GetProperty("drawOps") });
         Assert.Equal(dem.GetProperty("drawOps").GetRawText(), confirmed.RootElement.GetProperty("data").GetProperty("drawOps").GetRawText());
+
+        // An EPSG code given beside the points leaves the contours converting through the points.
+        await facade.CadMapSetAssocAsync(Consistent, 4547);
+        Assert.Equal(2, JsonSerializer.SerializeToElement(await facade.CadMap.DownloadDemAsync(p.RootElement)).GetProperty("drawOps").GetArrayLength());
+        await facade.CadMapSetAssocAsync(Consistent);
     }
 
     [Fact]

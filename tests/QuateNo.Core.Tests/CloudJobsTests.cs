@@ -95,6 +95,11 @@ public class CloudJobsTests : IDisposable
         Assert.Equal("{\"color\":3}", new SavedataRepository(db2).Get("layerColor", name)!.DataInfo);
         Assert.Equal(name, new ChannelDikeRepository(db2).ListByProject(project2.Id).Single().ChannelName);
         Assert.Equal(name, new AqueductBentRepository(db2).ListByProject(project2.Id).Single().Name);
+
+        // A's later edits of the synced rows, saved as loaded (flag 0), are queued again.
+        dikes.Upsert(dikes.ListByProject(projectId).Single());
+        bents.Upsert(bents.ListByProject(projectId).Single());
+        Assert.Equal(2, dikes.GetDirty().Concat<object>(bents.GetDirty()).Count(r => r is LsChannelDike { ProjectId: var d } ? d == projectId : ((LsAqueductBent)r).ProjectId == projectId));
     }
 
     [Fact]

@@ -52,10 +52,11 @@ public class DispatcherRulesTests
         Assert.True(rings[0].Max(pt => pt.Item1) < 50 && rings[1].Min(pt => pt.Item1) > 50);
         Assert.Equal(rings, outlines.Select(o => o.Take(rings[0].Count).ToList()));
 
-        var earth = Handle("LS_GBNT_EARTHWORK_CALC", "{\"cells\":[{\"ground\":100,\"design\":99.6},{\"ground\":100,\"design\":100.4}],\"cellArea\":25}");
+        var earth = Handle("LS_GBNT_EARTHWORK_CALC", "{\"cells\":[{\"ground\":100,\"design\":99.6},{\"ground\":100,\"design\":99.8}],\"cellArea\":25}");
         var table = earth.GetProperty("drawOps").EnumerateArray().Single(o => o.GetProperty("op").GetString() == "text").GetProperty("text").GetString();
         Assert.Equal($"Area:50 Cut:{earth.GetProperty("cutVolume").GetDouble():0.0} Fill:{earth.GetProperty("fillVolume").GetDouble():0.0}", table);
-        Assert.NotEqual(0, earth.GetProperty("cutVolume").GetDouble());
+        // Ground above design is cut.
+        Assert.Equal((15.0, 0.0), (Math.Round(earth.GetProperty("cutVolume").GetDouble(), 9), earth.GetProperty("fillVolume").GetDouble()));
     }
 
     [Fact]
@@ -67,13 +68,24 @@ public class DispatcherRulesTests
             outputPath = output,
             samples = new[]
             {
-                new { chainage = 0.0, offset = 5.0, design = 101.0, x = 10.0 },
-                new { chainage = 0.0, offset = 0.0, design = 99.5, x = 30.0 },
-                new { chainage = 0.0, offset = -5.0, design = 101.0, x = 20.0 },
+                new { chainage = 0.0, offset = 5.0, design = 101.0, x = 10.0, elev = 100.0 },
+                new { chainage = 0.0, offset = 0.0, design = 99.5, x = 30.0, elev = 98.7 },
+                new { chainage = 0.0, offset = -5.0, design = 101.0, x = 20.0, elev = 100.0 },
             }
         }));
         Assert.Equal(99.5, data.GetProperty("rows")[0].GetProperty("designElev").GetDouble());
-        Assert.Equal("0,99.5,99.5", File.ReadAllLines(output)[1]);
+        Assert.Equal("0,98.7,99.5", File.ReadAllLines(output)[1]);
+        Assert.Equal(4, Handle("LS_CANAL_IMPORT_PLANE_LEVEL", "{\"importedLevels\":4}").GetProperty("importedLevels").GetInt32());
+    }
+
+    [Fact]
+    public void PrinterSet_FindsThePlotterFileUnderResourcesPlotters()
+    {
+        var pc3 = Path.GetFullPath(Path.Combine("resources", "plotters", "HDG_PDF.pc3"));
+        Directory.CreateDirectory(Path.GetDirectoryName(pc3)!);
+        File.WriteAllText(pc3, "");
+        try { Assert.Equal(pc3, Handle("LS_PRINTER_SET", "{}").GetProperty("pc3Path").GetString()); }
+        finally { File.Delete(pc3); }
     }
 
     [Fact]

@@ -80,6 +80,16 @@ public class ImportJobsTests
         Assert.Equal(new[] { 100.0, 99.8, 99.6 }, nodes.Select(n => n.DesignInvert));
         Assert.Equal(101.0, nodes[1].OriginalInvert);
 
+        // Interp_Click fills a blank design chainage along the survey chainage, and keeps the ground
+        // level and invert a row already has.
+        var gaps = facade.VerticalSlope.InterpolateEmptyDesign(new CanalVerticalSlopeService.SlopeNode[]
+        {
+            new(0, 0, 100, 99, false), new(10, double.NaN, double.NaN, double.NaN, false),
+            new(40, double.NaN, 101.5, 98.2, false), new(100, 100, 102, 98, false),
+        });
+        Assert.Equal((10.0, 98.9, 100.2), (gaps[1].DesignChainage, Math.Round(gaps[1].DesignInvert, 9), Math.Round(gaps[1].GroundElev, 9)));
+        Assert.Equal((40.0, 98.2, 101.5), (gaps[2].DesignChainage, gaps[2].DesignInvert, gaps[2].GroundElev));
+
         // VerticalSlopeWindow.Export_Click writes the user's file, then tells a connected CAD.
         var slopeNodes = nodes.Select(d => new CanalVerticalSlopeService.SlopeNode(d.SurveyChainage, d.DesignChainage, d.OriginalInvert, d.DesignInvert, false, "")).ToList();
         var userFile = Path.ChangeExtension(file, ".export.csv");
@@ -98,7 +108,8 @@ public class ImportJobsTests
         await using var _ = facade;
         var twoColumn = Path.ChangeExtension(file, ".two.csv");
         File.WriteAllText(twoColumn, "桩号,高程\n0+150,99.4\n0+200,99.2\n");
-        foreach (var path in new[] { file, twoColumn })
+        // The legacy binary workbook holds 桩号,高程 rows 0+300 98.9 and 0+350 98.7.
+        foreach (var path in new[] { file, twoColumn, Path.Combine(AppContext.BaseDirectory, "data", "legacy.xls") })
             foreach (var row in await facade.ExcelImport.ImportFileAsync(path, project.Id))
                 facade.Sections.Insert(row);
 
@@ -109,9 +120,16 @@ public class ImportJobsTests
 
         Assert.Equal(new CanalVerticalSectionService.VerticalPoint(50, 99.8, 101.0), vertical.Single(v => v.Chainage == 50));
         Assert.Equal(new CanalVerticalSectionService.VerticalPoint(200, 99.2, 99.2), vertical.Single(v => v.Chainage == 200));
+        Assert.Equal(new CanalVerticalSectionService.VerticalPoint(350, 98.7, 98.7), vertical.Single(v => v.Chainage == 350));
         // BatchSection_Click builds the rows that name a template.
         var named = rows.Where(r => !string.IsNullOrWhiteSpace(r!.TemplateName)).Select(r => r!).ToList();
         Assert.Equal(3, facade.CanalBatch.Build(named, facade.Templates.GetAll("GQ")).Count);
+
+        // A U-channel template keeps its width under innerWidth, and is built that wide.
+        var uTemplates = new[] { "{\"innerWidth\":0.8,\"depth\":0.6}", "{\"bottomWidth\":0.8,\"depth\":0.6}" }
+            .Select((json, i) => new LsTemplate { TemplateName = "U" + i, ParameterType = "CanalUChannel", ParameterJson = json }).ToList();
+        var uJobs = facade.CanalBatch.Build(uTemplates.Select((t, i) => new CanalSectionRow { RowIndex = i, TemplateName = t.TemplateName, DesignInvert = 100, OriginalInvert = 101 }).ToList(), uTemplates);
+        Assert.Equal(uJobs[1].Profile, uJobs[0].Profile);
     }
 
     [Fact]

@@ -22,13 +22,28 @@ public class IpcHostTests
         await using var facade = await ConnectedFacadeAsync();
         var events = new List<string>();
         facade.Ipc.EventReceived += (type, _) => events.Add(type);
-        File.AppendAllText(Path.Combine(TestProfile.QuatenoDir, "ipc_events.jsonl"),
-            "{\"eventType\":\"dwg_saved\",\"data\":{\"name\":\"a.dwg\"}}\n");
+        var eventFile = Path.Combine(TestProfile.QuatenoDir, "ipc_events.jsonl");
+        File.AppendAllText(eventFile, "{\"eventType\":\"dwg_saved\",\"data\":{\"name\":\"a.dwg\"}}\n{\"eventType\":\"dwg_op");
 
         using var pong = await facade.Ipc.PingAsync();
 
         Assert.Equal("0.2.0", pong.RootElement.GetProperty("data").GetProperty("version").GetString());
         Assert.Contains("dwg_saved", events);
+        // The line the writer was still appending is read once it is complete.
+        File.AppendAllText(eventFile, "ened\",\"data\":{}}\n");
+        (await facade.Ipc.PingAsync()).Dispose();
+        Assert.Contains("dwg_opened", events);
+    }
+
+    [Fact]
+    public async Task CancelledSend_DropsTheConnection_AndItsLateReplyReachesNoLaterSend()
+    {
+        await ChildProcesses.RecordCadRepliesAsync(async () =>
+        {
+            await using var facade = await ConnectedFacadeAsync();
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => facade.Ipc.PingAsync(new CancellationTokenSource(200).Token));
+            Assert.False(facade.Ipc.IsConnected);
+        }, replyDelayMs: 1000);
     }
 
     [Fact]

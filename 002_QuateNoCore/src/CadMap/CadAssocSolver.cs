@@ -260,9 +260,17 @@ public sealed class CadBridgeClient : IDisposable
 
         _discovery = info;
 
-        // 健康检查
-        if (await RpcAsync<object>("health", null, ct) == null)
-            throw new InvalidOperationException("桥接健康检查失败");
+        // 健康检查；失败时不保留发现信息
+        try
+        {
+            if (await RpcAsync<object>("health", null, ct) == null)
+                throw new InvalidOperationException("桥接健康检查失败");
+        }
+        catch
+        {
+            _discovery = null;
+            throw;
+        }
     }
 
     public async Task<object?> StartSessionAsync(CadDwgIdentityDto dwg, string cadClientId = "quateno", CancellationToken ct = default)
@@ -273,7 +281,11 @@ public sealed class CadBridgeClient : IDisposable
         return result;
     }
 
-    public Task EndSessionAsync(CancellationToken ct = default) => RpcAsync<object>("session.end", null, ct);
+    public async Task EndSessionAsync(CancellationToken ct = default)
+    {
+        await RpcAsync<object>("session.end", null, ct);
+        _sessionId = null;
+    }
 
     public Task<JsonElement> HeartbeatAsync(CancellationToken ct = default)
         => RpcAsync<JsonElement>("session.heartbeat", null, ct);

@@ -191,9 +191,9 @@ public sealed class CadMapService : IDisposable
         if (!HeartbeatHasPendingMapToCad(hb)) return null;
         ct.ThrowIfCancellationRequested();
         JsonElement root = hb is JsonElement je ? je.Clone() : JsonSerializer.SerializeToElement(hb);
-        // When a data object is present, the payload is read from it. This matches the nested
-        // shape accepted by HeartbeatHasPendingMapToCad.
-        if (root.TryGetProperty("data", out var d)) root = d;
+        // The root array is read first and the data object only without one, in the order that
+        // HeartbeatHasPendingMapToCad accepts them.
+        if (!(TryPendingArray(root, out var rootCount) && rootCount > 0) && root.TryGetProperty("data", out var d)) root = d;
         // Wrapped as entities so BuildDrawOpsFromPull reads the same shape as a PullMapToCadAsync
         // reply.
         var pulled = new
@@ -674,10 +674,8 @@ public sealed class CadMapService : IDisposable
         // Cleared first, so a solver failure or too few points leaves no stale transform from
         // earlier points.
         _transform = null;
-        // An EPSG code takes precedence, so no affine transform is built and _transform stays
-        // null.
-        if (_localCoord.Epsg.HasValue) return;
-        // At least two associated points are needed before solving.
+        // The associated points give the transform with or without an EPSG code. At least two
+        // associated points are needed before solving.
         if (_localCoord.AssocPoints.Count < 2) return;
         try
         {

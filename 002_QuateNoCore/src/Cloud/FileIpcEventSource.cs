@@ -28,7 +28,11 @@ public static class FileIpcEventSource
             using var fs = new FileStream(p, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
             if (_readOffset > fs.Length) _readOffset = 0;
             fs.Seek(_readOffset, SeekOrigin.Begin);
-            using var reader = new StreamReader(fs);
+            var bytes = new byte[fs.Length - _readOffset];
+            fs.ReadExactly(bytes);
+            // A last line without its newline is still being written; it is left for the next drain.
+            var complete = Array.LastIndexOf(bytes, (byte)'\n') + 1;
+            using var reader = new StreamReader(new MemoryStream(bytes, 0, complete));
             string? line;
             while ((line = reader.ReadLine()) != null)
             {
@@ -43,7 +47,7 @@ public static class FileIpcEventSource
                 }
                 catch { }
             }
-            _readOffset = fs.Position;
+            _readOffset += complete;
         }
         catch { /* best-effort */ }
     }

@@ -26,6 +26,7 @@ public sealed class QualabexWebSocketClient : IDisposable
         if (string.IsNullOrEmpty(_api.AccessToken)) return;
         _ws?.Dispose();
         _cts?.Cancel();
+        _cts?.Dispose();
 
         _ws = new ClientWebSocket();
         _ws.Options.SetRequestHeader("Authorization",
@@ -40,13 +41,18 @@ public sealed class QualabexWebSocketClient : IDisposable
     {
         if (_ws == null) return;
         var buffer = new byte[8192];
+        var message = new MemoryStream();
         while (_ws.State == WebSocketState.Open && !ct.IsCancellationRequested)
         {
             try
             {
                 var result = await _ws.ReceiveAsync(new ArraySegment<byte>(buffer), ct);
                 if (result.MessageType == WebSocketMessageType.Close) break;
-                var json = Encoding.UTF8.GetString(buffer, 0, result.Count);
+                // A message larger than the buffer, or sent in fragments, is parsed once whole.
+                message.Write(buffer, 0, result.Count);
+                if (!result.EndOfMessage) continue;
+                var json = Encoding.UTF8.GetString(message.GetBuffer(), 0, (int)message.Length);
+                message.SetLength(0);
                 using var doc = JsonDocument.Parse(json);
                 var root = doc.RootElement;
                 var type = root.TryGetProperty("type", out var t) ? t.GetString() ?? "" : "";
@@ -66,6 +72,7 @@ public sealed class QualabexWebSocketClient : IDisposable
     public void Dispose()
     {
         _cts?.Cancel();
+        _cts?.Dispose();
         _ws?.Dispose();
     }
 }

@@ -134,6 +134,10 @@ public sealed class UpdateService
                     await _api.CopyDownloadToAsync(file.DownloadUrl, outFile, ct);
                     applied++;
                 }
+
+                // 与整包安装相同：新的 config.xml 覆盖本地 MD5 比较基准
+                if (file.RelativePath == "config.xml" && File.Exists(destPath))
+                    File.Copy(destPath, LocalConfigPath, overwrite: true);
             }
 
             return new UpdateApplyResult
@@ -152,8 +156,8 @@ public sealed class UpdateService
     /// <summary>一键：检查 → 下载 → 安装。</summary>
     public async Task<UpdateApplyResult> DownloadAndApplyAsync(UpdateCheckResult check, CancellationToken ct = default)
     {
-        // 优先增量更新：有 delta files 时直接应用
-        if (check.DeltaFiles is { Count: > 0 })
+        // 优先增量更新：有更新且有 delta files 时直接应用
+        if (check.HasUpdate && check.DeltaFiles is { Count: > 0 })
         {
             return await ApplyDeltaAsync(check.DeltaFiles, ct: ct);
         }

@@ -263,7 +263,7 @@ public static class IpcBusinessDispatcher
         }
 
         // V4 §1.3：导入 / 纵断 / 工程量计算
-        if (name.Contains("IMPORT", StringComparison.Ordinal))
+        if (name.Contains("IMPORT", StringComparison.Ordinal) && name != "LS_CANAL_IMPORT_PLANE_LEVEL")
         {
             return BuildImportResult(name, p);
         }
@@ -1235,10 +1235,10 @@ public static class IpcBusinessDispatcher
     {
         if (p.TryGetProperty("cells", out var cellsEl) && cellsEl.ValueKind == JsonValueKind.Array && cellsEl.GetArrayLength() > 0)
         {
-            var cells = new List<(double Ground, double Design)>();
+            var cells = new List<(double Design, double Existing)>();
             foreach (var cell in cellsEl.EnumerateArray())
             {
-                cells.Add((GetDouble(cell, "ground", 100.0), GetDouble(cell, "design", 100.3)));
+                cells.Add((GetDouble(cell, "design", 100.3), GetDouble(cell, "ground", 100.0)));
             }
 
             return GbntEarth.ComputeGrid(
@@ -1479,7 +1479,7 @@ public static class IpcBusinessDispatcher
             {
                 sections.Add(new CanalAlignService.SectionRef(
                     GetString(item, "id", $"S{i++}"),
-                    GetDouble(item, "centerX", i * 50),
+                    GetDouble(item, "centerX", (i - 1) * 50), // i was counted up for the id, so the first section sits at 0
                     GetDouble(item, "invertY", 100)));
             }
         }
@@ -1584,7 +1584,7 @@ public static class IpcBusinessDispatcher
             entityType = def.EntityType ?? "Elevation",
             entityHandle = (status == "realcad" ? "CAD" : "SIM") + (def.EntityType ?? "Elevation"),
             height = naturalHeight,
-            heightDelta = GetDouble(p, "heightDelta", 0),
+            heightDelta = def.Name == "LS_GBNT_HEIGHT_SET" ? GetDouble(p, "heightDelta", 0) : GetDouble(p, "heightDelta", 0.5),
             x = GetDouble(p, "x", 0),
             y = GetDouble(p, "y", 0),
             payload = ipc

@@ -89,12 +89,12 @@ public sealed class LsIpcClient : IAsyncDisposable
 
     private async Task<JsonDocument> SendRawAsync(string json, CancellationToken ct)
     {
-        if (_pipe == null || !_pipe.IsConnected)
-            throw new InvalidOperationException("Not connected to CAD");
-
         await _lock.WaitAsync(ct);
         try
         {
+            // Checked under the lock, since a send that failed before may have disconnected.
+            if (_pipe == null || !_pipe.IsConnected)
+                throw new InvalidOperationException("Not connected to CAD");
             var bytes = Encoding.UTF8.GetBytes(json);
             var lenPrefix = new byte[4];
             // A frame is a 4-byte little-endian length followed by UTF-8 bytes. A 300-byte body
@@ -116,10 +116,11 @@ public sealed class LsIpcClient : IAsyncDisposable
             await ReadExactAsync(_pipe, payload, ct);
             return JsonDocument.Parse(payload);
         }
-        catch (IOException)
+        catch (Exception e) when (e is IOException or OperationCanceledException or InvalidDataException)
         {
             // EndOfStreamException derives from IOException, so a pipe closed mid-read also drops
-            // the connection.
+            // the connection. A cancelled send or a bad length prefix leaves the frame half read,
+            // so they drop it too.
             Disconnect();
             throw;
         }

@@ -11,14 +11,14 @@ public sealed class PdfPrintService
     public static string? ResolvePc3Path()
     {
         // Lookup order is the QUATENO_PLUGIN_HOME folder, then four levels above the binary folder,
-        // then the working directory. The first existing file wins, and the result is null when
+        // then the working directory, each in resources/plotters. The first existing file wins, and the result is null when
         // none exists.
         var home = Environment.GetEnvironmentVariable("QUATENO_PLUGIN_HOME");
         var candidates = new[]
         {
             home is null ? null : Path.Combine(home, "resources", "plotters", "HDG_PDF.pc3"),
-            Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "resources", "HDG_PDF.pc3")),
-            Path.GetFullPath(Path.Combine(Directory.GetCurrentDirectory(), "resources", "HDG_PDF.pc3")),
+            Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "resources", "plotters", "HDG_PDF.pc3")),
+            Path.GetFullPath(Path.Combine(Directory.GetCurrentDirectory(), "resources", "plotters", "HDG_PDF.pc3")),
         };
         return candidates.FirstOrDefault(p => p is not null && File.Exists(p));
     }

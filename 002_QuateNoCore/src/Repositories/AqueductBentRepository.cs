@@ -39,13 +39,13 @@ public sealed class AqueductBentRepository
         if (row.Id > 0)
         {
             using var cmd = conn.CreateCommand();
-            // A local edit bumps version by one. dirty_flag is taken from the row as given, so the
-            // caller decides whether the change is queued for upload.
+            // A local edit bumps version by one and is always queued for upload, whatever flag the
+            // row was loaded with.
             cmd.CommandText = "UPDATE ls_aqueduct_bent SET name=$name, type=$type, data_json=$data, dirty_flag=$dirty, version=version+1, update_date=datetime('now') WHERE id=$id";
             cmd.Parameters.AddWithValue("$name", row.Name);
             cmd.Parameters.AddWithValue("$type", (object?)row.Type ?? DBNull.Value);
             cmd.Parameters.AddWithValue("$data", row.DataJson);
-            cmd.Parameters.AddWithValue("$dirty", row.DirtyFlag);
+            cmd.Parameters.AddWithValue("$dirty", 1);
             cmd.Parameters.AddWithValue("$id", row.Id);
             cmd.ExecuteNonQuery();
             return row.Id;

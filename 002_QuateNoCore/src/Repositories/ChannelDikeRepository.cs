@@ -52,11 +52,11 @@ public sealed class ChannelDikeRepository
         {
             using var cmd = conn.CreateCommand();
             // project_id is not in the SET list, so a local edit never moves a dike to another
-            // project. version goes up by one, and dirty_flag comes from the row.
+            // project. version goes up by one, and the edit is always queued for upload.
             cmd.CommandText = "UPDATE ls_channel_dike SET channel_name=$name, dike_info_json=$data, dirty_flag=$dirty, version=version+1, update_date=datetime('now') WHERE id=$id";
             cmd.Parameters.AddWithValue("$name", row.ChannelName);
             cmd.Parameters.AddWithValue("$data", row.DikeInfoJson);
-            cmd.Parameters.AddWithValue("$dirty", row.DirtyFlag);
+            cmd.Parameters.AddWithValue("$dirty", 1);
             cmd.Parameters.AddWithValue("$id", row.Id);
             cmd.ExecuteNonQuery();
             return row.Id;

@@ -152,7 +152,7 @@ public sealed class AppFacade : IAsyncDisposable
         // sees every non-null view as moved.
         if (mode == "none") { _lastCadViewport = _lastMapViewport = null; return; }
 
-        var cadResp = await Ipc.SendCommandAsync("LS_CADMAP_SYNC_VIEWPORT", new { }, ct);
+        using var cadResp = await Ipc.SendCommandAsync("LS_CADMAP_SYNC_VIEWPORT", new { }, ct);
         double[]? cadView = null;
         // GetProperty throws if "data" lacks any of minX, minY, maxX or maxY, and GetDouble throws
         // if a value is not a number.
@@ -181,13 +181,13 @@ public sealed class AppFacade : IAsyncDisposable
         // pass, the map wins and CAD is moved. The else means at most one side is pushed per pass.
         if ((mode is "cadFollowsMap" or "mutual") && mapMoved && mapView is not null)
         {
-            await Ipc.SendCommandAsync("LS_CADMAP_MATCH_VIEW",
-                new { minX = mapView[0], minY = mapView[1], maxX = mapView[2], maxY = mapView[3] }, ct);
+            (await Ipc.SendCommandAsync("LS_CADMAP_MATCH_VIEW",
+                new { minX = mapView[0], minY = mapView[1], maxX = mapView[2], maxY = mapView[3] }, ct)).Dispose();
             // CAD's viewport is read again after the match so the stored CAD signature is the
             // extent CAD now reports. Keeping the old signature would make the next pass see CAD
             // as moved and, in "mutual" mode, push it back to the map.
-            cadResp = await Ipc.SendCommandAsync("LS_CADMAP_SYNC_VIEWPORT", new { }, ct);
-            if (cadResp?.RootElement.TryGetProperty("data", out var movedView) == true)
+            using var movedResp = await Ipc.SendCommandAsync("LS_CADMAP_SYNC_VIEWPORT", new { }, ct);
+            if (movedResp?.RootElement.TryGetProperty("data", out var movedView) == true)
             {
                 cadView = new[] { movedView.GetProperty("minX").GetDouble(), movedView.GetProperty("minY").GetDouble(),
                     movedView.GetProperty("maxX").GetDouble(), movedView.GetProperty("maxY").GetDouble() };
@@ -274,7 +274,8 @@ public sealed class AppFacade : IAsyncDisposable
             throw new InvalidOperationException($"模块 {template.Module} 未授权");
 
         // This throws JsonException when ParameterJson is not valid JSON.
-        var paramsEl = JsonDocument.Parse(template.ParameterJson).RootElement;
+        using var paramsDoc = JsonDocument.Parse(template.ParameterJson);
+        var paramsEl = paramsDoc.RootElement;
         // The parameters are embedded as a JSON value, not a string. The insert point is always
         // the origin.
         using var wrap = JsonDocument.Parse(JsonSerializer.Serialize(
@@ -402,8 +403,10 @@ public sealed class AppFacade : IAsyncDisposable
 
     public async ValueTask DisposeAsync()
     {
-        // CadMapService.Shared 是进程级单例，释放时清除本实例注入的落图回调。
+        // CadMapService.Shared 是进程级单例，释放时清除本实例注入的落图、联动与接收判断回调。
         CadMap.ApplyMapToCadAsync = null;
+        CadMap.FollowViewportAsync = null;
+        CadMap.CanReceiveMapToCad = null;
         // The WebSocket client is disposed before Api, which it was built from.
         WebSocket?.Dispose();
         Api.Dispose();

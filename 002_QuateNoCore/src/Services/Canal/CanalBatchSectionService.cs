@@ -37,8 +37,9 @@ public sealed class CanalBatchSectionService
             // The type comes from the catalog key first, then the JSON "sectionType", then
             // "trapezoid".
             var sectionType = catalogKey ?? ReadJsonString(tpl.ParameterJson, "sectionType") ?? "trapezoid";
-            // Missing keys, non-numeric values or unparsable JSON fall back to these defaults.
-            var bottomWidth = ReadJsonDouble(tpl.ParameterJson, "bottomWidth", 2d);
+            // Missing keys, non-numeric values or unparsable JSON fall back to these defaults. A
+            // U-channel stores its width as innerWidth.
+            var bottomWidth = ReadJsonDouble(tpl.ParameterJson, "bottomWidth", ReadJsonDouble(tpl.ParameterJson, "innerWidth", 2d));
             var depth = ReadJsonDouble(tpl.ParameterJson, "depth", 1.5);
             var sideSlope = ReadJsonDouble(tpl.ParameterJson, "sideSlope", 1.5);
 

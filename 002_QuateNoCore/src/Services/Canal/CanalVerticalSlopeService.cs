@@ -37,16 +37,23 @@ public sealed class CanalVerticalSlopeService
                     // anchor on one side, so it stays NaN.
                     if (prev.n != null && next.n != null)
                     {
-                        // The ratio uses row positions, not chainage. With known rows at index 2
-                        // and 6, row 3 gets 0.25 of the span even if the stations are unevenly
-                        // spaced.
-                        var ratio = (double)(i - prev.i) / (next.i - prev.i);
+                        // The ratio is taken along the survey chainage, so unevenly spaced
+                        // stations get their own share of the span. Without survey chainages it
+                        // falls back to row positions.
+                        var span = next.n.SurveyChainage - prev.n.SurveyChainage;
+                        var ratio = Math.Abs(span) > 1e-9 && !double.IsNaN(result[i].SurveyChainage)
+                            ? (result[i].SurveyChainage - prev.n.SurveyChainage) / span
+                            : (double)(i - prev.i) / (next.i - prev.i);
                         var dc = prev.n.DesignChainage + ratio * (next.n.DesignChainage - prev.n.DesignChainage);
                         var di = prev.n.DesignInvert + ratio * (next.n.DesignInvert - prev.n.DesignInvert);
                         var ge = prev.n.GroundElev + ratio * (next.n.GroundElev - prev.n.GroundElev);
-                        // This also overwrites the row's existing ground level and invert, not
-                        // just the missing chainage.
-                        result[i] = result[i] with { DesignChainage = dc, DesignInvert = di, GroundElev = ge };
+                        // A ground level or invert the row already has is kept.
+                        result[i] = result[i] with
+                        {
+                            DesignChainage = dc,
+                            DesignInvert = double.IsNaN(result[i].DesignInvert) ? di : result[i].DesignInvert,
+                            GroundElev = double.IsNaN(result[i].GroundElev) ? ge : result[i].GroundElev
+                        };
                     }
                 }
             }
@@ -116,7 +123,7 @@ public sealed class CanalVerticalSlopeService
             sb.Append(',');
             sb.Append(',');
             sb.Append(',');
-            sb.Append(n.Remark).AppendLine();
+            sb.Append(n.Remark.IndexOfAny([',', '"', '\r', '\n']) >= 0 ? "\"" + n.Remark.Replace("\"", "\"\"") + "\"" : n.Remark).AppendLine();
         }
         return sb.ToString();
     }

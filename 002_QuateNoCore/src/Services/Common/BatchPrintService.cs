@@ -212,7 +212,9 @@ public sealed class BatchPrintService
             Directory.CreateDirectory(dir);
         // Only these five columns are written. Landscape and Pc3Path stay out of the CSV.
         var lines = new List<string> { "sheetNo,drawingName,printer,paperSize,fileName" };
-        lines.AddRange(jobs.Select(j => $"{j.SheetNo},{j.DrawingName},{j.Printer},{j.PaperSize},{j.FileName}"));
+        // A field holding a comma, quote or line break is quoted, its quotes doubled.
+        static string Csv(string? v) => v is not null && v.IndexOfAny([',', '"', '\r', '\n']) >= 0 ? "\"" + v.Replace("\"", "\"\"") + "\"" : v ?? "";
+        lines.AddRange(jobs.Select(j => $"{j.SheetNo},{Csv(j.DrawingName)},{Csv(j.Printer)},{Csv(j.PaperSize)},{Csv(j.FileName)}"));
         File.WriteAllLines(finalPath, lines);
         return finalPath;
     }

@@ -12,7 +12,7 @@ public sealed class HdmExportService
 {
     public sealed record HdmOffset(double Offset, double Elev);
 
-    public sealed record HdmStation(double Chainage, IReadOnlyList<HdmOffset> Offsets, double CenterElev);
+    public sealed record HdmStation(double Chainage, IReadOnlyList<HdmOffset> Offsets, double CenterElev, double? GroundElev = null);
 
     public object ExportHdm(string format, int rowCount = 10, bool planeMode = false, string? outputPath = null)
         => ExportSynthetic(format, rowCount, planeMode, outputPath);
@@ -70,8 +70,8 @@ public sealed class HdmExportService
             .Select(g =>
             {
                 var list = g.OrderBy(p => p.Offset).ToList();
-                // Centre elevation comes from the middle sample by offset. With an even count the
-                // upper middle is used, for example index 2 of 4.
+                // Centre design and ground elevations come from the middle sample by offset. With an
+                // even count the upper middle is used, for example index 2 of 4.
                 var mid = list[list.Count / 2];
                 var offsets = list.Select(p => new HdmOffset(p.Offset, p.Design)).ToList();
                 if (offsets.All(o => Math.Abs(o.Offset) > 1e-6))
@@ -79,7 +79,7 @@ public sealed class HdmExportService
                     offsets.Insert(0, new HdmOffset(0, mid.Design)); // 保证里程 0 点（offset=0）
                 }
 
-                return new HdmStation(g.Key, offsets, mid.Design);
+                return new HdmStation(g.Key, offsets, mid.Design, mid.Elev);
             }).OrderBy(s => s.Chainage).ToList();
         return Write(stations, planeMode: true, outputPath, synthetic: false);
     }
@@ -186,7 +186,7 @@ public sealed class HdmExportService
             sb.Append("chainage,groundElev,designElev\n");
             foreach (var s in stations)
             {
-                sb.Append(Inv(s.Chainage)).Append(',').Append(Inv(s.CenterElev)).Append(',').Append(Inv(s.CenterElev)).Append('\n');
+                sb.Append(Inv(s.Chainage)).Append(',').Append(Inv(s.GroundElev ?? s.CenterElev)).Append(',').Append(Inv(s.CenterElev)).Append('\n');
             }
 
             File.WriteAllText(outputPath, sb.ToString(), Encoding.UTF8);
@@ -229,7 +229,7 @@ public sealed class HdmExportService
             exportedRows = stations.Count,
             filePath = outputPath,
             csvPath = planeMode ? outputPath : csvPath,
-            rows = stations.Select(s => new { chainage = s.Chainage, groundElev = s.CenterElev, designElev = s.CenterElev }).ToArray(),
+            rows = stations.Select(s => new { chainage = s.Chainage, groundElev = s.GroundElev ?? s.CenterElev, designElev = s.CenterElev }).ToArray(),
         };
     }
 

@@ -1,9 +1,11 @@
 using System.Globalization;
 using System.IO;
+using System.Text;
 using System.Text.Json;
 using QuateNo.Core.Models;
 using QuateNo.Core.Services.Canal;
 using ClosedXML.Excel;
+using ExcelDataReader;
 
 namespace QuateNo.Core.Services.Excel;
 
@@ -22,7 +24,8 @@ public sealed class CanalExcelImportService
         string extension = Path.GetExtension(filePath).ToLowerInvariant();
         return extension switch
         {
-            ".xlsx" or ".xls" => ParseRows(ReadXlsxLines(filePath), 0),
+            ".xlsx" => ParseRows(ReadXlsxLines(filePath), 0),
+            ".xls" => ParseRows(ReadXlsLines(filePath), 0),
             ".csv" or ".txt" or ".tsv" => ParseContent(File.ReadAllText(filePath), 0),
             _ => throw new NotSupportedException("不支持的文件格式: " + extension)
         };
@@ -135,17 +138,41 @@ public sealed class CanalExcelImportService
             double chainage = CanalCatalog.ParseChainage(cols[0]);
             // A missing or non-numeric invert falls back to 100.
             double invert = cols.Length > 1 && double.TryParse(cols[1], NumberStyles.Float, CultureInfo.InvariantCulture, out double parsed) ? parsed : 100d;
+            // An unreadable chainage falls back to RowIndex·20, as TryFromDbRow reads it back.
             list.Add(new CanalSectionRow
             {
-                RowIndex = index++,
+                RowIndex = index,
                 SurveyChainage = double.IsNaN(chainage) ? index * 20d : chainage,
                 DesignChainage = double.IsNaN(chainage) ? index * 20d : chainage,
                 DesignInvert = invert,
                 OriginalInvert = invert,
                 LegacyTwoColumn = true
             });
+            index++;
         }
         return list;
+    }
+
+    /// <summary>
+    /// The legacy binary workbook is read with the same rules as ReadXlsxLines: the first sheet,
+    /// rows with any content, at least nine trimmed cells.
+    /// </summary>
+    private static List<string[]> ReadXlsLines(string filePath)
+    {
+        // The binary format stores its text in Windows code pages.
+        Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+        using FileStream stream = File.OpenRead(filePath);
+        using IExcelDataReader reader = ExcelReaderFactory.CreateBinaryReader(stream);
+        List<string[]> lines = new();
+        while (reader.Read())
+        {
+            string[] cells = new string[Math.Max(9, reader.FieldCount)];
+            for (int i = 0; i < cells.Length; i++)
+                cells[i] = i < reader.FieldCount ? Convert.ToString(reader.GetValue(i), CultureInfo.InvariantCulture)?.Trim() ?? "" : "";
+            if (cells.Any(c => c.Length > 0))
+                lines.Add(cells);
+        }
+        return lines;
     }
 
     public IReadOnlyList<CanalSectionRow> Interpolate(IReadOnlyList<CanalSectionRow> rows)

@@ -66,7 +66,7 @@ public sealed class GbntPlotSplitService
         }
         double partArea = area / targetCount;
         return Enumerable.Range(0, targetCount)
-            .Select(i => new PlotPart(i, partArea, $"{{\"index\":{i},\"area\":{partArea}}}"))
+            .Select(i => new PlotPart(i, partArea, FormattableString.Invariant($"{{\"index\":{i},\"area\":{partArea}}}")))
             .ToList();
     }
 
