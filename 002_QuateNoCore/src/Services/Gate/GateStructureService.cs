@@ -57,7 +57,7 @@ public sealed class GateStructureService
         // 抗倾覆：计入下游水深 hd
         var zU = hu + hd > 1e-9 ? (hu * hu + hu * hd + hd * hd) / (3 * (hu + hd)) : hu / 3;
         // Centroid of the trapezoidal uplift diagram, measured from the upstream edge. With pD = 0
-        // it is bf/3. With pU = pD it is bf/2, which equals xC, so uplift adds no moment.
+        // it is bf/3. With pU = pD it is bf/2, which equals xC.
         var xU = pU + pD > 1e-9 ? bf * (2 * pD + pU) / (3 * (pU + pD)) : bf * 0.5;
         var xC = bf / 2;
         var mStab = gTotal * xC;

@@ -132,7 +132,7 @@ public static class RcFlexure
         {
             var asPerLeg = Math.PI * d * d / 4.0;
             var n = 2;
-            // Two legs always. Example: 1271 mm²/m gives Φ8 at 79 mm (rejected), then Φ10 at 124
+            // Two legs to start. Example: 1271 mm²/m gives Φ8 at 79 mm (rejected), then Φ10 at 124
             // mm.
             var sp = n * asPerLeg / asvMm * 1000.0;
             if ((sp >= 80 && sp <= 250) || d == 12)
