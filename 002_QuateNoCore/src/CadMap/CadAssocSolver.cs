@@ -134,25 +134,24 @@ public static class CadAffineSolver
     {
         int n = src.Length;
         double sxx = 0, sxy = 0, sx = 0, syy = 0, sy = 0;
-        double rxrow = n; // Σ1
-        double srx = 0, sry = 0, sxp = 0, srxy = 0, sryy = 0, sor = 0;
+        double sxXp = 0, syXp = 0, sXp = 0, sxYp = 0, syYp = 0, sYp = 0;
         for (int i = 0; i < n; i++)
         {
             var (x, y) = src[i];
             var (xp, yp) = dst[i];
             sxx += x * x; sxy += x * y; sx += x;
             syy += y * y; sy += y;
-            srx += x * xp; sry += y * xp; sxp += xp;
-            srxy += x * yp; sryy += y * yp; sor += yp;
+            sxXp += x * xp; syXp += y * xp; sXp += xp;
+            sxYp += x * yp; syYp += y * yp; sYp += yp;
         }
 
         // 法方程：[sxx, sxy, sx; sxy, syy, sy; sx, sy, n] · [a, b, c]' = [Σx·x', Σy·x', Σx']'
-        var M = new[] { new[] { sxx, sxy, sx }, new[] { sxy, syy, sy }, new[] { sx, sy, rxrow } };
-        var bx = new[] { srx, sry, sxp };
-        var row1 = Solve3(M, bx);
+        var M = new[] { new[] { sxx, sxy, sx }, new[] { sxy, syy, sy }, new[] { sx, sy, n } };
+        var rhsX = new[] { sxXp, syXp, sXp };
+        var row1 = Solve3(M, rhsX);
 
         // Y 行同系数矩阵 M，右侧向量 [Σx·y', Σy·y', Σy']
-        var rhsY = new[] { srxy, sryy, sor };
+        var rhsY = new[] { sxYp, syYp, sYp };
         var row2 = Solve3(M, rhsY);
 
         return [row1[0], row1[1], row1[2], row2[0], row2[1], row2[2]];

@@ -4,8 +4,8 @@ using QuateNo.Core.Cad;
 namespace QuateNo.Core.CadMap;
 
 /// <summary>
-/// 地图桥接应用服务：连接、握手、关联点校验、选择集推送、instance-pull、视口/底图/DEM、集成验算落地（M5）、
-/// 心跳维持 + pendingMapToCad 拉取 + MapToCadReady 事件（M3）。
+/// 地图桥接应用服务：连接、握手、关联点校验、选择集推送、instance-pull、视口/底图/DEM、集成验算落地、
+/// 心跳维持 + pendingMapToCad 拉取 + MapToCadReady 事件。
 /// </summary>
 public sealed class CadMapService : IDisposable
 {

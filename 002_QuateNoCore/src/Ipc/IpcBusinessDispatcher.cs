@@ -89,7 +89,7 @@ public static class IpcBusinessDispatcher
     static readonly HydraulicRcService HydRc = new();
 
     /// <summary>
-    /// V4：为 PDF 出图类 IPC 命令补充或修正 drawOps（Cross-39）。
+    /// 为 PDF 出图类 IPC 命令补充或修正 drawOps。
     /// </summary>
     public static object AttachDrawOpsIfNeeded(string commandName, object result, JsonElement? paramsEl = null)
     {
@@ -250,7 +250,7 @@ public static class IpcBusinessDispatcher
             return DispatchCadMap(name, p);
         }
 
-        // #42：Geo-Yst 计算第一子集
+        // Geo-Yst 计算
         if (CalcCatalog.IsGeoYstCommand(name))
         {
             return AttachRealCadMeta(def, CalcCatalog.Dispatch(name, p));
@@ -262,7 +262,7 @@ public static class IpcBusinessDispatcher
             return BuildEntityResult(def, p);
         }
 
-        // V4 §1.3：导入 / 纵断 / 工程量计算
+        // 导入 / 纵断 / 工程量计算
         if (name.Contains("IMPORT", StringComparison.Ordinal) && name != "LS_CANAL_IMPORT_PLANE_LEVEL")
         {
             return BuildImportResult(name, p);
@@ -338,7 +338,7 @@ public static class IpcBusinessDispatcher
             case "LS_HDM_EXPORT_PLANE":
                 return BuildHdmResult(p, planeMode: true);
 
-            // V4 §1.4：地面线 / 辅助线
+            // 地面线 / 辅助线
             case "LS_GROUND_LINE_EXPORT":
                 return Ground.BuildGroundSurface("COM", 0, GetDouble(p, "length", 1000),
                     GetInt(p, "pointCount", 20));
@@ -505,7 +505,7 @@ public static class IpcBusinessDispatcher
             throw new InvalidOperationException("templateId is required");
         }
 
-        // GBNT 一体式 / 分体式（recalc-R01）
+        // GBNT 一体式 / 分体式
         if (def.Name == "LS_GBNT_CROSS_SECTION" && GetBool(p, "monomer", false))
         {
             return BuildGbntMonomerResult(def, p);
@@ -882,7 +882,7 @@ public static class IpcBusinessDispatcher
             sectionType,
             profileCount = profile.Count,
             polyline,
-            // PQ/HD/GD 仪表器只读（recalc-R01）
+            // PQ/HD/GD 仪表器只读
             river = def.EntityType == "RiverSection" ? River.BuildSectionParams(bottomWidth, depth2, sideSlope) : null,
             pipeline = def.EntityType == "PipelineSection" ? Pipeline.BuildSectionParams(GetDouble(p, "diameter", bottomWidth), depth2) : null
         };
@@ -1743,7 +1743,7 @@ public static class IpcBusinessDispatcher
             throw new InvalidOperationException($"未知 HDM mode: {mode}（允许 fromCross / fromPlane / synthetic）");
         }
 
-        // #46：synthetic 桩级保留，显式传入
+        // synthetic 桩级保留，显式传入
         return Hdm.ExportHdm("hdm", GetInt(p, "exportedRows", 10), planeMode, outputPath);
     }
 

@@ -13,7 +13,7 @@ namespace QuateNo.Core.Services.Aqueduct
 
         public object BuildBentParams(double columnHeight, double footingWidth)
         {
-            // FIX-021: 普通Bent状態も永続化（DB接続不可時はスキップ）
+            // 普通Bent状態も永続化（DB接続不可時はスキップ）
             long recordId = 0;
             try
             {
@@ -34,7 +34,7 @@ namespace QuateNo.Core.Services.Aqueduct
 
         public object BuildPreview(double span, double width, double height)
         {
-            // FIX-021: プレビューに保存済みBent件数を反映
+            // プレビューに保存済みBent件数を反映
             int storedRecords = 0;
             try
             {

@@ -84,7 +84,7 @@ public sealed class AqueductStructureService
             asLong * 1e6,
             longBars,
             L,
-            longBars.AsProvMm2 * 1e-6 * L * 7850);
+            longBars.AsProvMm2 * 1e-6 * L * RcFlexure.SteelDensityKgM3);
 
         // 槽底板横向筋（简支单向板）：按跨度 B 计算板弯矩 M_floor = (p_floor·B²)/8
         // p_floor = γ_c·tf + γ_w·dw (板上荷载)

@@ -5,8 +5,8 @@ using static QuateNo.Core.Services.Rc.RcFlexure;
 namespace QuateNo.Core.Services.Aqueduct;
 
 /// <summary>
-/// S14 倒虹吸——有压圆管管身沿程损失 + 进出口/弯头局部损失（校核上下游落差），
-/// 设计水头下管壁环向抗拉（按高向承压状态估算）配筋与弯剪扭。（方案 §13 S14）
+/// 倒虹吸——有压圆管管身沿程损失 + 进出口/弯头局部损失（校核上下游落差），
+/// 设计水头下管壁环向抗拉（按高向承压状态估算）配筋与弯剪扭。
 /// </summary>
 public sealed class InvertedSiphonService
 {
@@ -44,11 +44,11 @@ public sealed class InvertedSiphonService
         // With the defaults, H = 2 + 1.75 + 1.8 = 5.55 m.
         double h = Math.Max(0, input.Cover) + drop * 0.5 + d;                            // 设计内水头 H = 覆土 + ΔH/2 + D（高向承压状态）
         // With the defaults, N = 9.81 × 5.55 × 1.8 / 2 ≈ 49.0 kN/m.
-        double ncol = G * h * d / 2;                                                     // 环向通用内力 N = γhD/2（γ 取 9.81 kN/m³）
+        double hoopForce = G * h * d / 2;                                                // 环向通用内力 N = γhD/2（γ 取 9.81 kN/m³）
         // 360 MPa is 360000 kN/m², so the result is in m² per metre. 49.0 kN/m gives about 1.36e-4
         // m², or 136 mm².
-        double an = ncol / 360000;                                                       // 环向面配筋等效 Asreq ≈ N/fy（fy=360 MPa）
-        MemberRebar ring = Member("倒虹吸管环向", ncol * ti * 0.15, 1, ti, Math.PI * d); // 管壁按环向配筋（单位广度 = 周长；M 由附加偏心 N·ti 的 15% 折算）
+        double an = hoopForce / FyHrb400KPa;                                             // 环向面配筋等效 Asreq ≈ N/fy（fy=360 MPa）
+        MemberRebar ring = Member("倒虹吸管环向", hoopForce * ti * 0.15, 1, ti, Math.PI * d); // 管壁按环向配筋（单位广度 = 周长；M 由附加偏心 N·ti 的 15% 折算）
 
         // The member result is in mm², so it is divided by 1e6 to match an. The larger of the
         // direct-tension area and the member area governs.
@@ -58,12 +58,12 @@ public sealed class InvertedSiphonService
         // mm², so the spec and the area agree.
         MemberRebar ringFin = ring with { Layout = ringLayout, AsReqMm2 = asR * 1_000_000 }; // 以质量化配筋为准
 
-        BstRebar bst = Combined("管身", ncol * ti * 0.15, ncol * 0.20, ncol * ti * 0.05, 1, ti, len); // 管壁弯剪扭（箍筋）
+        BstRebar bst = Combined("管身", hoopForce * ti * 0.15, hoopForce * 0.20, hoopForce * ti * 0.05, 1, ti, len); // 管壁弯剪扭（箍筋）
 
         string rep = $"倒虹吸计算书（管身 Manning + 局部损失 + 环向配筋，C30/HRB400）\n" +
                      $"Q={q:0.###} m³/s，D={d:0.###} m，L={len:0.###} m，V={v:0.###} m/s\n" +
                      $"沿程 hf={hf:0.###} m，局部 {hj:0.###} m，需水头 {ht:0.###} m，可用落差 {drop:0.###} m（{(okH ? "满足" : "不满足")}）\n" +
-                     $"设计水头 {h:0.###} m，环向 N={ncol:0.###} kN/m，{ringFin.Layout.Spec}\n" +
+                     $"设计水头 {h:0.###} m，环向 N={hoopForce:0.###} kN/m，{ringFin.Layout.Spec}\n" +
                      $"管壁弯剪扭 {bst.Note}";
 
         object[] drawName = DrawOpsBuilder.StructureRebarSketch("倒虹吸", new[]
@@ -84,11 +84,11 @@ public sealed class InvertedSiphonService
 
         // The overall section width is the outer diameter D + 2·wall.
         object[] drawSec = DrawOpsBuilder.SectionRebarDetail("倒虹吸截面", d + 2 * ti, ti,
-            new[] { ringFin.Layout.Spec, bst.Stirrup.Spec, $"N={ncol:0.#}kN/m" },
+            new[] { ringFin.Layout.Spec, bst.Stirrup.Spec, $"N={hoopForce:0.#}kN/m" },
             ringFin.Layout.Spec, ringFin.Layout.Spec, bst.Stirrup.Spec);
 
         // DrawOps holds the profile sketch ops first, then the section detail ops.
-        return new Result(v, hf, hj, ht, okH, ncol, ringFin, bst.Stirrup, rep,
+        return new Result(v, hf, hj, ht, okH, hoopForce, ringFin, bst.Stirrup, rep,
             drawName.Concat(drawSec).ToArray());
     }
 

@@ -4,7 +4,7 @@ using QuateNo.Core.Services.Rc;
 
 namespace QuateNo.Core.Services.Bridge;
 
-/// <summary>方案路线「简支梁桥」：横向分布系数法 + qL²/8。</summary>
+/// <summary>简支梁桥：横向分布系数法 + qL²/8。</summary>
 public sealed class BeamBridgeService
 {
     /// <param name="Span">计算跨径 L（m）。</param>

@@ -53,7 +53,7 @@ public sealed class CulvertStructureService
         var elev = new[] { new[] { 0.0, 0.0, 0.0 }, new[] { outerW, 0.0, 0.0 }, new[] { outerW, outerH, 0.0 }, new[] { 0.0, outerH, 0.0 }, new[] { 0.0, 0.0, 0.0 } };
         var bars = CulvertBars(l0, h, t);
         var marks = parts.Select(m => $"{m.Name} {m.Layout.Spec} {m.WeightKg:0.#}kg").ToArray();
-        var croSta = new[] { new[] { 0.0, 0.0, 0.0 }, new[] { outerW * 2, 0.0, 0.0 }, new[] { outerW * 2, outerH, 0.0 }, new[] { 0.0, outerH, 0.0 }, new[] { 0.0, 0.0, 0.0 } };
+        var sectionOutline = new[] { new[] { 0.0, 0.0, 0.0 }, new[] { outerW * 2, 0.0, 0.0 }, new[] { outerW * 2, outerH, 0.0 }, new[] { 0.0, outerH, 0.0 }, new[] { 0.0, 0.0, 0.0 } };
         // The fourth spec repeats the wall spec, so the specs line up one-to-one with the four
         // bars from CulvertBars.
         var ops = DrawOpsBuilder.StructureDetail(
@@ -61,7 +61,7 @@ public sealed class CulvertStructureService
             elev,
             bars,
             marks,
-            croSta,
+            sectionOutline,
             null,
             new[] { $"B={outerW:0.##}m", $"H={outerH:0.##}m", $"壁厚 t={t:0.##}m", $"覆土 {cover:0.##}m", $"保护层 {40.0:0}mm" },
             new[] { topPart.Layout.Spec, bottomPart.Layout.Spec, wallPart.Layout.Spec, wallPart.Layout.Spec },

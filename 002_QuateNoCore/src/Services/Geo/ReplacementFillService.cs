@@ -3,7 +3,7 @@ using QuateNo.Core.Services.Rc;
 
 namespace QuateNo.Core.Services.Geo;
 
-/// <summary>0.1.3 换填垫层最小真实可算：承载力修正 faz = fak + ηd·γ·(d−0.5) 与下卧层应力扩散沉降（垫层内 p0 不变）。</summary>
+/// <summary>换填垫层：承载力修正 faz = fak + ηd·γ·(d−0.5) 与下卧层应力扩散沉降（垫层内 p0 不变）。</summary>
 public sealed class ReplacementFillService
 {
     public const double DepthFactor = 1.0; // η：基础埋深修正系数。

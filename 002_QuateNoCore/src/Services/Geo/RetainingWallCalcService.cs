@@ -82,18 +82,15 @@ public sealed class RetainingWallCalcService
         double meanPressure = b > 1e-9 ? wallWeight / b : 0;
         double sigmaMax = meanPressure * (1 + sigma);
         double sigmaMin = meanPressure * (1 - sigma);
-        // This flag is the core and bearing check, not sliding: it holds only when |e| ≤ B/6 and
-        // σmin is not tensile. It is passed on as BearingOk, and the sliding result is
-        // slideSlideOk.
-        bool slideOk = Math.Abs(eccentricity) <= b / 6 + 1e-9 && sigmaMin >= -1e-6;  // 合力在核心内、基底全截面受压
-        bool slideSlideOk = slideFs >= MinSlideFs;
+        // The core and bearing check holds only when |e| ≤ B/6 and σmin is not tensile.
+        bool bearingOk = Math.Abs(eccentricity) <= b / 6 + 1e-9 && sigmaMin >= -1e-6;  // 合力在核心内、基底全截面受压
+        bool slideOk = slideFs >= MinSlideFs;
         bool overturnOk = overturnFs >= MinOverturnFs;
 
-        string report = FormatReport(h, a, b, ka, activeServiceForce, wallWeight, slideFs, overturnFs, eccentricity, sigmaMax, sigmaMin, slideSlideOk, overturnOk, slideOk);
-        // Result is positional, so the order matters: SlideOk takes slideSlideOk, and BearingOk
-        // takes the core check. WeightArm takes xWall, which ComputeCounterweight reuses as the
-        // wall's lever arm.
-        return new Result(h, a, b, ka, activeServiceForce, wallWeight, xWall, slideFs, overturnFs, eccentricity, sigmaMax, sigmaMin, slideSlideOk, overturnOk, slideOk, report);
+        string report = FormatReport(h, a, b, ka, activeServiceForce, wallWeight, slideFs, overturnFs, eccentricity, sigmaMax, sigmaMin, slideOk, overturnOk, bearingOk);
+        // Result is positional, so the order matters. WeightArm takes xWall, which
+        // ComputeCounterweight reuses as the wall's lever arm.
+        return new Result(h, a, b, ka, activeServiceForce, wallWeight, xWall, slideFs, overturnFs, eccentricity, sigmaMax, sigmaMin, slideOk, overturnOk, bearingOk, report);
     }
 
     private static string FormatReport(double h, double a, double b, double ka, double pa, double w,

@@ -2,7 +2,7 @@ using QuateNo.Core.Drawing;
 
 namespace QuateNo.Core.Services.Geo;
 
-/// <summary>土方边坡稳定性（瑞典条分近似，JTS / cad_15：F_S ≥ 1.25）。</summary>
+/// <summary>土方边坡稳定性（瑞典条分近似，JTS：F_S ≥ 1.25）。</summary>
 public sealed class SlopeStabilityService
 {
     public const double MinFs = 1.25;
@@ -63,7 +63,7 @@ public sealed class SlopeStabilityService
         return Finish("fellenius-circular", fs, slices, slip, input.Ground, "瑞典条分");
     }
 
-    /// <summary>简化 Bishop 法（圆弧滑面，迭代求安全系数）。cad_15 A3 归档。</summary>
+    /// <summary>简化 Bishop 法（圆弧滑面，迭代求安全系数）。</summary>
     public Result ComputeBishopCircular(Input input)
     {
         if (input.CenterX is null || input.CenterY is null || input.Radius is null)
@@ -120,7 +120,7 @@ public sealed class SlopeStabilityService
         return Finish("bishop-simplified", fs, slices, slip, input.Ground, "简化 Bishop");
     }
 
-    /// <summary>简化 Spencer 法（圆弧滑面，迭代求安全系数）。cad_15 A3 归档。</summary>
+    /// <summary>简化 Spencer 法（圆弧滑面，迭代求安全系数）。</summary>
     public Result ComputeSpencerCircular(Input input)
     {
         if (input.CenterX is null || input.CenterY is null || input.Radius is null)

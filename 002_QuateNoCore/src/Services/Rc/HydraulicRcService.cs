@@ -71,16 +71,16 @@ public sealed class HydraulicRcService
         double m = q * span * span / 10.0;
         // The two span moments only appear in the report and the sketch. Reinforcement is sized on
         // the interior-support moment alone. With the defaults: 90, ≈81.8 and 56.25 kN·m.
-        double mandk = q * span * span / 11.0;
-        double mmid = q * span * span / 16.0;
+        double mEndMid = q * span * span / 11.0;
+        double mInnerMid = q * span * span / 16.0;
         RcFlexure.MemberRebar rb = RcFlexure.Member("连续梁支座筋", m, width, depth, 3.0 * span);
         string report =
             $"三等跨连续梁计算书（均布荷载系数，C30/{RcFlexure.Grade}）\n"
             + $"L={span:0.###} m，q={q:0.###} kN/m，b×h={width:0.###}×{depth:0.###} m\n"
-            + $"内支座 M=qL²/10={m:0.###} kN·m；边跨跨中 qL²/11={mandk:0.###}；中跨跨中 qL²/16={mmid:0.###}\n"
+            + $"内支座 M=qL²/10={m:0.###} kN·m；边跨跨中 qL²/11={mEndMid:0.###}；中跨跨中 qL²/16={mInnerMid:0.###}\n"
             + $"{rb.Layout.Spec}";
         return new MemberResult("continuous-beam-rc", m, 1.1 * q * span, rb, report,
-            Sketch("连续梁", 3.0 * span, depth, rb, $"M内={m:0.#}", $"M边中={mandk:0.#}"));
+            Sketch("连续梁", 3.0 * span, depth, rb, $"M内={m:0.#}", $"M边中={mEndMid:0.#}"));
     }
 
     /// <summary>抛物线无铰拱（均布竖向 q，矢高 f）水平推力 H=qL²/(8f)，M=qL²/16（拱脚）/ qL²/32（拱顶）。</summary>
@@ -117,17 +117,17 @@ public sealed class HydraulicRcService
         double t = RequirePositive(input.Thickness, nameof(input.Thickness));
         // Sorting the spans makes the short span take the larger share whichever way lx and ly are
         // entered. The report still prints lx and ly as given.
-        double ssPca = Math.Min(lx, ly);
-        double lsLenient = Math.Max(lx, ly);
+        double shortSpan = Math.Min(lx, ly);
+        double longSpan = Math.Max(lx, ly);
         // Rankine-Grashoff share: the short direction takes q/(1+(ls/ll)⁴) and the long direction
         // takes the rest. With the defaults 4×5 m and q=8, the ratio is 0.8⁴=0.4096, so the short
         // direction takes 5.675 and the long 2.325. That gives Mx=5.675·4²/8≈11.35 and
         // My=2.325·5²/8≈7.27 kN·m/m.
-        double mxp = q / (1.0 + Math.Pow(ssPca / lsLenient, 4.0));
-        double myp = q - mxp;
-        double mx = mxp * ssPca * ssPca / 8.0;
-        double my = myp * lsLenient * lsLenient / 8.0;
-        RcFlexure.MemberRebar rb = RcFlexure.Member("双向板短向筋", mx, 1.0, t, ssPca * lsLenient);
+        double qShort = q / (1.0 + Math.Pow(shortSpan / longSpan, 4.0));
+        double qLong = q - qShort;
+        double mx = qShort * shortSpan * shortSpan / 8.0;
+        double my = qLong * longSpan * longSpan / 8.0;
+        RcFlexure.MemberRebar rb = RcFlexure.Member("双向板短向筋", mx, 1.0, t, shortSpan * longSpan);
         string report =
             $"双向板计算书（Rankine-Grashoff，C30/{RcFlexure.Grade}）\n"
             + $"lx={lx:0.###} m，ly={ly:0.###} m，q={q:0.###} kN/m²，h={t:0.###} m\n"
@@ -136,7 +136,7 @@ public sealed class HydraulicRcService
         // The Force slot carries the long-direction moment My here, not a force. Only the
         // short-direction moment Mx is used to size the bars.
         return new MemberResult("two-way-slab", mx, my, rb, report,
-            Sketch("双向板", lsLenient, ssPca, rb, $"Mx={mx:0.#}", $"My={my:0.#}"));
+            Sketch("双向板", longSpan, shortSpan, rb, $"Mx={mx:0.#}", $"My={my:0.#}"));
     }
 
     /// <summary>方形扩展基础（柱 b、土 fa）。N→A=N/fa，边长 a；悬挑 c=(a-b)/2；底板筋。</summary>

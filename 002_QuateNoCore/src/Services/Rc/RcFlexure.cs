@@ -13,11 +13,11 @@ public static class RcFlexure
         double VcKN, double VuOverVc, string Note);
     /// <summary>C30 fc = 14.3 MPa（GB 50010-2010 表 4.1.4）。</summary>
     public const double FcC30KPa = 14_300.0;   // fc = 14.3 MPa (C30, GB 50010-2010)
-    public const double FyHrb400KPa = 360_000.0; // val = 360 MPa (HRB400; model stores kN/m^2)
-    public const double GammaS = 0.9;            // val = 0.9
-    public const double RhoMin = 0.002;          // val = 0.002 (板构件最小配筋率)
-    public const double CoverM = 0.04;           // val = 40 mm
-    public const double SteelDensityKgM3 = 7850.0;    // val = 7850 kg/m^3
+    public const double FyHrb400KPa = 360_000.0; // 360 MPa (HRB400; model stores kN/m^2)
+    public const double GammaS = 0.9;
+    public const double RhoMin = 0.002;          // 板构件最小配筋率
+    public const double CoverM = 0.04;           // 40 mm
+    public const double SteelDensityKgM3 = 7850.0;
     public const string Grade = "HRB400";
     public const string Concrete = "C30";
 
@@ -27,8 +27,8 @@ public static class RcFlexure
     // C30 混凝土轴心抗拉 ft = 1.43 MPa（GB50010-2010 表 4.1.4）
     // 箍筋 HPB300 fyv = 270 MPa（GB50010-2010 表 4.2.3）
     // ------------------------------------------------------------------
-    public const double FtC30KPa = 1_430.0;     // val = ft (C30, GB 50010-2010)
-    public const double FyvKPa = 270_000.0;  // val = fyv (HPB300, GB 50010-2010)
+    public const double FtC30KPa = 1_430.0;     // ft (C30, GB 50010-2010)
+    public const double FyvKPa = 270_000.0;  // fyv (HPB300, GB 50010-2010)
 
     /// <summary>
     /// Effective depth is thickness less the 40 mm cover, floored at 0.05 m so thin or zero
@@ -107,10 +107,10 @@ public static class RcFlexure
         var vc = 0.07 * FcC30KPa * w * h0;            // 0.07 fc b h0
         var bb = Math.Max(0.05, w - 2 * 0.04);
         var hh = Math.Max(0.05, h - 2 * 0.04);
-        var ahcor = bb * hh;
+        var aCor = bb * hh;
         // Concrete carries 0.7 Vc and stirrups take only the excess, per metre of length.
         var asv1 = Math.Max(0.0, v - 0.7 * vc) / (FyvKPa * h0);
-        var asv2 = t > 1e-9 ? t / (1.2 * 270_000.0 * ahcor) : 0.0;
+        var asv2 = t > 1e-9 ? t / (1.2 * FyvKPa * aCor) : 0.0;
         // Floor example: 0.24 × 1430 / 270000 × 1 m is about 1271 mm²/m.
         var total = Math.Max(0.24 * FtC30KPa / FyvKPa * w, asv1 + 2 * asv2);
         var stirrup = StirrupFromAsv(total, w);

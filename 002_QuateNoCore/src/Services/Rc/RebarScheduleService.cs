@@ -16,7 +16,7 @@ public sealed class RebarScheduleService
         var rows = items.Select(ToRow).ToList();
         double total = rows.Sum(r => r.WeightKg);
         // Grade and density are fixed text here, and no item's Grade is read.
-        string report = $"钢筋材料表（{"HRB400"}，γ={7850.0:0} kg/m³）\n" +
+        string report = $"钢筋材料表（{RcFlexure.Grade}，γ={RcFlexure.SteelDensityKgM3:0} kg/m³）\n" +
                         $"{string.Join("；", rows.Select(r => $"{r.Number} {r.Spec} L={r.TotalLengthM:0.##}m {r.WeightKg:0.###}kg"))}\n" +
                         $"合计 {total:0.###} kg";
         // Frame height grows 1.2 per row plus 1, with a minimum of 2, so three rows give 4.6.
@@ -62,7 +62,7 @@ public sealed class RebarScheduleService
         double totalLen = n * len;
         // Weight is bar area times total length times 7850 kg/m³. For example, one Φ16 bar 6 m
         // long is 0.000201 m² × 6 × 7850 ≈ 9.47 kg.
-        double weight = a * totalLen * 7850.0;
+        double weight = a * totalLen * RcFlexure.SteelDensityKgM3;
         return new Row(item.Number, item.DiaMm, n, len, totalLen, weight, $"{n}Φ{item.DiaMm}");
     }
 

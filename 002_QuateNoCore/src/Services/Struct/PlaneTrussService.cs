@@ -4,7 +4,7 @@ using QuateNo.Core.Services.Rc;
 namespace QuateNo.Core.Services.Struct;
 
 /// <summary>
-/// 静定桁架计算书（DD-36）——三角形屋架正对称荷载下节点法解析解（零 sidecar）；
+/// 静定桁架计算书——三角形屋架正对称荷载下节点法解析解；
 /// 文字 ReportText + DrawOps（杆件草图）+ IPC `report` 形状一致；
 /// 取整统一使用 RcFlexure.Round。
 /// </summary>

@@ -4,7 +4,7 @@ using QuateNo.Core.Services.Rc;
 namespace QuateNo.Core.Services.Struct;
 
 /// <summary>
-/// 框架/钢桁架超静定（DD-37）——门式刚架近似计算（零 sidecar）；
+/// 框架/钢桁架超静定——门式刚架近似计算；
 /// 文字 ReportText + DrawOps + IPC `report` 形状一致；
 /// 取整统一使用 RcFlexure.Round。
 /// </summary>
