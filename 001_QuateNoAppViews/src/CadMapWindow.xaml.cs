@@ -43,8 +43,8 @@ public partial class CadMapWindow : Window
             var json = JsonSerializer.Serialize(status);
             Log(json);
             using var doc = JsonDocument.Parse(json);
-            var connected = doc.RootElement.TryGetProperty("connected", out var cEl) && cEl.ValueKind == JsonValueKind.True;
-            var msg = doc.RootElement.TryGetProperty("status", out var sEl) ? sEl.GetString() : "";
+            var connected = doc.RootElement.TryGetProperty("connected", out var connectedEl) && connectedEl.ValueKind == JsonValueKind.True;
+            var msg = doc.RootElement.TryGetProperty("status", out var statusEl) ? statusEl.GetString() : "";
             if (!connected || msg == "error")
             {
                 // Overwrites the status line that Log just set, so the raw JSON stays only in the
@@ -188,7 +188,7 @@ public partial class CadMapWindow : Window
     /// Returns silently when CAD is disconnected. Basemap and DEM still fetch and log the bridge
     /// result, but nothing is drawn.
     /// </summary>
-    private async System.Threading.Tasks.Task ForwardDrawOpsToCadAsync(object r, string command)
+    private async Task ForwardDrawOpsToCadAsync(object r, string command)
     {
         if (!_facade.Ipc.IsConnected)
         {
@@ -229,10 +229,10 @@ public partial class CadMapWindow : Window
                 Log("请先加载 CAD 插件并连接 CAD");
                 return;
             }
-            var cadR = await _facade.Ipc.SendCommandAsync("LS_CADMAP_SYNC_VIEWPORT", new { });
+            var cadReply = await _facade.Ipc.SendCommandAsync("LS_CADMAP_SYNC_VIEWPORT", new { });
             // GetProperty throws if any of the four bounds is missing, and GetDouble throws if one
             // is not a number.
-            if (cadR is null || !cadR.RootElement.TryGetProperty("data", out var data))
+            if (cadReply is null || !cadReply.RootElement.TryGetProperty("data", out var data))
                 throw new InvalidOperationException("CAD 未返回视口");
             var r = await _facade.CadMap.SyncViewportFromCadAsync(
                 data.GetProperty("minX").GetDouble(), data.GetProperty("minY").GetDouble(),
@@ -252,8 +252,8 @@ public partial class CadMapWindow : Window
                 return;
             }
             // 先让 CAD 清图
-            var cadR = await _facade.Ipc.SendCommandAsync("LS_CADMAP_CLEAR_BASEMAP", new { });
-            Log(cadR?.RootElement.GetRawText() ?? "CAD 未响应");
+            var cadReply = await _facade.Ipc.SendCommandAsync("LS_CADMAP_CLEAR_BASEMAP", new { });
+            Log(cadReply?.RootElement.GetRawText() ?? "CAD 未响应");
             // 再清桥接端缓存
             await _facade.CadMap.ClearBasemapAsync();
         }

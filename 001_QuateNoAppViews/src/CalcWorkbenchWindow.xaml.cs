@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
@@ -251,14 +252,14 @@ public partial class CalcWorkbenchWindow : Window
             case JsonValueKind.Number:
                 // Gives an integer only if the default was an Int32. With default 10, "12" gives
                 // 12 and "12.5" gives 12.5. With default 0.5, "1" gives 1.0.
-                if (int.TryParse(text, System.Globalization.NumberStyles.Integer,
-                    System.Globalization.CultureInfo.InvariantCulture, out var i) &&
+                if (int.TryParse(text, NumberStyles.Integer,
+                    CultureInfo.InvariantCulture, out var i) &&
                     original.TryGetInt32(out _))
                     return i;
                 // Parsing uses invariant culture, so "1,5" fails both parses and is stored as the
                 // string "1,5".
-                if (double.TryParse(text, System.Globalization.NumberStyles.Float,
-                    System.Globalization.CultureInfo.InvariantCulture, out var d))
+                if (double.TryParse(text, NumberStyles.Float,
+                    CultureInfo.InvariantCulture, out var d))
                     return d;
                 return text;
             case JsonValueKind.True:

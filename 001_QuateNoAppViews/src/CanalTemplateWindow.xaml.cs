@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
@@ -73,8 +74,8 @@ public partial class CanalTemplateWindow : Window
     /// </summary>
     private static double Parse(string s, double def)
     {
-        if (double.TryParse(s, System.Globalization.NumberStyles.Float,
-            System.Globalization.CultureInfo.InvariantCulture, out var v))
+        if (double.TryParse(s, NumberStyles.Float,
+            CultureInfo.InvariantCulture, out var v))
             return v;
         return double.TryParse(s, out v) ? v : def;
     }

@@ -1,4 +1,5 @@
 using System.Windows;
+using System.Windows.Controls;
 using QuateNo.Core.Models;
 using QuateNo.Core.Services;
 
@@ -31,7 +32,7 @@ public partial class ProjectWindow : Window
             ProjectList.SelectedIndex = 0;
     }
 
-    private void ProjectList_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+    private void ProjectList_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         if (ProjectList.SelectedItem is LsProject p)
         {
@@ -49,7 +50,7 @@ public partial class ProjectWindow : Window
     /// </summary>
     private void SelectType(string type)
     {
-        foreach (System.Windows.Controls.ComboBoxItem item in TypeBox.Items)
+        foreach (ComboBoxItem item in TypeBox.Items)
         {
             if (item.Content?.ToString() == type)
             {
@@ -76,7 +77,7 @@ public partial class ProjectWindow : Window
         _current.ProjectName = NameBox.Text.Trim();
         _current.VersionTag = VersionTagBox.Text.Trim();
         // Saves "GQ" when no type is selected.
-        _current.Type = TypeBox.SelectedItem is System.Windows.Controls.ComboBoxItem selected ? selected.Content?.ToString()! : "GQ";
+        _current.Type = TypeBox.SelectedItem is ComboBoxItem selected ? selected.Content?.ToString()! : "GQ";
         _current.DirtyFlag = 1;
         _facade.Projects.Update(_current);
         Reload();

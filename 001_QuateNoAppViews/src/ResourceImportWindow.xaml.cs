@@ -1,3 +1,5 @@
+using System.Security.Cryptography;
+using System.Text.Json;
 using System.Windows;
 using Microsoft.Win32;
 
@@ -103,11 +105,11 @@ public partial class ResourceImportWindow : Window
         Directory.CreateDirectory(AppSettingsDir());
         var manifestPath = Path.Combine(AppSettingsDir(), "resource_manifest.json");
         // The manifest is rewritten on every import and lists only the files copied in this run.
-        File.WriteAllText(manifestPath, System.Text.Json.JsonSerializer.Serialize(new
+        File.WriteAllText(manifestPath, JsonSerializer.Serialize(new
         {
             importedAt = DateTime.UtcNow,
             files = manifest,
-        }, new System.Text.Json.JsonSerializerOptions { WriteIndented = true }));
+        }, new JsonSerializerOptions { WriteIndented = true }));
 
         // The user-scope value reaches newly started processes. This process's own environment is
         // unchanged.
@@ -123,7 +125,7 @@ public partial class ResourceImportWindow : Window
 
     private static string ComputeMd5(string path)
     {
-        using var md5 = System.Security.Cryptography.MD5.Create();
+        using var md5 = MD5.Create();
         // Lowercase hex of the whole file, which is read fully into memory.
         return Convert.ToHexString(md5.ComputeHash(File.ReadAllBytes(path))).ToLowerInvariant();
     }

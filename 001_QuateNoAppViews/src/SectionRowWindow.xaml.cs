@@ -1,5 +1,7 @@
 using System.Windows;
 using Microsoft.Win32;
+using QuateNo.Core.Models;
+using QuateNo.Core.Services;
 using QuateNo.Core.Services.Excel;
 using QuateNo.Core.Services.Canal;
 using QuateNo.Core.Services.Common;
@@ -9,14 +11,14 @@ namespace QuateNo.App.Views;
 /// <summary>断面数据维护 — 查询/编辑 ls_section_row + 纵断预览</summary>
 public partial class SectionRowWindow : Window
 {
-    private readonly QuateNo.Core.Services.AppFacade _facade;
+    private readonly AppFacade _facade;
     /// <summary>
     /// Stations from the last HDM file read. This is null until one is loaded and is passed as-is
     /// to the batch build.
     /// </summary>
     private IReadOnlyList<HdmExportService.HdmStation>? _hdm;
 
-    public SectionRowWindow(QuateNo.Core.Services.AppFacade facade)
+    public SectionRowWindow(AppFacade facade)
     {
         _facade = facade;
         InitializeComponent();
@@ -30,7 +32,7 @@ public partial class SectionRowWindow : Window
 
     private void RefreshGrid()
     {
-        if (ProjectCombo.SelectedItem is not QuateNo.Core.Models.LsProject proj) return;
+        if (ProjectCombo.SelectedItem is not LsProject proj) return;
         // A List is used so Save and the preview can match IList<LsSectionRow>, and so the grid
         // can append new rows.
         SectionGrid.ItemsSource = _facade.Sections.GetByProjectId(proj.Id).ToList();
@@ -41,8 +43,8 @@ public partial class SectionRowWindow : Window
 
     private void Save_Click(object sender, RoutedEventArgs e)
     {
-        if (ProjectCombo.SelectedItem is not QuateNo.Core.Models.LsProject proj) return;
-        if (SectionGrid.ItemsSource is not IList<QuateNo.Core.Models.LsSectionRow> rows) return;
+        if (ProjectCombo.SelectedItem is not LsProject proj) return;
+        if (SectionGrid.ItemsSource is not IList<LsSectionRow> rows) return;
         foreach (var row in rows)
         {
             row.ProjectId = proj.Id;
@@ -61,7 +63,7 @@ public partial class SectionRowWindow : Window
     private void Delete_Click(object sender, RoutedEventArgs e)
     {
         // Rows never saved (Id 0) are ignored. Deletion goes straight to the store.
-        if (SectionGrid.SelectedItem is QuateNo.Core.Models.LsSectionRow row && row.Id > 0)
+        if (SectionGrid.SelectedItem is LsSectionRow row && row.Id > 0)
         {
             _facade.Sections.Delete(row.Id);
             RefreshGrid();
@@ -71,7 +73,7 @@ public partial class SectionRowWindow : Window
     /// <summary>按断面批量生成横断作业并发送到 CAD</summary>
     private async void BatchSection_Click(object sender, RoutedEventArgs e)
     {
-        if (ProjectCombo.SelectedItem is not QuateNo.Core.Models.LsProject proj) return;
+        if (ProjectCombo.SelectedItem is not LsProject proj) return;
 
         // 从断面数据行构建 CanalSectionRow；只有指明模板的行生成横断
         var dbRows = _facade.Sections.GetByProjectId(proj.Id);
@@ -117,7 +119,7 @@ public partial class SectionRowWindow : Window
     private void PreviewVertical_Click(object sender, RoutedEventArgs e)
     {
         // 从断面数据预览纵断
-        if (SectionGrid.ItemsSource is IList<QuateNo.Core.Models.LsSectionRow> sectionRows && sectionRows.Count > 0)
+        if (SectionGrid.ItemsSource is IList<LsSectionRow> sectionRows && sectionRows.Count > 0)
         {
             var points = ParseSectionRows(sectionRows);
             if (points.Count == 0)
@@ -135,7 +137,7 @@ public partial class SectionRowWindow : Window
     }
 
     private static List<(double Chainage, double Invert, double Ground)> ParseSectionRows(
-        IEnumerable<QuateNo.Core.Models.LsSectionRow> rows)
+        IEnumerable<LsSectionRow> rows)
     {
         // Rows are ordered by RowIndex. Each stored row is read back as the import does (a named
         // row's JSON or a two-column chainage/invert row), OriginalInvert serving as ground.

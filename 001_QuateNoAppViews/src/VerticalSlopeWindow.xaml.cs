@@ -1,3 +1,4 @@
+using System.Text.Json;
 using System.Windows;
 using QuateNo.Core.Services;
 using QuateNo.Core.Services.Canal;
@@ -66,7 +67,7 @@ public partial class VerticalSlopeWindow : Window
         var r = _facade.VerticalSection.Compute(_nodes.Select(n => (n.DesignChainage, n.DesignInvert, n.GroundElev)).ToList());
         var p = _facade.VerticalSection.BuildIpcParams(1, r);
         if (!await _facade.ConnectCadAsync(3000)) { StatusText.Text = "CAD 未连接"; return; }
-        using var doc = System.Text.Json.JsonDocument.Parse(System.Text.Json.JsonSerializer.Serialize<object>(p));
+        using var doc = JsonDocument.Parse(JsonSerializer.Serialize<object>(p));
         using var reply = await _facade.SendComputedToCadAsync("LS_CANAL_VERTICAL_SECTION", doc.RootElement);
         StatusText.Text = reply.RootElement.TryGetProperty("ok", out var ok) && ok.GetBoolean() ? "已发送纵坡到 CAD" : "CAD 未确认纵坡";
     }
@@ -91,8 +92,8 @@ public partial class VerticalSlopeWindow : Window
         if (_nodes.Count == 0) return;
         // The control points are the first and last design chainages. With a single node, both are
         // the same chainage.
-        var ctrlChs = new[] { _nodes[0].DesignChainage, _nodes[_nodes.Count - 1].DesignChainage };
-        _nodes = _facade.VerticalSlope.ApplyControlNodes(_nodes, new CanalVerticalSlopeService.BaseInfo(1e-3, 20, ctrlChs)).ToList();
+        var controlChainages = new[] { _nodes[0].DesignChainage, _nodes[_nodes.Count - 1].DesignChainage };
+        _nodes = _facade.VerticalSlope.ApplyControlNodes(_nodes, new CanalVerticalSlopeService.BaseInfo(1e-3, 20, controlChainages)).ToList();
         Refresh();
         StatusText.Text = $"已标记 {_nodes.Count(n => n.IsControl)} 个控制点";
     }

@@ -203,7 +203,7 @@ public partial class MainWindow : Window
 
     private async void Login_Click(object sender, RoutedEventArgs e)
     {
-        var win = new Views.LoginWindow(_facade.Api) { Owner = this };
+        var win = new LoginWindow(_facade.Api) { Owner = this };
         if (win.ShowDialog() == true)
         {
             // The license is refreshed first so that RefreshModuleFilter rebuilds the enabled
@@ -229,34 +229,34 @@ public partial class MainWindow : Window
             await _facade.PullWithConflictUiAsync(
                 async (local, remote) =>
                 {
-                    var win = new Views.SyncConflictWindow("template", local, remote) { Owner = this };
+                    var win = new SyncConflictWindow("template", local, remote) { Owner = this };
                     // Closing the dialog without confirming, or any unmapped choice, resolves the
                     // conflict as Skip.
                     if (win.ShowDialog() != true) return SyncConflictResolution.Skip;
                     return win.Result switch
                     {
-                        Views.SyncConflictWindow.ConflictChoice.KeepRemote => SyncConflictResolution.KeepRemote,
-                        Views.SyncConflictWindow.ConflictChoice.Merge => SyncConflictResolution.Merge,
+                        SyncConflictWindow.ConflictChoice.KeepRemote => SyncConflictResolution.KeepRemote,
+                        SyncConflictWindow.ConflictChoice.Merge => SyncConflictResolution.Merge,
                         _ => SyncConflictResolution.Skip
                     };
                 });
             await _facade.PullProjectsWithConflictUiAsync(
                 async (local, remote) =>
                 {
-                    var win = new Views.SyncConflictWindow("project", local, remote) { Owner = this };
+                    var win = new SyncConflictWindow("project", local, remote) { Owner = this };
                     if (win.ShowDialog() != true) return SyncConflictResolution.Skip;
                     return win.Result switch
                     {
-                        Views.SyncConflictWindow.ConflictChoice.KeepRemote => SyncConflictResolution.KeepRemote,
-                        Views.SyncConflictWindow.ConflictChoice.Merge => SyncConflictResolution.Merge,
+                        SyncConflictWindow.ConflictChoice.KeepRemote => SyncConflictResolution.KeepRemote,
+                        SyncConflictWindow.ConflictChoice.Merge => SyncConflictResolution.Merge,
                         _ => SyncConflictResolution.Skip
                     };
                 });
 
             // The counts shown come only from this call, which runs after both conflict passes.
-            var (tpl, proj, dyn, gto, lev, ch, gen) = await _facade.Sync.PullAllAsync();
+            var (tpl, proj, dyn, plots, dikes, bents, savedata) = await _facade.Sync.PullAllAsync();
             ReloadTemplates();
-            StatusText.Text = $"云端拉取完成：模板 {tpl}，项目/断面 {proj}，动态绘制 {dyn}，高标田块 {gto}，渠堤 {lev}，渡槽 {ch}，通用数据 {gen}";
+            StatusText.Text = $"云端拉取完成：模板 {tpl}，项目/断面 {proj}，动态绘制 {dyn}，高标田块 {plots}，渠堤 {dikes}，渡槽 {bents}，通用数据 {savedata}";
         }
         catch (Exception ex)
         {
@@ -274,9 +274,9 @@ public partial class MainWindow : Window
 
         try
         {
-            var (tpl, proj, dyn, gto, lev, ch, gen) = await _facade.Sync.PushAllAsync();
+            var (tpl, proj, dyn, plots, dikes, bents, savedata) = await _facade.Sync.PushAllAsync();
             ReloadTemplates();
-            StatusText.Text = $"云端推送完成：模板 {tpl}，项目/断面 {proj}，动态绘制 {dyn}，高标田块 {gto}，渠堤 {lev}，渡槽 {ch}，通用数据 {gen}";
+            StatusText.Text = $"云端推送完成：模板 {tpl}，项目/断面 {proj}，动态绘制 {dyn}，高标田块 {plots}，渠堤 {dikes}，渡槽 {bents}，通用数据 {savedata}";
             if (_facade.Sync.LastPushSkippedUnsyncedProject > 0)
                 StatusText.Text += $"；{_facade.Sync.LastPushSkippedUnsyncedProject} 条因项目未同步已跳过";
         }
@@ -288,7 +288,7 @@ public partial class MainWindow : Window
 
     private void Project_Click(object sender, RoutedEventArgs e)
     {
-        var win = new Views.ProjectWindow(_facade) { Owner = this };
+        var win = new ProjectWindow(_facade) { Owner = this };
         win.ShowDialog();
     }
 
@@ -356,37 +356,37 @@ public partial class MainWindow : Window
 
     private void Section_Click(object sender, RoutedEventArgs e)
     {
-        var win = new Views.SectionRowWindow(_facade) { Owner = this };
+        var win = new SectionRowWindow(_facade) { Owner = this };
         win.ShowDialog();
     }
 
     private void CanalTemplate_Click(object sender, RoutedEventArgs e)
     {
-        var win = new Views.CanalTemplateWindow(_facade) { Owner = this };
+        var win = new CanalTemplateWindow(_facade) { Owner = this };
         if (win.ShowDialog() == true) ReloadTemplates();
     }
 
     private void VerticalSlope_Click(object sender, RoutedEventArgs e)
     {
-        var win = new Views.VerticalSlopeWindow(_facade) { Owner = this };
+        var win = new VerticalSlopeWindow(_facade) { Owner = this };
         win.ShowDialog();
     }
 
     private void GbntPlane_Click(object sender, RoutedEventArgs e)
     {
-        var win = new Views.GbntPlaneWindow(_facade) { Owner = this };
+        var win = new GbntPlaneWindow(_facade) { Owner = this };
         win.ShowDialog();
     }
 
     private void Gbnt_Click(object sender, RoutedEventArgs e)
     {
-        var win = new Views.GbntPlotWindow(_facade) { Owner = this };
+        var win = new GbntPlotWindow(_facade) { Owner = this };
         win.ShowDialog();
     }
 
     private void DynamicDraw_Click(object sender, RoutedEventArgs e)
     {
-        var win = new Views.DynamicDrawWindow(_facade) { Owner = this };
+        var win = new DynamicDrawWindow(_facade) { Owner = this };
         win.ShowDialog();
     }
 
@@ -452,14 +452,14 @@ public partial class MainWindow : Window
 
     private void CadMap_Click(object sender, RoutedEventArgs e)
     {
-        var win = new Views.CadMapWindow(_facade) { Owner = this };
+        var win = new CadMapWindow(_facade) { Owner = this };
         // Shown modeless. As an owned window it closes when the main window closes.
         win.Show();
     }
 
     private void CalcWorkbench_Click(object sender, RoutedEventArgs e)
     {
-        var win = new Views.CalcWorkbenchWindow(_facade) { Owner = this };
+        var win = new CalcWorkbenchWindow(_facade) { Owner = this };
         win.Show();
     }
 
