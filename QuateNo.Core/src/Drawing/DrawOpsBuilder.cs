@@ -303,16 +303,16 @@ public static class DrawOpsBuilder
         var bot = new double[][] { new[] { 2 * cover, cover * 1.2, 0.0 }, new[] { w - 2 * cover, cover * 1.2, 0.0 } };
         var top = new double[][] { new[] { 2 * cover, h - cover * 1.2, 0.0 }, new[] { w - 2 * cover, h - cover * 1.2, 0.0 } };
         var rows = tableLines.ToList();
-        var bot2 = botLabel ?? FirstBarSpec(rows);
-        var top2 = topLabel ?? bot2;
-        var stir2 = stirrupLabel ?? FirstStirrupSpec(rows);
+        var bottomText = botLabel ?? FirstBarSpec(rows);
+        var topText = topLabel ?? bottomText;
+        var stirrupText = stirrupLabel ?? FirstStirrupSpec(rows);
         var ops = StructureRebarSketch(title, outline, new[] { inner, bot, top }, rows).ToList();
-        if (!string.IsNullOrWhiteSpace(bot2))
-            ops.Add(new { op = "text", layer = "LS-钢筋", pos = new[] { w * 0.5, cover * 2.2, 0.0 }, height = 0.8, text = bot2 });
-        if (!string.IsNullOrWhiteSpace(top2))
-            ops.Add(new { op = "text", layer = "LS-钢筋", pos = new[] { w * 0.5, h - cover * 2.4, 0.0 }, height = 0.8, text = top2 });
-        if (!string.IsNullOrWhiteSpace(stir2))
-            ops.Add(new { op = "text", layer = "LS-钢筋", pos = new[] { w + cover, h * 0.5, 0.0 }, height = 0.8, text = stir2 });
+        if (!string.IsNullOrWhiteSpace(bottomText))
+            ops.Add(new { op = "text", layer = "LS-钢筋", pos = new[] { w * 0.5, cover * 2.2, 0.0 }, height = 0.8, text = bottomText });
+        if (!string.IsNullOrWhiteSpace(topText))
+            ops.Add(new { op = "text", layer = "LS-钢筋", pos = new[] { w * 0.5, h - cover * 2.4, 0.0 }, height = 0.8, text = topText });
+        if (!string.IsNullOrWhiteSpace(stirrupText))
+            ops.Add(new { op = "text", layer = "LS-钢筋", pos = new[] { w + cover, h * 0.5, 0.0 }, height = 0.8, text = stirrupText });
         return ops.ToArray();
     }
 

@@ -58,7 +58,7 @@ public sealed class BoredPileService
         double b0 = d <= 1 ? Math.Max(d, 0.9 * (1.5 * d + 0.5)) : 0.9 * (d + 1);
         // α = (m·b0/EI)^(1/5). The defaults give EI ≈ 603186 kN·m² and m·b0 = 12240, so α ≈ 0.459
         // 1/m.
-        double alpha = Math.Pow(m * b0 / (ie), 0.2);
+        double alpha = Math.Pow(m * b0 / ie, 0.2);
         double y0 = h <= 1e-9 ? 0 : 2.441 * h / (ie * Math.Pow(alpha, 3)); // 桩顶自由长桩：Ax·H / (EI α³)，Ax = 2.441
         double maxM = h <= 1e-9 ? 0 : 0.32 * h / alpha;                  // Mmax=0.32 H / α
         // The 0.001 floor means member sizing never receives a zero moment, even when H is zero.
