@@ -17,12 +17,8 @@ using QuateNo.Core.Services.Gate;
 using QuateNo.Core.Services.Geo;
 using QuateNo.Core.Services.Struct;
 using QuateNo.Core.Services.Culvert;
-using QuateNo.Core.Services.Common;
 using QuateNo.Core.Services.Rc;
 using QuateNo.Core.Services.Calc;
-using QuateNo.Core.Services.Pond;
-using QuateNo.Core.Services.River;
-using QuateNo.Core.Services.Pipeline;
 
 namespace QuateNo.Core.Ipc;
 
