@@ -578,8 +578,8 @@ public static class IpcBusinessDispatcher
             var span = GetDouble(p, "span", 20);
             var width = GetDouble(p, "width", 3);
             var height = GetDouble(p, "height", 2.5);
-            var struc = AqueductStruct.ComputeFromParams(span, width, height);
-            var siph = SiphonCalc.Compute(new InvertedSiphonService.Input(
+            var structure = AqueductStruct.ComputeFromParams(span, width, height);
+            var siphon = SiphonCalc.Compute(new InvertedSiphonService.Input(
                 GetDouble(p, "discharge", 8),
                 GetDouble(p, "diameter", Math.Max(0.8, width * 0.5)),
                 GetDouble(p, "siphonLength", span * 4),
@@ -591,10 +591,10 @@ public static class IpcBusinessDispatcher
                 entityHandle = (status == "realcad" ? "CAD" : "SIM") + def.EntityType,
                 status,
                 payload = Aqueduct.BuildDrawParams(span, width, height),
-                structure = AqueductStruct.ToIpc(struc),
+                structure = AqueductStruct.ToIpc(structure),
                 bent = AqueductStruct.ToIpcBent(AqueductStruct.ComputeBent(span, width, height, GetDouble(p, "columnHeight", 6))),
-                siphon = SiphonCalc.ToIpc(siph),
-                reportText = struc.ReportText
+                siphon = SiphonCalc.ToIpc(siphon),
+                reportText = structure.ReportText
             };
         }
         if (def.Name == "LS_AQUEDUCT_BENT_DESIGN")
@@ -626,15 +626,15 @@ public static class IpcBusinessDispatcher
         }
         if (def.Name == "LS_RETAINING_WALL")
         {
-            var wh = GetDouble(p, "height", 3);
+            var wallHeight = GetDouble(p, "height", 3);
             var wt = GetDouble(p, "thickness", 0.5);
             var topW = GetDouble(p, "topWidth", wt);
             var botW = GetDouble(p, "wallBottomWidth", Math.Max(wt, GetDouble(p, "bottomWidth", wt)));
             var trafficCode = GetString(p, "loadCode", "");
-            var sur = TrafficLoadCatalog.ResolveSurcharge(trafficCode, GetDouble(p, "surcharge", 0));
-            var loadSet = new RetainingWallCalcService.Input(wh, topW, Math.Max(topW, botW),
+            var surcharge = TrafficLoadCatalog.ResolveSurcharge(trafficCode, GetDouble(p, "surcharge", 0));
+            var loadSet = new RetainingWallCalcService.Input(wallHeight, topW, Math.Max(topW, botW),
                 GetDouble(p, "wallUnitWeight", 24), GetDouble(p, "soilUnitWeight", 18),
-                GetDouble(p, "frictionAngle", 30), sur,
+                GetDouble(p, "frictionAngle", 30), surcharge,
                 GetDouble(p, "baseFriction", 0.4), GetDouble(p, "cohesion", 0));
             var wallCalc = WallCalc.Compute(loadSet);
             return new
@@ -642,23 +642,23 @@ public static class IpcBusinessDispatcher
                 entityType = def.EntityType,
                 entityHandle = "CAD" + def.EntityType,
                 status,
-                height = wh,
+                height = wallHeight,
                 thickness = wt,
                 topWidth = wallCalc.TopWidth,
                 bottomWidth = wallCalc.BottomWidth,
                 calc = WallCalc.ToIpc(wallCalc),
                 counterweight = WallCalc.ToIpcExtra(WallCalc.ComputeCounterweight(loadSet,
                     GetDouble(p, "cwWidth", 1), GetDouble(p, "cwHeight", 1.5))),
-                cantilever = WallCalc.ToIpcExtra(WallCalc.ComputeCantilever(wh,
+                cantilever = WallCalc.ToIpcExtra(WallCalc.ComputeCantilever(wallHeight,
                     GetDouble(p, "stem", 0.3), GetDouble(p, "toe", 0.8), GetDouble(p, "heel", 1.8), GetDouble(p, "baseT", 0.4),
                     GetDouble(p, "soilUnitWeight", 18), GetDouble(p, "frictionAngle", 30),
-                    GetDouble(p, "wallUnitWeight", 24), sur)),
+                    GetDouble(p, "wallUnitWeight", 24), surcharge)),
                 semiGravity = WallCalc.ToIpcExtra(WallCalc.ComputeSemiGravity(loadSet)),
-                counterfort = WallCalc.ToIpcExtra(WallCalc.ComputeCounterfort(wh,
+                counterfort = WallCalc.ToIpcExtra(WallCalc.ComputeCounterfort(wallHeight,
                     GetDouble(p, "stem", 0.3), GetDouble(p, "toe", 0.6), GetDouble(p, "heel", 2.4), GetDouble(p, "baseT", 0.4),
                     GetDouble(p, "spacing", 3), GetDouble(p, "counterfortT", 0.4),
                     GetDouble(p, "soilUnitWeight", 18), GetDouble(p, "frictionAngle", 30),
-                    GetDouble(p, "wallUnitWeight", 24), sur)),
+                    GetDouble(p, "wallUnitWeight", 24), surcharge)),
                 trafficLoad = TrafficLoadCatalog.ToIpc(TrafficLoadCatalog.Find(trafficCode)),
                 reportText = wallCalc.ReportText
             };
@@ -765,7 +765,7 @@ public static class IpcBusinessDispatcher
                 bermWidth,
                 GetDouble(p, "bermHeight", 0),
                 GetDouble(p, "floodSideSlope", 0)));
-            var diss = Dissipation.Compute(
+            var dissipation = Dissipation.Compute(
                 hydro.Depth,
                 Math.Max(hydro.Velocity, 0.5),
                 GetDouble(p, "dropHeight", 4),
@@ -781,7 +781,7 @@ public static class IpcBusinessDispatcher
                 sideSlope,
                 polyline,
                 hydraulics = CanalHydro.ToIpc(hydro),
-                dissipation = Dissipation.ToIpc(diss),
+                dissipation = Dissipation.ToIpc(dissipation),
                 weir = Weir.ToIpc(Weir.Compute(new WeirFlowService.Input(
                     GetDouble(p, "weirBreadth", Math.Max(bottomWidth, 4)),
                     GetDouble(p, "weirHead", Math.Max(depth2 * 0.5, 0.6)),
@@ -936,7 +936,7 @@ public static class IpcBusinessDispatcher
         }
 
         profile.Add(new[] { damWidth, 0, 0 });
-        var resvr = Reservoir.ComputeTypical();
+        var reservoir = Reservoir.ComputeTypical();
         var floodR = Flood.ComputeTypical();
         return new
         {
@@ -948,7 +948,7 @@ public static class IpcBusinessDispatcher
             pondRadius,
             pondDepth,
             polyline = new { points = profile },
-            reservoir = Reservoir.ToIpc(resvr),
+            reservoir = Reservoir.ToIpc(reservoir),
             floodRouting = Flood.ToIpc(floodR),
             pond = Pond.BuildPondParams(Math.PI * pondRadius * pondRadius, pondDepth)
         };
