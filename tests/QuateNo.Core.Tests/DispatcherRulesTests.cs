@@ -79,6 +79,22 @@ public class DispatcherRulesTests
     }
 
     [Fact]
+    public void CanalPlaneLevelImport_WithABatch_BuildsTheSectionsOfTheModifiedRows()
+    {
+        const string batch = "{\"batch\":true,\"modifiedRowIndexes\":MOD,\"canalRows\":["
+            + "{\"rowIndex\":0,\"templateName\":\"T3\",\"designChainage\":0,\"designInvert\":100,\"originalInvert\":101},"
+            + "{\"rowIndex\":1,\"templateName\":\"T1\",\"designChainage\":50,\"designInvert\":99.9,\"originalInvert\":100.8}],\"templates\":["
+            + "{\"templateName\":\"T3\",\"parameterType\":\"CanalTrapezoid\",\"parameterJson\":\"{\\\"bottomWidth\\\":3,\\\"depth\\\":2}\"},"
+            + "{\"templateName\":\"T1\",\"parameterType\":\"CanalTrapezoid\",\"parameterJson\":\"{\\\"bottomWidth\\\":1,\\\"depth\\\":0.8}\"}]}";
+        foreach (var (mod, names) in new[] { ("[]", new[] { "T3", "T1" }), ("[1]", new[] { "T1" }) })
+        {
+            var data = Handle("LS_CANAL_IMPORT_PLANE_LEVEL", batch.Replace("MOD", mod));
+            Assert.Equal(names.Length, data.GetProperty("sectionCount").GetInt32());
+            Assert.Equal(names, data.GetProperty("jobs").EnumerateArray().Select(j => j.GetProperty("TemplateName").GetString()));
+        }
+    }
+
+    [Fact]
     public void PrinterSet_FindsThePlotterFileUnderResourcesPlotters()
     {
         var pc3 = Path.GetFullPath(Path.Combine("resources", "plotters", "HDG_PDF.pc3"));

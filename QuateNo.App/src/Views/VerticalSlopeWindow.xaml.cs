@@ -104,7 +104,7 @@ public partial class VerticalSlopeWindow : Window
         if (dlg.ShowDialog() != true) return;
         var svc = new HdmExportService();
         if (dlg.FileName.EndsWith(".csv", StringComparison.OrdinalIgnoreCase))
-            svc.FromPlane(_nodes.Select(n => (n.DesignChainage, 0.0, 0.0, n.GroundElev)).ToList(), dlg.FileName);
+            svc.FromPlane(_nodes.Select(n => (n.DesignChainage, 0.0, n.GroundElev, n.GroundElev)).ToList(), dlg.FileName);
         else
         {
             // Each station gets a symmetric three-point section. With ground at 100, the points

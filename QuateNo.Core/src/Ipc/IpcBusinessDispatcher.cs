@@ -259,7 +259,7 @@ public static class IpcBusinessDispatcher
         }
 
         // 导入 / 纵断 / 工程量计算
-        if (name.Contains("IMPORT", StringComparison.Ordinal) && name != "LS_CANAL_IMPORT_PLANE_LEVEL")
+        if (name.Contains("IMPORT", StringComparison.Ordinal) && (name != "LS_CANAL_IMPORT_PLANE_LEVEL" || HasCanalBatchHint(p)))
         {
             return BuildImportResult(name, p);
         }
