@@ -81,14 +81,23 @@ public class DispatcherRulesTests
     [Fact]
     public void CanalPlaneLevelImport_WithABatch_BuildsTheSectionsOfTheModifiedRows()
     {
-        const string batch = "{\"batch\":true,\"modifiedRowIndexes\":MOD,\"canalRows\":["
-            + "{\"rowIndex\":0,\"templateName\":\"T3\",\"designChainage\":0,\"designInvert\":100,\"originalInvert\":101},"
-            + "{\"rowIndex\":1,\"templateName\":\"T1\",\"designChainage\":50,\"designInvert\":99.9,\"originalInvert\":100.8}],\"templates\":["
-            + "{\"templateName\":\"T3\",\"parameterType\":\"CanalTrapezoid\",\"parameterJson\":\"{\\\"bottomWidth\\\":3,\\\"depth\\\":2}\"},"
-            + "{\"templateName\":\"T1\",\"parameterType\":\"CanalTrapezoid\",\"parameterJson\":\"{\\\"bottomWidth\\\":1,\\\"depth\\\":0.8}\"}]}";
-        foreach (var (mod, names) in new[] { ("[]", new[] { "T3", "T1" }), ("[1]", new[] { "T1" }) })
+        foreach (var (mod, names) in new[] { (new int[0], new[] { "T3", "T1" }), (new[] { 1 }, new[] { "T1" }) })
         {
-            var data = Handle("LS_CANAL_IMPORT_PLANE_LEVEL", batch.Replace("MOD", mod));
+            var data = Handle("LS_CANAL_IMPORT_PLANE_LEVEL", JsonSerializer.Serialize(new
+            {
+                batch = true,
+                modifiedRowIndexes = mod,
+                canalRows = new[]
+                {
+                    new { rowIndex = 0, templateName = "T3", designChainage = 0.0, designInvert = 100.0, originalInvert = 101.0 },
+                    new { rowIndex = 1, templateName = "T1", designChainage = 50.0, designInvert = 99.9, originalInvert = 100.8 },
+                },
+                templates = new[]
+                {
+                    new { templateName = "T3", parameterType = "CanalTrapezoid", parameterJson = "{\"bottomWidth\":3,\"depth\":2}" },
+                    new { templateName = "T1", parameterType = "CanalTrapezoid", parameterJson = "{\"bottomWidth\":1,\"depth\":0.8}" },
+                }
+            }));
             Assert.Equal(names.Length, data.GetProperty("sectionCount").GetInt32());
             Assert.Equal(names, data.GetProperty("jobs").EnumerateArray().Select(j => j.GetProperty("TemplateName").GetString()));
         }
